@@ -8,7 +8,7 @@ namespace WizardEmbreeUtils
     /// Static registry of the identity, ribbon exposure and icon for each component, so every
     /// component reads its settings from one place.
     /// </summary>
-    public class CompSettings
+    public partial class CompSettings
 {
 /// <summary>
 /// Grasshopper keys saved documents by these GUIDs, so a value must never change once released or
@@ -57,13 +57,5 @@ public static Guid meshonmesh_guid = new Guid("C4F8FB7F-6011-44AF-9253-D6F8B90B5
     public static Guid projectvectorincone_guid = new Guid("350C4EA4-B70F-470F-816A-61F741317213");
     public static GH_Exposure projectvectorincone_exposure = GH_Exposure.primary;
     public static Bitmap projectvectorincone_icon = ResourceLoader.LoadEmbeddedIcon("WizardEmbreeUtils.Resources.GH_UnitVectors.png", 24, 24);
-
-    /// <summary>
-    /// The exterior light component reuses the mesh sun analysis icon but needs its own GUID. Two
-    /// components with the same GUID clash on load.
-    /// </summary>
-    public static Guid exteriorlightanalysis_guid = new Guid("B5E4E27F-8335-471F-913D-A44377077859");
-    public static GH_Exposure exteriorlightanalysis_exposure = GH_Exposure.primary;
-    public static Bitmap exteriorlightanalysis_icon = ResourceLoader.LoadEmbeddedIcon("WizardEmbreeUtils.Resources.GH_MeshSunAnalysis.png", 24, 24);
 }
 }

@@ -10,7 +10,7 @@ namespace WizardEmbreeUtils
     /// fixed when the class is loaded. Guids and Bitmaps are static fields, so they are set once
     /// when the class is first touched.
     /// </summary>
-    public static class CompSettings
+    public static partial class CompSettings
     {
         // SunPathCalculator
         public static GH_Exposure sunpathcalculator_exposure { get { return ExposureOverrideLoader.GetExposure("SunPathCalculator", GH_Exposure.primary); } }
