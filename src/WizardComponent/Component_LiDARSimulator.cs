@@ -224,19 +224,20 @@ namespace WizardComponent
                 if (globalFaceIdx < 0 || globalFaceIdx >= mesh.Faces.Count) return Color.Blue;
 
                 var face = mesh.Faces[globalFaceIdx];
-                // Only A, B and C are blended, so a hit on the second triangle of a quad (A,C,D)
-                // is coloured from A, B, C with weights meant for A, C, D.
+                // A hit on the second triangle of a quad (its second map entry) is blended from
+                // A, C and D, the corners that triangle was built from.
+                bool secondTriangle = face.IsQuad && meshIndex > 0 && faceMap[meshIndex - 1] == globalFaceIdx;
                 if (face.A >= mesh.VertexColors.Count || face.B >= mesh.VertexColors.Count || face.C >= mesh.VertexColors.Count)
                     return Color.Yellow;
 
                 var c1 = mesh.VertexColors[face.A];
-                var c2 = mesh.VertexColors[face.B];
-                var c3 = mesh.VertexColors[face.C];
+                var c2 = mesh.VertexColors[secondTriangle ? face.C : face.B];
+                var c3 = mesh.VertexColors[secondTriangle ? face.D : face.C];
 
                 float u = hit.u;
                 float v = hit.v;
-                // Barycentric weights from Embree: u belongs to vertex B, v to vertex C, and the
-                // remainder w to vertex A, so a hit at u=0.25, v=0.25 takes half its colour from
+                // Barycentric weights from Embree: u belongs to the triangle's second corner (c2),
+                // v to its third (c3), and the remainder w to vertex A, so a hit at u=0.25, v=0.25 takes half its colour from
                 // A.
                 float w = 1.0f - u - v;
 
