@@ -1,0 +1,253 @@
+using System;
+using System.Drawing;
+using System.Linq;
+using Grasshopper.Kernel.Types;
+using Rhino.Geometry;
+using WizardComponent;
+using Xunit;
+
+namespace WizardEmbreeUtils.Tests
+{
+    public class ViewWindTests
+    {
+        static readonly Mesh Roof = Scenes.Quad(new Point3d(-1, -1, 1), new Point3d(1, -1, 1), new Point3d(1, 1, 1), new Point3d(-1, 1, 1));
+
+        /// <summary>A vertical facade at x = 0 over y, z in [0, 10]: 2 x 2 quads.</summary>
+        static Mesh Facade(double y0 = 0)
+        {
+            var mesh = new Mesh();
+            for (int j = 0; j <= 2; j++)
+                for (int i = 0; i <= 2; i++)
+                    mesh.Vertices.Add(new Point3d(0, y0 + i * 5, j * 5));
+            for (int j = 0; j < 2; j++)
+                for (int i = 0; i < 2; i++)
+                    mesh.Faces.AddFace(j * 3 + i, j * 3 + i + 1, (j + 1) * 3 + i + 1, (j + 1) * 3 + i);
+            return mesh;
+        }
+
+        /// <summary>A closed box whose vertex colours are (R, G, B) = (x, y, z) mapped linearly onto 0..255.</summary>
+        static Mesh ColouredBox()
+        {
+            var box = Scenes.Box(-2, 2, -2, 2, -1, 3);
+            foreach (var v in box.Vertices)
+                box.VertexColors.Add(Color.FromArgb((int)((v.X + 2) * 63.75), (int)((v.Y + 2) * 63.75), (int)((v.Z + 1) * 63.75)));
+            return box;
+        }
+
+        [Fact]
+        public void ViewFactorRisesTowardTheTargetAndDropsToZeroBehindAnObstacle()
+        {
+            var vf = new Component_ViewFactorAnalysis();
+            vf.SetInput(0, Scenes.Grid(-1, -1, 0, 4, 0.5));
+            vf.SetInput(1, Scenes.Quad(new Point3d(-50, 0, 1), new Point3d(50, 0, 1), new Point3d(50, 50, 1), new Point3d(-50, 50, 1)));
+            Assert.Empty(Scenes.Run(vf));
+
+            var f = vf.Output<double>(1);
+            Assert.Equal(25, f.Count);
+            Assert.Equal(25, vf.Output<Mesh>(0).Single().VertexColors.Count);
+            var rows = Enumerable.Range(0, 5).Select(r => f.Skip(5 * r).Take(5).Average()).ToList();
+            Assert.InRange(rows[0], 0.1, 0.3);
+            Assert.InRange(rows[4], 0.7, 0.9);
+            for (int r = 1; r < 5; r++) Assert.True(rows[r] > rows[r - 1]);
+            Assert.InRange(f.Average(), 0.4, 0.6);
+
+            vf.SetInput(2, Scenes.Grid(-100, -100, 0.5, 1, 200));
+            Assert.Empty(Scenes.Run(vf));
+            Assert.All(vf.Output<double>(1), v => Assert.Equal(0.0, v));
+            Assert.Contains("Maximum: 0.000", vf.Output<string>(2).Single());
+        }
+
+        [Fact]
+        public void UrbanViewCountsObstacleAsBlockedAndTargetAsView()
+        {
+            var urban = new Component_UrbanViewSkyAnalysis();
+            urban.SetInputList(0, new[] { Point3d.Origin, new Point3d(100, 0, 0) });
+            urban.SetInput(1, Roof);
+            urban.SetInput(3, 4);
+            Assert.Empty(Scenes.Run(urban));
+            // 16 golden-spiral rays: 6 of them pass through the 2 x 2 roof 1 above the point.
+            Assert.Equal(new[] { 0.0, 0.0 }, urban.Output<double>(0));
+            Assert.Equal(new[] { 62.5, 100.0 }, urban.Output<double>(1));
+            Assert.Equal(new[] { 37.5, 0.0 }, urban.Output<double>(2));
+            var cloud = urban.Output<PointCloud>(3).Single();
+            Assert.Equal(2, cloud.Count);
+            Assert.Equal(Color.FromArgb(255, 0, 0), cloud.GetColors()[1]);
+            Assert.Contains("LEGEND_DATA=62.5,", urban.Output<string>(4).Single());
+
+            urban.SetInputList(1, new object[0]);
+            urban.SetInput(2, Roof);
+            Assert.Empty(Scenes.Run(urban));
+            Assert.Equal(new[] { 37.5, 0.0 }, urban.Output<double>(0));
+            Assert.Equal(new[] { 62.5, 100.0 }, urban.Output<double>(1));
+            Assert.Equal(new[] { 0.0, 0.0 }, urban.Output<double>(2));
+        }
+
+        [Fact]
+        public void WindExposureGivesTheFetchToTheWallOrTheMaximumPerVertex()
+        {
+            var wind = new Component_WindExposureAnalysis();
+            wind.SetInput(0, Facade());
+            wind.SetInput(1, Scenes.Quad(new Point3d(-20, 0, 0), new Point3d(-20, 5, 0), new Point3d(-20, 5, 10), new Point3d(-20, 0, 10)));
+            wind.SetInput(2, new Vector3d(1, 0, 0));
+            Assert.Empty(Scenes.Run(wind));
+
+            // Columns y = 0, 5, 10: the faces at y 0..5 see the wall ~20 upwind, the others nothing.
+            var values = wind.Output<double>(1);
+            Assert.Equal(9, values.Count);
+            for (int j = 0; j < 3; j++)
+            {
+                Assert.Equal(20, values[3 * j], 2);
+                Assert.Equal(510, values[3 * j + 1], 2);
+                Assert.Equal(1000, values[3 * j + 2], 6);
+            }
+            Assert.Single(wind.OutputTree(1).Paths);
+            Assert.Equal(new Point3d(0, 5, 10), wind.Output<Point3d>(2)[7]);
+            Assert.Equal(Color.FromArgb(255, 0, 0), wind.Output<Color>(3)[2]);
+            Assert.Equal(9, wind.Output<Mesh>(0).Single().VertexColors.Count);
+            var report = wind.Output<string>(4).Single();
+            Assert.Contains("Minimum (Most Sheltered): 20.00 m", report);
+            Assert.Contains("Total Surface Area: 100.00", report);
+        }
+
+        [Fact]
+        public void WindExposureAveragesWindsWithoutObstaclesOneBranchPerMesh()
+        {
+            var wind = new Component_WindExposureAnalysis();
+            wind.SetInputList(0, new[] { Facade(), Facade(20) });
+            wind.SetInputList(2, new[] { new Vector3d(1, 0, 0), new Vector3d(-1, 0, 0) });
+            wind.SetInput(3, 50.0);
+            Assert.Empty(Scenes.Run(wind));
+            var tree = wind.OutputTree(1);
+            Assert.Equal(2, tree.Paths.Count);
+            Assert.All(wind.Output<double>(1), v => Assert.Equal(50, v, 6));
+            Assert.Equal(18, wind.Output<Point3d>(2).Count);
+        }
+
+        [Fact]
+        public void ParticlesInLineWithTheBoxStopOnItsFaceTheOtherRunsAllSteps()
+        {
+            var tracer = new Component_WindParticleTracer();
+            tracer.SetInput(0, Scenes.Box(10, 11, -1, 1, 0, 2));
+            tracer.SetInputList(1, new[] { new Point3d(0.5, 0.3, 0.5), new Point3d(0.5, -0.4, 1.5), new Point3d(0.5, 5, 1) });
+            tracer.SetInput(3, new Vector3d(1, 0, 0));
+            tracer.SetInput(4, 20);
+            Assert.Empty(Scenes.Run(tracer));
+
+            var lines = tracer.Output<PolylineCurve>(0);
+            Assert.Equal(new[] { 11, 11, 21 }, lines.Select(l => l.PointCount));
+            Assert.Equal(new Point3d(10, 0.3, 0.5), lines[0].Point(10));
+            Assert.Equal(new Point3d(20.5, 5, 1), lines[2].Point(20));
+            var hits = tracer.Output<PointCloud>(1).Single();
+            Assert.Equal(new[] { new Point3d(10, 0.3, 0.5), new Point3d(10, -0.4, 1.5) }, hits.GetPoints());
+            Assert.All(hits.GetColors(), c => Assert.Equal(Color.White.ToArgb(), c.ToArgb()));
+        }
+
+        [Fact]
+        public void ParticleCollisionsCycleTheEmitterColours()
+        {
+            var tracer = new Component_WindParticleTracer();
+            tracer.SetInput(0, Scenes.Box(10, 11, -1, 1, 0, 2));
+            tracer.SetInputList(1, new[] { new Point3d(0.5, 0.3, 0.5), new Point3d(0.5, -0.4, 1.5) });
+            tracer.SetInput(2, Color.Red);
+            tracer.SetInput(4, 20);
+            Assert.Empty(Scenes.Run(tracer));
+            Assert.All(tracer.Output<PointCloud>(1).Single().GetColors(), c => Assert.Equal(Color.Red, c));
+        }
+
+        [Fact]
+        public void LineOfSightIsBlockedOnlyThroughTheBox()
+        {
+            var los = new Component_EmbreeLineOfSight();
+            los.SetInput(0, Scenes.Box(4, 6, -5, 5, 0, 5));
+            los.SetInputList(1, new[] { new Point3d(0, 0, 1), new Point3d(0, 8, 1), new Point3d(0, 0, 7) });
+            los.SetInputList(2, new[] { new Point3d(10, 0, 1), new Point3d(10, 8, 1), new Point3d(10, 0, 7) });
+            Assert.Empty(Scenes.Run(los));
+            Assert.Equal(new[] { false, true, true }, los.Output<bool>(0));
+        }
+
+        [Fact]
+        public void LineOfSightRefusesListsOfDifferentLengths()
+        {
+            var los = new Component_EmbreeLineOfSight();
+            los.SetInput(0, Scenes.Box(4, 6, -5, 5, 0, 5));
+            los.SetInputList(1, new[] { new Point3d(0, 0, 1), new Point3d(0, 8, 1) });
+            los.SetInput(2, new Point3d(10, 0, 1));
+            Assert.Equal(new[] { "The number of points in list A must equal the number of points in list B." }, Scenes.Run(los));
+            Assert.Empty(los.Output<bool>(0));
+        }
+
+        [Fact]
+        public void LineOfSightPassesCoincidentPairsAndNeedsObstacles()
+        {
+            var los = new Component_EmbreeLineOfSight();
+            los.SetInput(0, Scenes.Box(4, 6, -5, 5, 0, 5));
+            los.SetInput(1, new Point3d(5, 0, 1));
+            los.SetInput(2, new Point3d(5, 0, 1.0001));
+            Assert.Empty(Scenes.Run(los));
+            Assert.Equal(new[] { true }, los.Output<bool>(0));
+
+            los.SetInputList(0, new object[0]);
+            Assert.Empty(Scenes.Run(los));
+            Assert.Empty(los.Output<bool>(0));
+        }
+
+        [Fact]
+        public void ViewFactorWithoutTargetsAndLiDARBelowTheResolutionFloorGiveNothing()
+        {
+            var vf = new Component_ViewFactorAnalysis();
+            vf.SetInput(0, Scenes.Grid(0, 0, 0, 1));
+            Assert.Empty(Scenes.Run(vf));
+            Assert.Empty(vf.Output<double>(1));
+
+            var lidar = new Component_LiDARSimulator();
+            lidar.SetInput(0, ColouredBox());
+            lidar.SetInput(1, new Point3d(0.3, 0.2, 0.1));
+            lidar.SetInput(2, 3);
+            Assert.Empty(Scenes.Run(lidar));
+            Assert.Empty(lidar.Output<PointCloud>(0));
+        }
+
+        [Fact]
+        public void LiDARInsideAColouredBoxHitsWithEveryRayAndBlendsTheTriangleColours()
+        {
+            var lidar = new Component_LiDARSimulator();
+            lidar.SetInput(0, ColouredBox());
+            lidar.SetInput(1, new Point3d(0.3, 0.2, 0.1));
+            lidar.SetInput(2, 8);
+            lidar.SetInput(3, 5);
+            Assert.Empty(Scenes.Run(lidar));
+
+            var cloud = lidar.Output<PointCloud>(0).Single();
+            Assert.Equal(40, cloud.Count);
+            var points = cloud.GetPoints();
+            var colors = cloud.GetColors();
+            for (int i = 0; i < points.Length; i++)
+            {
+                // The colours are linear in position, so a blend of the hit triangle's corners gives the hit point's colour.
+                Assert.InRange(colors[i].R, (points[i].X + 2) * 63.75 - 2, (points[i].X + 2) * 63.75 + 1);
+                Assert.InRange(colors[i].G, (points[i].Y + 2) * 63.75 - 2, (points[i].Y + 2) * 63.75 + 1);
+                Assert.InRange(colors[i].B, (points[i].Z + 1) * 63.75 - 2, (points[i].Z + 1) * 63.75 + 1);
+            }
+        }
+
+        [Fact]
+        public void LiDARGivesGreyPointsWithoutColoursAndNoneOutOfRange()
+        {
+            var lidar = new Component_LiDARSimulator();
+            lidar.SetInput(0, Scenes.Box(-2, 2, -2, 2, -1, 3));
+            lidar.SetInput(1, new Point3d(0.3, 0.2, 0.1));
+            lidar.SetInput(2, 8);
+            lidar.SetInput(3, 5);
+            Scenes.Run(lidar);
+            var colors = lidar.Output<PointCloud>(0).Single().GetColors();
+            Assert.Equal(40, colors.Length);
+            Assert.All(colors, c => { Assert.InRange(c.R, 127, 128); Assert.Equal(c.R, c.G); Assert.Equal(c.R, c.B); });
+
+            lidar.SetInput(1, new Point3d(100, 0, 0));
+            lidar.SetInput(4, 10.0);
+            Assert.Empty(Scenes.Run(lidar));
+            Assert.Equal(0, lidar.Output<PointCloud>(0).Single().Count);
+            Assert.Contains("40 rays cast", lidar.Output<string>(1).Single());
+        }
+    }
+}
