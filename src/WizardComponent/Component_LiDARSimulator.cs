@@ -237,8 +237,8 @@ namespace WizardComponent
                 float u = hit.u;
                 float v = hit.v;
                 // Barycentric weights from Embree: u belongs to the triangle's second corner (c2),
-                // v to its third (c3), and the remainder w to vertex A, so a hit at u=0.25, v=0.25 takes half its colour from
-                // A.
+                // v to its third (c3), and the remainder w to vertex A, so a hit at u=0.25, v=0.25
+                // takes half its colour from A.
                 float w = 1.0f - u - v;
 
                 // Truncation rather than rounding; the clamps below keep float error at the edges
