@@ -143,6 +143,19 @@ namespace WizardEmbreeUtils.Tests
         }
 
         [Fact]
+        public void ParticlesWithHalfStepsStillStopOnTheFace()
+        {
+            var tracer = new Component_WindParticleTracer();
+            tracer.SetInput(0, Scenes.Box(10, 11, -1, 1, 0, 2));
+            tracer.SetInput(1, new Point3d(0.5, 0.3, 0.5));
+            tracer.SetInput(4, 40);
+            tracer.SetInput(5, 0.5);
+            Assert.Empty(Scenes.Run(tracer));
+            Assert.Equal(new[] { new Point3d(10, 0.3, 0.5) }, tracer.Output<PointCloud>(1).Single().GetPoints());
+            Assert.Equal(new Point3d(10, 0.3, 0.5), tracer.Output<PolylineCurve>(0).Single().Point(19));
+        }
+
+        [Fact]
         public void ParticleCollisionsCycleTheEmitterColours()
         {
             var tracer = new Component_WindParticleTracer();

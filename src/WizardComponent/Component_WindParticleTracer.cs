@@ -140,16 +140,16 @@ namespace WizardComponent
 
                     // The near limit of 0.001 keeps a particle from re-hitting the surface it
                     // starts on. Only hits within one step's reach count, so a hit moves the
-                    // particle no further than one step would.
-                    var rayhit = _scene.Intersects(ray, 0.001f, (float)stepSize, 0.0f);
+                    // particle no further than one step would. tfar counts in lengths of the ray
+                    // direction, which is one step long, so one step's reach is a far limit of 1.
+                    var rayhit = _scene.Intersects(ray, 0.001f, 1.0f, 0.0f);
 
                     // uint.MaxValue in geomID means the ray hit nothing within the range.
                     if (rayhit.geomID != uint.MaxValue)
                     {
-                        // tfar is measured along stepVector, which has length stepSize, while the
-                        // ray is cast with tfar capped at stepSize, so the hit point is p +
-                        // stepVector * tfar and not p + unit * tfar. Example: stepSize 2 and a
-                        // wall 1 unit ahead give tfar 1, so this point lands 2 units out.
+                        // tfar is measured along stepVector, which has length stepSize, so the
+                        // hit point is p + stepVector * tfar. Example: stepSize 2 and a wall 1
+                        // unit ahead give tfar 0.5, so this point lands on the wall.
                         Point3d collisionPoint = p + stepVector * rayhit.tfar;
                         streamlines[i].Add(collisionPoint);
 
