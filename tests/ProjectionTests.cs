@@ -265,6 +265,28 @@ namespace WizardEmbreeUtils.Tests
         }
 
         [Fact]
+        public void ProjectorsKeepTheImageUprightOnALongNearlyLevelLine()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+            try
+            {
+                using (var bmp = Image4x3()) bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+                foreach (var projector in new GH_Component[] { Projector<BitmapProjector>(Image4x3()), Projector<ImageProjector>(path) })
+                {
+                    // The line to (10, 0, 1) is not near-parallel to Z: the image's width still runs up world Z.
+                    projector.SetInput(2, new Point3d(10, 0, 1));
+                    Assert.Empty(Scenes.Run(projector));
+                    var box = projector.Output<Mesh>(0).Single().GetBoundingBox(true);
+                    Assert.True(box.Max.Z - box.Min.Z > 3.9 && box.Max.Y - box.Min.Y < 3.1);
+                }
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void ImageProjectorReadsThePixelsFromAFile()
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");

@@ -120,7 +120,7 @@ namespace WizardComponent
                 Vector3d worldZ = Vector3d.ZAxis;
 
                 // If the direction is near-parallel to Z, use Y for cross product
-                if (Math.Abs(direction * Vector3d.ZAxis) > 0.99)
+                if (Math.Abs(direction * Vector3d.ZAxis) > 0.99 * direction.Length)
                 {
                     worldZ = Vector3d.YAxis;
                 }

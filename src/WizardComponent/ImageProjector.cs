@@ -115,7 +115,7 @@ namespace WizardComponent
                 Vector3d xAxis = Vector3d.ZAxis;
                 // When the line runs nearly along world Z, the cross product with Z would be near
                 // zero, so Y is used instead as the reference axis.
-                if (Math.Abs(lineDirection * Vector3d.ZAxis) > 0.99)
+                if (Math.Abs(lineDirection * Vector3d.ZAxis) > 0.99 * lineDirection.Length)
                 {
                     xAxis = Vector3d.YAxis;
                 }
