@@ -89,6 +89,20 @@ namespace WizardEmbreeUtils.Tests
         }
 
         [Fact]
+        public void SolarEnvelopeCountsItsColumnsFromTheSiteCorner()
+        {
+            // A site from (1, 1): columns at x = 1, 3, ..., 11 must still be neighbours in the surface.
+            var envelope = new Component_SolarEnvelopePro();
+            envelope.SetInput(0, new PolylineCurve(new[] { new Point3d(1, 1, 0), new Point3d(11, 1, 0), new Point3d(11, 11, 0), new Point3d(1, 11, 0), new Point3d(1, 1, 0) }));
+            envelope.SetInput(1, Scenes.Quad(new Point3d(0, 0, 21), new Point3d(12, 0, 21), new Point3d(12, 12, 21), new Point3d(0, 12, 21)));
+            envelope.SetInput(2, Scenes.Sun(new Vector3d(0, 0, -1)));
+            envelope.SetInput(4, 30.0);
+            Assert.Empty(Scenes.Run(envelope));
+            Assert.Equal(36, envelope.Output<Point3d>(2).Count);
+            Assert.Equal(25, envelope.Output<Mesh>(0).Single().Faces.Count);
+        }
+
+        [Fact]
         public void SolarEnvelopeRefusesAZeroVoxelAndWarnsWhenNothingIsKept()
         {
             var envelope = new Component_SolarEnvelopePro();

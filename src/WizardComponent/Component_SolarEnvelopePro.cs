@@ -122,9 +122,10 @@ namespace WizardComponent
             var topSurfaceGrid = new ConcurrentDictionary<Tuple<double, double>, Point3d>();
             foreach (var pt in resultVoxels)
             {
-                // X and Y are turned into integer grid indices. For voxelSize 2, x=10 becomes key
-                // 5, so each column maps to one key, and adjacent columns differ by exactly 1.
-                var key = Tuple.Create(Math.Round(pt.X / voxelSize), Math.Round(pt.Y / voxelSize));
+                // X and Y are turned into integer grid indices from the site's corner. For voxelSize
+                // 2 and a site from x=0, x=10 becomes key 5, so each column maps to one key, and
+                // adjacent columns differ by exactly 1.
+                var key = Tuple.Create(Math.Round((pt.X - siteBBox.Min.X) / voxelSize), Math.Round((pt.Y - siteBBox.Min.Y) / voxelSize));
                 // Each column keeps only its highest kept voxel.
                 topSurfaceGrid.AddOrUpdate(key, pt, (k, existing) => pt.Z > existing.Z ? pt : existing);
             }
