@@ -87,8 +87,8 @@ namespace WizardEmbreeUtils.Tests
             Assert.Empty(Scenes.Run(caustics));
             var hits = caustics.Output<PointCloud>(0).Single().GetPoints();
             Assert.InRange(hits.Length, 400, 500);
-            // Most photons go straight through both faces: 1.41 by the code's indices (1.50 in, 0.98 out).
-            Assert.True(hits.Count(p => p.DistanceTo(new Point3d(1.41, 0, 0)) < 0.02) > 400);
+            // Most photons go straight through both faces (1.50 in, 1.0 out) and leave parallel to how they came: x = 1.395.
+            Assert.True(hits.Count(p => p.DistanceTo(new Point3d(1.395, 0, 0)) < 0.005) > 400);
             var paths = caustics.Output<PolylineCurve>(1);
             Assert.Equal(500, paths.Count);
             Assert.Contains(paths, p => p.PointCount == 4 && Math.Abs(p.Point(2).Z - 2) < 1e-5);

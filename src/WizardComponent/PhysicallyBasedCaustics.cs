@@ -203,9 +203,9 @@ namespace WizardComponent
                     double baseIorForDispersion = isEntering ? baseN : outsideIor;
                     // White has a hue of 0, and no code here ever changes the colour, so every
                     // photon gets hue 0. With dispersion 0.04 that gives (0 - 0.5) * 0.04 = -0.02,
-                    // and n2 = 1.52 - 0.02 = 1.50 on entry.
+                    // and n2 = 1.52 - 0.02 = 1.50 on entry. Only the glass disperses: air stays 1.0.
                     double hue = currentRay.Color.GetHue() / 360.0;
-                    baseIorForDispersion += (hue - 0.5) * dispersion;
+                    if (isEntering) baseIorForDispersion += (hue - 0.5) * dispersion;
 
                     double n2 = baseIorForDispersion;
 
