@@ -102,6 +102,18 @@ namespace WizardEmbreeUtils.Tests
         }
 
         [Fact]
+        public void CausticsReflectTotallyInsideTheGlassAndLeaveThroughTheBottom()
+        {
+            // Entering the top at x = 0.6 at 60 degrees, photons meet the side x = 1 beyond the critical angle,
+            // reflect inside the glass, leave through the bottom parallel to how they came and land at x = -2.771.
+            var caustics = Caustics(new Vector3d(Math.Sqrt(3), 0, -1), 200);
+            caustics.SetInput(2, new Point3d(0.6 - 2 * Math.Sqrt(3), 0, 5));
+            Assert.Empty(Scenes.Run(caustics));
+            var hits = caustics.Output<PointCloud>(0).Single().GetPoints();
+            Assert.True(hits.Count(p => p.DistanceTo(new Point3d(-2.7712, 0, 0)) < 0.005) > 150);
+        }
+
+        [Fact]
         public void CausticsWithoutGlassOrPathsHitTheFloorStraight()
         {
             var caustics = Caustics(new Vector3d(0.3, 0, -1), 10);

@@ -224,13 +224,14 @@ namespace WizardComponent
                         // a reflected ray.
                         if (refractedDir.IsZero) break; // Total internal reflection
                         currentRay.Direction = refractedDir;
+                        // The medium changes only when the photon crosses the surface; a reflected
+                        // photon stays where it was. The next hit counts as inside glass, and so
+                        // applies absorption, only while this value is above 1.0.
+                        currentIor = isEntering ? baseIorForDispersion : outsideIor;
                     }
                     // The origin is pushed 0.001 units along the new direction so the next query
                     // does not hit the same surface again at t = 0.
                     currentRay.Origin = hitPoint + currentRay.Direction * (1.0 / 1000.0);
-                    // The medium index is tracked per bounce; the next hit counts as inside glass,
-                    // and so applies absorption, only while this value is above 1.0.
-                    currentIor = isEntering ? baseIorForDispersion : outsideIor;
                     // For simplicity, intensity doesn't attenuate on each bounce in this example, but could be added here.
                 }
             }
