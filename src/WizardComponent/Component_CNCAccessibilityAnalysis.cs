@@ -73,7 +73,7 @@ namespace WizardComponent
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {
             pManager.AddMeshParameter("Analysis Mesh", "M", "The mesh to analyze for accessibility.", GH_ParamAccess.item);
-            pManager.AddVectorParameter("Tool Axis", "A", "The direction of the tool's approach (e.g., world Z-axis for a 3-axis mill).", GH_ParamAccess.item, Vector3d.ZAxis * -1);
+            pManager.AddVectorParameter("Tool Axis", "A", "The direction of the tool's approach (e.g., world Z-axis for a 3-axis mill).", GH_ParamAccess.item, Vector3d.ZAxis);
             pManager.AddNumberParameter("Tool Clearance", "C", "A safe distance to start the ray cast from, ensuring it begins outside the model.", GH_ParamAccess.item, 1000.0);
         }
 
@@ -84,6 +84,7 @@ namespace WizardComponent
         {
             pManager.AddMeshParameter("Colored Mesh", "M", "Mesh colored Green for accessible areas and Red for inaccessible (undercut) areas.", GH_ParamAccess.item);
             pManager.AddBooleanParameter("Accessibility", "V", "A boolean value for each vertex indicating if it is accessible.", GH_ParamAccess.list);
+            pManager.AddTextParameter("Report", "R", "A detailed report of the analysis results.", GH_ParamAccess.item);
         }
 
         /// <summary>
@@ -100,7 +101,7 @@ namespace WizardComponent
                 return;
             }
 
-            Vector3d toolAxis = new Vector3d(0, 0, -1);
+            Vector3d toolAxis = new Vector3d(0, 0, 1);
             DA.GetData(1, ref toolAxis);
             // The clearance is treated as an absolute world-space distance.
             double clearance = 1000.0;
@@ -169,6 +170,7 @@ namespace WizardComponent
             // --- 4. Set Outputs ---
             DA.SetData(0, coloredMesh);
             DA.SetDataList(1, accessibility);
+            DA.SetData(2, GenerateReport(mesh, accessibility));
         }
 
         /// <summary>
@@ -180,12 +182,15 @@ namespace WizardComponent
             double totalArea = AreaMassProperties.Compute(mesh).Area;
             double accessibleArea = 0;
             var vertexAreas = new double[mesh.Vertices.Count];
+            // ExtractFaces removes the face it returns, so faces are taken from a copy, last first:
+            // the mesh handed in keeps its faces and each index still names the same face.
+            var faceSource = mesh.DuplicateMesh();
 
-            for (int i = 0; i < mesh.Faces.Count; i++)
+            for (int i = mesh.Faces.Count - 1; i >= 0; i--)
             {
                 var faceObj = mesh.Faces[i];
                 // Compute the area of a single face.
-                double faceArea = AreaMassProperties.Compute(mesh.Faces.ExtractFaces(new List<int>() { i }), true, false, false, false).Area;
+                double faceArea = AreaMassProperties.Compute(faceSource.Faces.ExtractFaces(new List<int>() { i }), true, false, false, false).Area;
                 int vertexCount = faceObj.IsQuad ? 4 : 3;
                 vertexAreas[faceObj.A] += faceArea / vertexCount;
                 vertexAreas[faceObj.B] += faceArea / vertexCount;
