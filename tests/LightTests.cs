@@ -202,8 +202,9 @@ namespace WizardEmbreeUtils.Tests
         public void SkyDomeVisualizerSplitsTheDomeIntoVisibleAndBlockedSky()
         {
             var viz = new Component_SkyDomeVisualizer();
+            // The point lies on the ground, which does not hide the sky from it; the roof hides the top of the dome.
             viz.SetInput(0, new Point3d(0, 0, 0));
-            viz.SetInput(1, Roof(5, -5, 5));
+            viz.SetInputList(1, new[] { Roof(5, -5, 5), Roof(0, -20, 20) });
             viz.SetInput(3, 16);
             Assert.Empty(Scenes.Run(viz));
 
@@ -211,8 +212,9 @@ namespace WizardEmbreeUtils.Tests
             var visible = viz.Output<Mesh>(1).Single();
             var blocked = viz.Output<Mesh>(2).Single();
             Assert.Equal(16 + 6 * 16, dome.Faces.Count);
-            Assert.True(visible.Faces.Count > 0 && blocked.Faces.Count > 0);
+            Assert.Equal(72, blocked.Faces.Count);
             Assert.Equal(dome.Faces.Count, visible.Faces.Count + blocked.Faces.Count);
+            Assert.Equal(10, blocked.GetBoundingBox(true).Max.Z, 6);
             Assert.Equal(visible.Vertices.Count, visible.VertexColors.Count);
             Assert.Equal(blocked.Vertices.Count, blocked.VertexColors.Count);
             Assert.Equal(Color.Gray.ToArgb(), blocked.VertexColors[0].ToArgb());

@@ -34,6 +34,9 @@ namespace WizardEmbreeUtils.Tests
             Assert.NotEmpty(components);
             Assert.Equal(components.Length, components.Select(c => c.ComponentGuid).Distinct().Count());
             Assert.All(components, c => Assert.Equal("Wizard", c.Category));
+            // Only the four components whose settings give no icon are drawn without one.
+            Assert.Equal(new[] { "CNC Accessibility Analysis", "Global Illumination", "Light Beam Renderer", "Mesh Thickness Analysis" },
+                components.Where(c => c.IconImage == null).Select(c => c.Name).OrderBy(n => n, StringComparer.Ordinal));
             Assert.All(components.Where(c => c.IconImage != null), c => Assert.Equal((24, 24), (c.IconImage.Width, c.IconImage.Height)));
 
             // Every component takes its tier from the table: set every listed name to a tier no default uses.

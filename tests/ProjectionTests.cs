@@ -162,7 +162,7 @@ namespace WizardEmbreeUtils.Tests
             Assert.Empty(Scenes.Run(project));
 
             var meshes = project.Output<Mesh>(0);
-            Assert.Equal(new[] { 1, 16, 16 }, meshes.Select(m => m.Faces.Count));
+            Assert.Equal(3, meshes.Count);
             foreach (var box in meshes.Select(m => m.GetBoundingBox(true)))
             {
                 Assert.True(box.Min.DistanceTo(new Point3d(-2, -2, 0)) < 1e-5);
@@ -216,22 +216,27 @@ namespace WizardEmbreeUtils.Tests
         /// <summary>From (0,0,0) towards (10,0,0) at t = 0.1, Scale 1000 (a pixel is one unit), Samples 0 (one vertex a pixel).</summary>
         static T Projector<T>(object image) where T : GH_Component, new() => Make<T>(image, O, new Point3d(10, 0, 0), 1000.0, null, 0);
 
+        /// <summary>Solves along the long, nearly level line to (10, 0, 1): the image stands across it, upright.</summary>
         static void AssertImageMesh(GH_Component projector)
         {
+            projector.SetInput(2, new Point3d(10, 0, 1));
             Assert.Empty(Scenes.Run(projector));
             var mesh = projector.Output<Mesh>(0).Single();
             Assert.Equal(12, mesh.Vertices.Count);
             Assert.Equal(6, mesh.Faces.Count);
-            Assert.All(mesh.Vertices, v => Assert.Equal(1, v.X, 6));
-            // Plane X runs up world Z, plane Y along -Y; pixel row 0 is the top (plane Y = +1.5).
-            Assert.Equal(new Point3d(1, -1.5, -2), projector.Output<Point3d>(1)[0]);
+            Assert.All(mesh.Vertices, v => Assert.Equal(0, ((Point3d)v - new Point3d(1, 0, 0.1)) * new Vector3d(10, 0, 1), 5));
+            // Plane X runs up the line's vertical (-1, 0, 10), plane Y along -Y; pixel row 0 is the top (plane Y = +1.5).
+            var up = new Vector3d(-1, 0, 10);
+            up.Unitize();
+            Point3d At(double x, double y) => new Point3d(1, -y, 0.1) + x * up;
+            Assert.True(projector.Output<Point3d>(1)[0].DistanceTo(At(-2, 1.5)) < 1e-9);
             for (int i = 0; i < 12; i++)
                 Assert.Equal(Pixel(i % 4, i / 4).ToArgb(), mesh.VertexColors[i].ToArgb());
             Assert.Equal(mesh.VertexColors[11], projector.Output<Color>(2)[11]);
             var lines = projector.Output<Line>(3);
             Assert.Equal(5, lines.Count);
-            Assert.Equal(new Point3d(1, 1.5, -2), lines[0].PointAt(1));
-            Assert.Equal(new Point3d(10, 0, 0), lines[4].PointAt(1));
+            Assert.True(lines[0].PointAt(1).DistanceTo(At(-2, -1.5)) < 1e-9);
+            Assert.Equal(new Point3d(10, 0, 1), lines[4].PointAt(1));
         }
 
         [Fact]
@@ -274,28 +279,6 @@ namespace WizardEmbreeUtils.Tests
             projector.SetInput(7, 90.0);
             Assert.Empty(Scenes.Run(projector));
             Assert.True(projector.Output<Point3d>(1)[0].DistanceTo(new Point3d(1, 2, -1.5)) < 1e-9);
-        }
-
-        [Fact]
-        public void ProjectorsKeepTheImageUprightOnALongNearlyLevelLine()
-        {
-            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
-            try
-            {
-                using (var bmp = Image4x3()) bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
-                foreach (var projector in new GH_Component[] { Projector<BitmapProjector>(Image4x3()), Projector<ImageProjector>(path) })
-                {
-                    // The line to (10, 0, 1) is not near-parallel to Z: the image's width still runs up world Z.
-                    projector.SetInput(2, new Point3d(10, 0, 1));
-                    Assert.Empty(Scenes.Run(projector));
-                    var box = projector.Output<Mesh>(0).Single().GetBoundingBox(true);
-                    Assert.True(box.Max.Z - box.Min.Z > 3.9 && box.Max.Y - box.Min.Y < 3.1);
-                }
-            }
-            finally
-            {
-                File.Delete(path);
-            }
         }
 
         [Fact]

@@ -21,9 +21,10 @@ namespace WizardEmbreeUtils.Tests
             return mesh;
         }
 
+        /// <summary>A 10 x 10 site from (1, 1), its corner off the voxel grid of the world origin.</summary>
         static PolylineCurve Site() => new PolylineCurve(new[]
         {
-            new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 10, 0), new Point3d(0, 10, 0), new Point3d(0, 0, 0),
+            new Point3d(1, 1, 0), new Point3d(11, 1, 0), new Point3d(11, 11, 0), new Point3d(1, 11, 0), new Point3d(1, 1, 0),
         });
 
         static Component_EmbreeShadowPointCloud ShadowScene(object light)
@@ -70,36 +71,22 @@ namespace WizardEmbreeUtils.Tests
         {
             var envelope = new Component_SolarEnvelopePro();
             envelope.SetInput(0, Site());
-            envelope.SetInput(1, Scenes.Quad(new Point3d(-1, -1, 21), new Point3d(5, -1, 21), new Point3d(5, 11, 21), new Point3d(-1, 11, 21)));
+            envelope.SetInput(1, Scenes.Quad(new Point3d(0, 0, 21), new Point3d(6, 0, 21), new Point3d(6, 12, 21), new Point3d(0, 12, 21)));
             envelope.SetInput(2, Scenes.Sun(new Vector3d(0, 0, -1)));
             envelope.SetInput(4, 30.0);
             Assert.Empty(Scenes.Run(envelope));
 
-            // Columns x in {0, 2, 4}, y in {0, 2, ..., 10}, voxels z in {0, 2, ..., 20}: the tops at z = 20.
+            // Columns x in {1, 3, 5}, y in {1, 3, ..., 11}, voxels z in {0, 2, ..., 20}: the tops at z = 20.
             var points = envelope.Output<Point3d>(2);
             Assert.Equal(18, points.Count);
             Assert.All(points, p => Assert.Equal(20, p.Z));
-            Assert.Equal(new double[] { 0, 2, 4 }, points.Select(p => p.X).Distinct().OrderBy(x => x));
+            Assert.Equal(new double[] { 1, 3, 5 }, points.Select(p => p.X).Distinct().OrderBy(x => x));
             Assert.Equal(6, points.Select(p => p.Y).Distinct().Count());
 
             Assert.Equal(3 * 6 * 11 * 6, envelope.Output<Mesh>(1).Single().Faces.Count);
             var surface = envelope.Output<Mesh>(0).Single();
             Assert.Equal(2 * 5, surface.Faces.Count);
             Assert.Equal(18, surface.Vertices.Count);
-        }
-
-        [Fact]
-        public void SolarEnvelopeCountsItsColumnsFromTheSiteCorner()
-        {
-            // A site from (1, 1): columns at x = 1, 3, ..., 11 must still be neighbours in the surface.
-            var envelope = new Component_SolarEnvelopePro();
-            envelope.SetInput(0, new PolylineCurve(new[] { new Point3d(1, 1, 0), new Point3d(11, 1, 0), new Point3d(11, 11, 0), new Point3d(1, 11, 0), new Point3d(1, 1, 0) }));
-            envelope.SetInput(1, Scenes.Quad(new Point3d(0, 0, 21), new Point3d(12, 0, 21), new Point3d(12, 12, 21), new Point3d(0, 12, 21)));
-            envelope.SetInput(2, Scenes.Sun(new Vector3d(0, 0, -1)));
-            envelope.SetInput(4, 30.0);
-            Assert.Empty(Scenes.Run(envelope));
-            Assert.Equal(36, envelope.Output<Point3d>(2).Count);
-            Assert.Equal(25, envelope.Output<Mesh>(0).Single().Faces.Count);
         }
 
         [Fact]

@@ -62,10 +62,11 @@ namespace WizardEmbreeUtils.Tests
         {
             var urban = new Component_UrbanViewSkyAnalysis();
             urban.SetInputList(0, new[] { Point3d.Origin, new Point3d(100, 0, 0) });
-            urban.SetInput(1, Roof);
+            urban.SetInputList(1, new[] { Roof, Scenes.Grid(-20, -20, 0, 1, 40) });
             urban.SetInput(3, 4);
             Assert.Empty(Scenes.Run(urban));
-            // 16 golden-spiral rays: 6 of them pass through the 2 x 2 roof 1 above the point.
+            // 16 golden-spiral rays: 6 of them pass through the 2 x 2 roof 1 above the point; the ground the
+            // first point lies on hides no sky from it.
             Assert.Equal(new[] { 0.0, 0.0 }, urban.Output<double>(0));
             Assert.Equal(new[] { 62.5, 100.0 }, urban.Output<double>(1));
             Assert.Equal(new[] { 37.5, 0.0 }, urban.Output<double>(2));
@@ -130,29 +131,18 @@ namespace WizardEmbreeUtils.Tests
             tracer.SetInput(0, Scenes.Box(10, 11, -1, 1, 0, 2));
             tracer.SetInputList(1, new[] { new Point3d(0.5, 0.3, 0.5), new Point3d(0.5, -0.4, 1.5), new Point3d(0.5, 5, 1) });
             tracer.SetInput(3, new Vector3d(1, 0, 0));
-            tracer.SetInput(4, 20);
-            Assert.Empty(Scenes.Run(tracer));
-
-            var lines = tracer.Output<PolylineCurve>(0);
-            Assert.Equal(new[] { 11, 11, 21 }, lines.Select(l => l.PointCount));
-            Assert.Equal(new Point3d(10, 0.3, 0.5), lines[0].Point(10));
-            Assert.Equal(new Point3d(20.5, 5, 1), lines[2].Point(20));
-            var hits = tracer.Output<PointCloud>(1).Single();
-            Assert.Equal(new[] { new Point3d(10, 0.3, 0.5), new Point3d(10, -0.4, 1.5) }, hits.GetPoints());
-            Assert.All(hits.GetColors(), c => Assert.Equal(Color.White.ToArgb(), c.ToArgb()));
-        }
-
-        [Fact]
-        public void ParticlesWithHalfStepsStillStopOnTheFace()
-        {
-            var tracer = new Component_WindParticleTracer();
-            tracer.SetInput(0, Scenes.Box(10, 11, -1, 1, 0, 2));
-            tracer.SetInput(1, new Point3d(0.5, 0.3, 0.5));
             tracer.SetInput(4, 40);
             tracer.SetInput(5, 0.5);
             Assert.Empty(Scenes.Run(tracer));
-            Assert.Equal(new[] { new Point3d(10, 0.3, 0.5) }, tracer.Output<PointCloud>(1).Single().GetPoints());
-            Assert.Equal(new Point3d(10, 0.3, 0.5), tracer.Output<PolylineCurve>(0).Single().Point(19));
+
+            // Half steps: 19 of them bring the first two particles to the face x = 10.
+            var lines = tracer.Output<PolylineCurve>(0);
+            Assert.Equal(new[] { 20, 20, 41 }, lines.Select(l => l.PointCount));
+            Assert.Equal(new Point3d(10, 0.3, 0.5), lines[0].Point(19));
+            Assert.Equal(new Point3d(20.5, 5, 1), lines[2].Point(40));
+            var hits = tracer.Output<PointCloud>(1).Single();
+            Assert.Equal(new[] { new Point3d(10, 0.3, 0.5), new Point3d(10, -0.4, 1.5) }, hits.GetPoints());
+            Assert.All(hits.GetColors(), c => Assert.Equal(Color.White.ToArgb(), c.ToArgb()));
         }
 
         [Fact]
@@ -160,11 +150,11 @@ namespace WizardEmbreeUtils.Tests
         {
             var tracer = new Component_WindParticleTracer();
             tracer.SetInput(0, Scenes.Box(10, 11, -1, 1, 0, 2));
-            tracer.SetInputList(1, new[] { new Point3d(0.5, 0.3, 0.5), new Point3d(0.5, -0.4, 1.5) });
-            tracer.SetInput(2, Color.Red);
+            tracer.SetInputList(1, new[] { new Point3d(0.5, 0.3, 0.5), new Point3d(0.5, -0.4, 1.5), new Point3d(0.5, 0, 1) });
+            tracer.SetInputList(2, new[] { Color.Red, Color.Blue });
             tracer.SetInput(4, 20);
             Assert.Empty(Scenes.Run(tracer));
-            Assert.All(tracer.Output<PointCloud>(1).Single().GetColors(), c => Assert.Equal(Color.Red, c));
+            Assert.Equal(new[] { Color.Red, Color.Blue, Color.Red }, tracer.Output<PointCloud>(1).Single().GetColors());
         }
 
         [Fact]

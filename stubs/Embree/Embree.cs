@@ -167,7 +167,7 @@ namespace Embree
                     double v = (d[0] * qx + d[1] * qy + d[2] * qz) * inv;
                     if (v < 0 || u + v > 1) continue;
                     double dist = (e2x * qx + e2y * qy + e2z * qz) * inv;
-                    if (dist < near || dist > best) continue;
+                    if (dist <= near || dist > best) continue;
                     best = dist;
                     hit.geomID = wm.GeomID;
                     hit.instID = wm.InstID;
