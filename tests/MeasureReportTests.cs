@@ -148,6 +148,11 @@ namespace WizardEmbreeUtils.Tests
             Assert.Empty(Scenes.Run(measure));
             Assert.Equal(new[] { -1.0, 6.0, -1.0 }, measure.Output<double>(0));
             Assert.Single(measure.Output<Line>(1));
+
+            // Removed, then restored by undo: the component builds a new device and scene.
+            measure.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(measure));
+            Assert.Equal(new[] { -1.0, 6.0, -1.0 }, measure.Output<double>(0));
         }
 
         [Fact]

@@ -408,9 +408,9 @@ namespace WizardComponent
         {
             // The scene is disposed before the device it was created on, and the cached mesh
             // copies are released too.
-            _scene?.Dispose();
-            _device?.Dispose();
-            _lastGeometryMeshes?.ForEach(m => m?.Dispose());         
+            _scene?.Dispose(); _scene = null;
+            _device?.Dispose(); _device = null;
+            _lastGeometryMeshes?.ForEach(m => m?.Dispose()); _lastGeometryMeshes = null;
             base.RemovedFromDocument(document);
         }
 
