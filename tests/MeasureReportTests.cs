@@ -59,6 +59,11 @@ namespace WizardEmbreeUtils.Tests
             Assert.Empty(Scenes.Run(voxel));
             Assert.Equal(new Point3d(5.25, 5.25, 5.25), voxel.Output<Mesh>(0).Single().GetBoundingBox(true).Max);
 
+            // Removed, then restored by undo: the component builds a new device and scene.
+            voxel.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(voxel));
+            Assert.Equal(new Point3d(5.25, 5.25, 5.25), voxel.Output<Mesh>(0).Single().GetBoundingBox(true).Max);
+
             voxel.SetInput(0, new Mesh());
             Assert.Equal(new[] { "Input mesh is not valid." }, Scenes.Run(voxel));
             Assert.Empty(voxel.Output<Mesh>(0));

@@ -267,9 +267,9 @@ namespace WizardComponent
         /// </summary>
         public override void RemovedFromDocument(GH_Document document)
         {
-            _scene?.Dispose();
-            _device?.Dispose();
-            _lastProcessedMesh?.Dispose();
+            _scene?.Dispose(); _scene = null;
+            _device?.Dispose(); _device = null;
+            _lastProcessedMesh?.Dispose(); _lastProcessedMesh = null;
             base.RemovedFromDocument(document);
         }
         
