@@ -130,6 +130,11 @@ namespace WizardEmbreeUtils.Tests
             Assert.Contains("Accessibility Percentage: 91.3%", report);
             Assert.Equal(101, mesh.Faces.Count);
 
+            // Removed, then restored by undo: the component builds a new device and scene.
+            cnc.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(cnc));
+            Assert.Equal(access, cnc.Output<bool>(1));
+
             Assert.Equal(new[] { "Input a valid analysis mesh." }, Scenes.Run(new Component_CNCAccessibilityAnalysis()));
         }
 

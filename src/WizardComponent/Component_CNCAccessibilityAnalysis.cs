@@ -242,8 +242,8 @@ namespace WizardComponent
         public override void RemovedFromDocument(GH_Document document)
         {
             // The scene is disposed before the device it was created on.
-            _scene?.Dispose();
-            _device?.Dispose();
+            _scene?.Dispose(); _scene = null;
+            _device?.Dispose(); _device = null;
             base.RemovedFromDocument(document);
         }
     }
