@@ -87,6 +87,11 @@ namespace WizardEmbreeUtils.Tests
             Assert.Contains("TITLE=Mesh Thickness", report);
             Assert.Contains($"Analyzed Vertices: {values.Count}", report);
             Assert.Contains($"Maximum: {values.Max():F3}", report);
+
+            // Removed, then restored by undo: the component builds a new device and scene.
+            thickness.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(thickness));
+            Assert.Equal(values, thickness.Output<double>(1));
         }
 
         [Fact]
