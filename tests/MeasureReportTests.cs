@@ -64,6 +64,18 @@ namespace WizardEmbreeUtils.Tests
             Assert.Empty(Scenes.Run(voxel));
             Assert.Equal(new Point3d(5.25, 5.25, 5.25), voxel.Output<Mesh>(0).Single().GetBoundingBox(true).Max);
 
+            // A small cube inside the big one moves, keeping the counts and the bounding box: the scene is rebuilt.
+            Mesh Nested(double c) { var m = Scenes.Box(0, 10, 0, 10, 0, 10); m.Append(Scenes.Box(c, c + 1, c, c + 1, c, c + 1)); return m; }
+            voxel.SetInput(0, Nested(2));
+            Assert.Empty(Scenes.Run(voxel));
+            voxel.SetInput(0, Nested(6));
+            Assert.Empty(Scenes.Run(voxel));
+            var fresh = new VoxelShellComponent();
+            fresh.SetInput(0, Nested(6));
+            fresh.SetInput(1, 10);
+            Assert.Empty(Scenes.Run(fresh));
+            Assert.Equal(fresh.Output<Mesh>(0).Single().Vertices, voxel.Output<Mesh>(0).Single().Vertices);
+
             voxel.SetInput(0, new Mesh());
             Assert.Equal(new[] { "Input mesh is not valid." }, Scenes.Run(voxel));
             Assert.Empty(voxel.Output<Mesh>(0));

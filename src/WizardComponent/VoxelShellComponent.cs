@@ -247,8 +247,8 @@ namespace WizardComponent
         }
 
         /// <summary>
-        /// Only counts and the bounding box are compared. A mesh with the same vertex count, face
-        /// count and box reuses the existing scene.
+        /// Counts, the bounding box, the vertex positions and the faces are compared. Only a mesh
+        /// equal in all of them reuses the existing scene.
         /// </summary>
         private bool MeshHasChanged(Mesh oldMesh, Mesh newMesh)
         {
@@ -258,7 +258,7 @@ namespace WizardComponent
 
             var b1 = oldMesh.GetBoundingBox(false);
             var b2 = newMesh.GetBoundingBox(false);
-            return b1.Min != b2.Min || b1.Max != b2.Max;
+            return b1.Min != b2.Min || b1.Max != b2.Max || !oldMesh.Vertices.SequenceEqual(newMesh.Vertices) || !oldMesh.Faces.SequenceEqual(newMesh.Faces);
         }
 
         /// <summary>
