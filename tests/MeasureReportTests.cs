@@ -152,6 +152,14 @@ namespace WizardEmbreeUtils.Tests
             Assert.Empty(Scenes.Run(cnc));
             Assert.Equal(access, cnc.Output<bool>(1));
 
+            // The plate moves over a corner, keeping the counts and the bounding box: the scene is rebuilt.
+            var moved = Scenes.Grid(0, 0, 0, 10);
+            moved.Append(Scenes.Quad(new Point3d(0, 0, 5), new Point3d(2, 0, 5), new Point3d(2, 2, 5), new Point3d(0, 2, 5)));
+            cnc.SetInput(0, moved);
+            Assert.Empty(Scenes.Run(cnc));
+            Assert.False(cnc.Output<bool>(1)[1 * 11 + 1]);
+            Assert.True(cnc.Output<bool>(1)[5 * 11 + 5]);
+
             Assert.Equal(new[] { "Input a valid analysis mesh." }, Scenes.Run(new Component_CNCAccessibilityAnalysis()));
         }
 

@@ -111,8 +111,8 @@ namespace WizardComponent
 
             // --- 2. Setup and Cache Embree Scene ---
             if (_device == null) _device = new Device(false);
-            // MeshEquals checks only counts and bounding box, so an edit that keeps both reuses
-            // the stale scene.
+            // MeshEquals checks counts, bounding box, vertices and faces, so any edit rebuilds
+            // the scene.
             if (_scene == null || !MeshEquals(_lastAnalysisMesh, mesh))
             {
                 _scene?.Dispose();
@@ -236,8 +236,8 @@ namespace WizardComponent
             if (mesh1.Vertices.Count != mesh2.Vertices.Count || mesh1.Faces.Count != mesh2.Faces.Count) return false;
             var box1 = mesh1.GetBoundingBox(false);
             var box2 = mesh2.GetBoundingBox(false);
-            // Exact equality of the box corners, with no tolerance.
-            return box1.Min == box2.Min && box1.Max == box2.Max;
+            // Exact equality of the box corners, vertices and faces, with no tolerance.
+            return box1.Min == box2.Min && box1.Max == box2.Max && mesh1.Vertices.SequenceEqual(mesh2.Vertices) && mesh1.Faces.SequenceEqual(mesh2.Faces);
         }
         public override void RemovedFromDocument(GH_Document document)
         {
