@@ -104,6 +104,17 @@ namespace WizardEmbreeUtils.Tests
             thickness.RemovedFromDocument(null);
             Assert.Empty(Scenes.Run(thickness));
             Assert.Equal(values, thickness.Output<double>(1));
+
+            // A vertex near the pole moves halfway to the centre, keeping the counts and the bounding box: the scene is rebuilt.
+            var dented = new Mesh();
+            for (int i = 0; i < sphere.Vertices.Count; i++) dented.Vertices.Add((Point3d)sphere.Vertices[i] * (i == 1 ? 0.5 : 1));
+            foreach (var f in sphere.Faces) dented.Faces.AddFace(f);
+            thickness.SetInput(0, dented);
+            Assert.Empty(Scenes.Run(thickness));
+            var fresh = new Component_MeshThicknessAnalysis();
+            fresh.SetInput(0, dented);
+            Assert.Empty(Scenes.Run(fresh));
+            Assert.Equal(fresh.Output<double>(1), thickness.Output<double>(1));
         }
 
         [Fact]

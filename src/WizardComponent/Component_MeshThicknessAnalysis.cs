@@ -66,8 +66,8 @@ namespace WizardComponent
                 _device = new Embree.Device(false);
             }
 
-            // The scene is reused when vertex count, face count and bounding box all match the
-            // last mesh, so a same-sized edit inside the box is not detected.
+            // The scene is reused only when vertex count, face count, bounding box, vertices and
+            // faces all match the last mesh.
             if (_scene == null || !MeshEquals(_lastAnalysisMesh, analysisMesh))
             {
                 _scene?.Dispose();
@@ -232,7 +232,7 @@ namespace WizardComponent
             if (mesh1.Vertices.Count != mesh2.Vertices.Count || mesh1.Faces.Count != mesh2.Faces.Count) return false;
             var bboxA = mesh1.GetBoundingBox(false);
             var bboxB = mesh2.GetBoundingBox(false);
-            return bboxA.Min == bboxB.Min && bboxA.Max == bboxB.Max;
+            return bboxA.Min == bboxB.Min && bboxA.Max == bboxB.Max && mesh1.Vertices.SequenceEqual(mesh2.Vertices) && mesh1.Faces.SequenceEqual(mesh2.Faces);
         }
         private class DummyRay : IEmbreeRay
         {
