@@ -213,6 +213,20 @@ namespace WizardEmbreeUtils.Tests
             Assert.Equal(Point3d.Origin, lines[0].PointAt(0));
             Assert.Equal(new Point3d(5, 0, 0), lines[1].PointAt(0));
             Assert.Equal(new Point3d(8, 0, 0), lines[1].PointAt(1));
+
+            // A post in front of a wall moves off the ray, keeping the counts and the bounding box: the scene is rebuilt.
+            Mesh WallAndPost(double y0)
+            {
+                var m = Scenes.Quad(new Point3d(5, -1, -1), new Point3d(5, 1, -1), new Point3d(5, 1, 1), new Point3d(5, -1, 1));
+                m.Append(Scenes.Quad(new Point3d(3, y0, -0.5), new Point3d(3, y0 + 0.5, -0.5), new Point3d(3, y0 + 0.5, 0.5), new Point3d(3, y0, 0.5)));
+                return m;
+            }
+            measure.SetInput(0, WallAndPost(-0.25));
+            Assert.Empty(Scenes.Run(measure));
+            Assert.Equal(3.0, measure.Output<double>(0)[0]);
+            measure.SetInput(0, WallAndPost(0.25));
+            Assert.Empty(Scenes.Run(measure));
+            Assert.Equal(5.0, measure.Output<double>(0)[0]);
         }
 
         [Fact]

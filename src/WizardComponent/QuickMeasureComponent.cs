@@ -392,9 +392,9 @@ namespace WizardComponent
                 var boxA = meshA.GetBoundingBox(false);
                 var boxB = meshB.GetBoundingBox(false);
 
-                // Only bounding boxes are compared, so edits that keep each box the same, such as
-                // moving interior vertices, do not trigger a rebuild.
-                if (boxA.Min != boxB.Min || boxA.Max != boxB.Max)
+                // The vertices and faces are compared too, so edits that keep each box the same,
+                // such as moving interior vertices, also trigger a rebuild.
+                if (boxA.Min != boxB.Min || boxA.Max != boxB.Max || !meshA.Vertices.SequenceEqual(meshB.Vertices) || !meshA.Faces.SequenceEqual(meshB.Faces))
                     return true;
             }
 
