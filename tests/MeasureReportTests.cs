@@ -99,6 +99,8 @@ namespace WizardEmbreeUtils.Tests
             Assert.Contains("TITLE=Mesh Thickness", report);
             Assert.Contains($"Analyzed Vertices: {values.Count}", report);
             Assert.Contains($"Maximum: {values.Max():F3}", report);
+            // The legend's top stop is the thickest wall, in the red its vertex shows.
+            Assert.Contains(FormattableString.Invariant($"|{values.Max()},255;0;0"), report);
 
             // Removed, then restored by undo: the component builds a new device and scene.
             thickness.RemovedFromDocument(null);

@@ -158,9 +158,8 @@ namespace WizardComponent
 
             DA.SetData(0, coloredMesh);
             DA.SetDataList(1, thicknessValues);
-            // The legend is scaled to maxThickness while the vertex colors use finalMax, so the
-            // two scales agree only when the measured maximum equals the input.
-            DA.SetData(2, GenerateReport(validValues, thicknessValues.Length, maxThickness));
+            // The legend is scaled to finalMax, as the vertex colors are, so the two scales agree.
+            DA.SetData(2, GenerateReport(validValues, thicknessValues.Length, finalMax));
         }
         /// <summary>
         /// Builds a metadata block with an eleven-stop legend followed by a readable summary of the
