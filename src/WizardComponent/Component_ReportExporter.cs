@@ -117,8 +117,8 @@ namespace WizardComponent
                 try
                 {
                     // The CSV is written with WriteAllText's default UTF-8 encoding, and the
-                    // numbers use the current culture, so a comma decimal separator would break
-                    // the columns.
+                    // numbers use the invariant culture, so a comma decimal separator cannot
+                    // break the columns.
                     File.WriteAllText(filePath, csv);
                     DA.SetData(1, $"Successfully exported to:\n{filePath}");
                 }
@@ -201,7 +201,7 @@ namespace WizardComponent
                         col = mesh.VertexColors[j];
                     }
 
-                    sb.AppendLine($"{i},{j},{pos.X},{pos.Y},{pos.Z},{val},{col.R},{col.G},{col.B}");
+                    sb.AppendLine(FormattableString.Invariant($"{i},{j},{pos.X},{pos.Y},{pos.Z},{val},{col.R},{col.G},{col.B}"));
                 }
             }
             return sb.ToString();
