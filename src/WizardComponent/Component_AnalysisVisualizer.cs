@@ -239,8 +239,9 @@ namespace WizardComponent
                             case "LEGEND_DATA":
                                 // Expects entries shaped like value,r;g;b separated by '|'. The
                                 // value is parsed with the invariant culture, so '.' is the
-                                // decimal separator. Malformed entries are skipped silently, and
-                                // stops keep the order they appear in.
+                                // decimal separator. Malformed entries, and colour components
+                                // outside 0 to 255, are skipped silently, and stops keep the order
+                                // they appear in.
                                 var legendPairs = value.Split('|');
                                 foreach (var pair in legendPairs)
                                 {
@@ -248,7 +249,8 @@ namespace WizardComponent
                                     if (valueAndColor.Length == 2 && double.TryParse(valueAndColor[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double legendValue))
                                     {
                                         var rgb = valueAndColor[1].Split(';');
-                                        if (rgb.Length == 3 && int.TryParse(rgb[0], out int r) && int.TryParse(rgb[1], out int g) && int.TryParse(rgb[2], out int b))
+                                        if (rgb.Length == 3 && int.TryParse(rgb[0], out int r) && int.TryParse(rgb[1], out int g) && int.TryParse(rgb[2], out int b)
+                                            && r >= 0 && r <= 255 && g >= 0 && g <= 255 && b >= 0 && b <= 255)
                                         {
                                             _legendData.Add(new LegendPoint { Value = legendValue, Color = Color.FromArgb(r, g, b) });
                                         }
