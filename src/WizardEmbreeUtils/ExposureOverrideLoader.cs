@@ -58,7 +58,7 @@ namespace WizardEmbreeUtils
             return result;
         }
 
-        public static void SaveAllOverrides(Dictionary<string, GH_Exposure> overrides)
+        public static bool SaveAllOverrides(Dictionary<string, GH_Exposure> overrides)
         {
             try
             {
@@ -92,14 +92,15 @@ namespace WizardEmbreeUtils
                     sb.AppendLine($"{def.Name} | {ExposureToString(val)}");
                 }
 
-                // Any write failure is swallowed, leaving the previous file and cache untouched,
-                // and callers get no signal that the save failed.
+                // A write failure leaves the previous file and cache untouched, and returns false
+                // so callers know the save failed.
                 File.WriteAllText(FilePath, sb.ToString());
                 // Resetting the timestamp forces the next lookup to reread the file just written
                 // even if its write time did not change.
                 InvalidateCache();
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
 
         public static void InvalidateCache()
