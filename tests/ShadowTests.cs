@@ -54,6 +54,11 @@ namespace WizardEmbreeUtils.Tests
             Assert.Equal(9, glare.Output<PointCloud>(2).Single().Count);
             Assert.Equal(Color.FromArgb(0, 0, 255), glare.Output<Mesh>(0).Single().VertexColors[0]);
             Assert.Equal(Color.FromArgb(255, 0, 0), glare.Output<Mesh>(0).Single().VertexColors[8]);
+
+            // Removed and restored by undo: the next solve builds a new scene and device.
+            glare.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(glare));
+            Assert.Equal(new[] { 0, 0, 0, 0.5, 0.5, 0.5, 1, 1, 1 }, glare.Output<double>(1));
         }
 
         [Fact]
