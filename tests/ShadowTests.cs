@@ -92,6 +92,10 @@ namespace WizardEmbreeUtils.Tests
             var surface = envelope.Output<Mesh>(0).Single();
             Assert.Equal(2 * 5, surface.Faces.Count);
             Assert.Equal(18, surface.Vertices.Count);
+
+            envelope.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(envelope));
+            Assert.Equal(18, envelope.Output<Point3d>(2).Count);
         }
 
         [Fact]
