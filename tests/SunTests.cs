@@ -61,6 +61,10 @@ namespace WizardEmbreeUtils.Tests
             Assert.Equal(0.0, hours[5 * 11 + 5]);
             Assert.Equal(0.5, hours[4 * 11 + 5]);
             Assert.Contains("Maximum: 1.00 hours/day", sunHours.Output<string>(4).Single());
+
+            sunHours.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(sunHours));
+            Assert.Equal(0.0, sunHours.Output<double>(1)[5 * 11 + 5]);
         }
 
         [Fact]
