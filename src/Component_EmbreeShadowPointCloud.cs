@@ -223,5 +223,5 @@ public class Component_EmbreeShadowPointCloud : GH_Component
     /// <summary>
     /// Frees the native Embree scene and device when the component leaves the document.
     /// </summary>
-    public override void RemovedFromDocument(GH_Document document) { _scene?.Dispose(); _device?.Dispose(); _lastCastingMeshes = null; base.RemovedFromDocument(document); }
+    public override void RemovedFromDocument(GH_Document document) { _scene?.Dispose(); _scene = null; _device?.Dispose(); _device = null; _lastCastingMeshes = null; base.RemovedFromDocument(document); }
 }

@@ -124,6 +124,10 @@ namespace WizardEmbreeUtils.Tests
             Assert.All(cloud.GetPoints(), p => Assert.True(p.X >= 4 && p.X <= 6 && p.Y >= 4 && p.Y <= 6 && p.Z == 0));
             Assert.All(cloud.GetColors(), c => Assert.Equal(150, c.A));
             Assert.StartsWith("Shadow Cloud (Directional Light): 121 rays", shadow.Output<string>(1).Single());
+
+            shadow.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(shadow));
+            Assert.Equal(9, shadow.Output<PointCloud>(0).Single().Count);
         }
 
         [Fact]
