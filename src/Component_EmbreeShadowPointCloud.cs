@@ -69,9 +69,8 @@ public class Component_EmbreeShadowPointCloud : GH_Component
         try
         {
             if (_device == null) _device = new Device(false);
-            // The scene is rebuilt only when the casting list differs from the cached one by count
-            // or combined bounding box. Edits that keep the overall box unchanged reuse the old
-            // scene.
+            // The scene is rebuilt only when the casting list differs from the cached one by count,
+            // combined bounding box, vertex positions or faces.
             if (_scene == null || !MeshesEqual(_lastCastingMeshes, castingGeometry))
             {
                 _scene?.Dispose();
@@ -216,10 +215,10 @@ public class Component_EmbreeShadowPointCloud : GH_Component
     private class DummyInstance : IInstance { public Geometry Geometry { get; set; } public bool Enabled => true; public IEmbreeMatrix Transform { get; set; } = new DummyMatrix(); }
     private class DummyMatrix : IEmbreeMatrix { public IEmbreeVector U => new DummyVector { X = 1 }; public IEmbreeVector V => new DummyVector { Y = 1 }; public IEmbreeVector W => new DummyVector { Z = 1 }; public IEmbreeVector T => new DummyVector { }; }
     /// <summary>
-    /// Compares only counts and the combined bounding boxes. Two empty lists count as equal, and a
-    /// null list never does.
+    /// Compares counts, the combined bounding boxes and each mesh's vertices and faces. Two empty
+    /// lists count as equal, and a null list never does.
     /// </summary>
-    private bool MeshesEqual(List<Mesh> listA, List<Mesh> listB) { if (listA == null || listB == null) return false; if (listA.Count != listB.Count) return false; if (listA.Count == 0) return true; BoundingBox bboxA = BoundingBox.Empty; foreach (var mesh in listA) bboxA.Union(mesh.GetBoundingBox(false)); BoundingBox bboxB = BoundingBox.Empty; foreach (var mesh in listB) bboxB.Union(mesh.GetBoundingBox(false)); return bboxA.Min == bboxB.Min && bboxA.Max == bboxB.Max; }
+    private bool MeshesEqual(List<Mesh> listA, List<Mesh> listB) { if (listA == null || listB == null) return false; if (listA.Count != listB.Count) return false; if (listA.Count == 0) return true; BoundingBox bboxA = BoundingBox.Empty; foreach (var mesh in listA) bboxA.Union(mesh.GetBoundingBox(false)); BoundingBox bboxB = BoundingBox.Empty; foreach (var mesh in listB) bboxB.Union(mesh.GetBoundingBox(false)); return bboxA.Min == bboxB.Min && bboxA.Max == bboxB.Max && listA.Zip(listB, (a, b) => a.Vertices.SequenceEqual(b.Vertices) && a.Faces.SequenceEqual(b.Faces)).All(same => same); }
     /// <summary>
     /// Frees the native Embree scene and device when the component leaves the document.
     /// </summary>

@@ -128,6 +128,11 @@ namespace WizardEmbreeUtils.Tests
             shadow.RemovedFromDocument(null);
             Assert.Empty(Scenes.Run(shadow));
             Assert.Equal(9, shadow.Output<PointCloud>(0).Single().Count);
+
+            // A caster with the box's bounding box that covers only 7 of those 9 points.
+            shadow.SetInput(0, Scenes.Quad(new Point3d(3.5, 3.5, 1), new Point3d(6.5, 3.5, 3), new Point3d(6.5, 5, 3), new Point3d(3.5, 6.5, 3)));
+            Assert.Empty(Scenes.Run(shadow));
+            Assert.Equal(7, shadow.Output<PointCloud>(0).Single().Count);
         }
 
         [Fact]
