@@ -59,6 +59,15 @@ namespace WizardEmbreeUtils.Tests
             glare.RemovedFromDocument(null);
             Assert.Empty(Scenes.Run(glare));
             Assert.Equal(new[] { 0, 0, 0, 0.5, 0.5, 0.5, 1, 1, 1 }, glare.Output<double>(1));
+
+            // A wall in front of the lower half, then its upper right corner moved left (same box, same counts):
+            // the lower right face now sees the sun.
+            glare.SetInput(1, Scenes.Quad(new Point3d(-1, -2, 0), new Point3d(11, -2, 0), new Point3d(11, -2, 4), new Point3d(-1, -2, 4)));
+            Assert.Empty(Scenes.Run(glare));
+            Assert.Equal(new[] { 0, 0, 0, 0.5, 0.5, 0.5, 1, 1, 1 }, glare.Output<double>(1));
+            glare.SetInput(1, Scenes.Quad(new Point3d(-1, -2, 0), new Point3d(11, -2, 0), new Point3d(5, -2, 4), new Point3d(-1, -2, 4)));
+            Assert.Empty(Scenes.Run(glare));
+            Assert.Equal(new[] { 0, 0.5, 1, 0.5, 0.75, 1, 1, 1, 1 }, glare.Output<double>(1));
         }
 
         [Fact]

@@ -328,8 +328,8 @@ namespace WizardComponent
         }
 
         /// <summary>
-        /// Meshes are compared pairwise by position, using null state, vertex and face counts, and
-        /// bounding-box corners only.
+        /// Meshes are compared pairwise by position, using null state, vertex and face counts,
+        /// bounding-box corners, vertex positions and faces.
         /// </summary>
         private bool MeshesHaveChanged(List<Mesh> listA, List<Mesh> listB)
         {
@@ -356,6 +356,7 @@ namespace WizardComponent
                 {
                     return true;
                 }
+                if (!meshA.Vertices.SequenceEqual(meshB.Vertices) || !meshA.Faces.SequenceEqual(meshB.Faces)) return true;
             }
             return false;
         }
