@@ -65,6 +65,11 @@ namespace WizardEmbreeUtils.Tests
             sunHours.RemovedFromDocument(null);
             Assert.Empty(Scenes.Run(sunHours));
             Assert.Equal(0.0, sunHours.Output<double>(1)[5 * 11 + 5]);
+
+            // The obstacle's corner (6, 6) moved in to (5.2, 5.2), same box and counts: one face by (5, 5) is lit.
+            sunHours.SetInput(1, Scenes.Quad(new Point3d(4, 4, 2), new Point3d(6, 4, 2), new Point3d(5.2, 5.2, 2), new Point3d(4, 6, 2)));
+            Assert.Empty(Scenes.Run(sunHours));
+            Assert.Equal(0.25, sunHours.Output<double>(1)[5 * 11 + 5]);
         }
 
         [Fact]

@@ -342,8 +342,8 @@ namespace WizardComponent
         }
 
         /// <summary>
-        /// This is a cheap change test comparing counts and bounding boxes only; moving a vertex
-        /// inside the existing box with the same counts is not detected and leaves a stale scene.
+        /// Compares counts, bounding boxes, vertex positions and faces, so moving a vertex inside
+        /// the existing box with the same counts is detected too.
         /// </summary>
         private bool MeshesHaveChanged(List<Mesh> listA, List<Mesh> listB)
         {
@@ -361,6 +361,7 @@ namespace WizardComponent
                 var bboxA = meshA.GetBoundingBox(false);
                 var bboxB = meshB.GetBoundingBox(false);
                 if (bboxA.Min != bboxB.Min || bboxA.Max != bboxB.Max) return true;
+                if (!meshA.Vertices.SequenceEqual(meshB.Vertices) || !meshA.Faces.SequenceEqual(meshB.Faces)) return true;
             }
             return false;
         }
