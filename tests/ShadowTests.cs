@@ -105,6 +105,11 @@ namespace WizardEmbreeUtils.Tests
             envelope.RemovedFromDocument(null);
             Assert.Empty(Scenes.Run(envelope));
             Assert.Equal(18, envelope.Output<Point3d>(2).Count);
+
+            // The far corner moved to x = 3 (same box): the right edge x = 6 - y / 4 leaves 6 + 6 + 2 columns.
+            envelope.SetInput(1, Scenes.Quad(new Point3d(0, 0, 21), new Point3d(6, 0, 21), new Point3d(3, 12, 21), new Point3d(0, 12, 21)));
+            Assert.Empty(Scenes.Run(envelope));
+            Assert.Equal(14, envelope.Output<Point3d>(2).Count);
         }
 
         [Fact]

@@ -65,8 +65,8 @@ namespace WizardComponent
 
             if (_device == null) _device = new Embree.Device();
 
-            // Change detection compares bounding boxes of the stored copies, so an edit that keeps
-            // every box unchanged does not rebuild the scene.
+            // Change detection compares bounding boxes, vertex positions and faces of the stored
+            // copies, so any edit of the context rebuilds the scene.
             if (_scene == null || MeshesHaveChanged(_lastNeighborMeshes, neighborMeshes))
             {
                 _scene?.Dispose();
@@ -82,7 +82,7 @@ namespace WizardComponent
                 }
                 _scene.Commit();
                 // Copies are stored so a later in-place edit of an input mesh still shows up as a
-                // bounding-box difference.
+                // difference.
                 _lastNeighborMeshes = neighborMeshes.Select(m => m?.DuplicateMesh()).ToList();
             }
 
@@ -241,6 +241,7 @@ namespace WizardComponent
                 var bboxB = listB[i]?.GetBoundingBox(false);
                 if (bboxA == null || bboxB == null) return true;
                 if (bboxA.Value.Min != bboxB.Value.Min || bboxA.Value.Max != bboxB.Value.Max) return true;
+                if (!listA[i].Vertices.SequenceEqual(listB[i].Vertices) || !listA[i].Faces.SequenceEqual(listB[i].Faces)) return true;
             }
             return false;
         }
