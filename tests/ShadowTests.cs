@@ -46,6 +46,8 @@ namespace WizardEmbreeUtils.Tests
             Assert.Empty(Scenes.Run(glare));
             Assert.Equal(Enumerable.Repeat(1.0, 9), glare.Output<double>(1));
             Assert.Contains("Maximum: 1.00 hours/day", glare.Output<string>(3).Single());
+            // Every vertex at 1.00 is red on the mesh, so the legend's 1.00 is red too.
+            Assert.Contains("LEGEND_DATA=1.00,255;0;0|", glare.Output<string>(3).Single());
 
             // A box in front of the lower half: the rays of the lower faces hit it, the upper ones pass over it.
             glare.SetInput(1, Scenes.Box(-1, 11, -3, -2, 0, 4));

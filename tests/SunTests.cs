@@ -70,6 +70,8 @@ namespace WizardEmbreeUtils.Tests
             sunHours.SetInput(1, Scenes.Quad(new Point3d(4, 4, 2), new Point3d(6, 4, 2), new Point3d(5.2, 5.2, 2), new Point3d(4, 6, 2)));
             Assert.Empty(Scenes.Run(sunHours));
             Assert.Equal(0.25, sunHours.Output<double>(1)[5 * 11 + 5]);
+            // The lowest vertex value, 0.25, is cyan on the mesh (0.25 of the face maximum 1), and so in the legend.
+            Assert.Contains("LEGEND_DATA=0.25,0;255;255|", sunHours.Output<string>(4).Single());
         }
 
         [Fact]

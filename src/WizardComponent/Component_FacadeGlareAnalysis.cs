@@ -231,10 +231,10 @@ namespace WizardComponent
             DA.SetDataList(0, coloredMeshes);
             DA.SetDataTree(1, glareTree);
             DA.SetDataList(2, coloredPointClouds);
-            DA.SetData(3, GenerateReport(analysisMeshes, obstacleMeshes, allGlareValues, info));
+            DA.SetData(3, GenerateReport(analysisMeshes, obstacleMeshes, allGlareValues, info, min));
         }
 
-        private string GenerateReport(List<Mesh> analysisMeshes, List<Mesh> obstacleMeshes, List<double> allAnalysisValues, SunPathInfo info)
+        private string GenerateReport(List<Mesh> analysisMeshes, List<Mesh> obstacleMeshes, List<double> allAnalysisValues, SunPathInfo info, double colorMax)
         {
             // Returning early matters because Min, Max and Average throw on an empty sequence.
             if (allAnalysisValues == null || !allAnalysisValues.Any())
@@ -254,10 +254,11 @@ namespace WizardComponent
             for (int i = 0; i < stops; i++)
             {
                 // Eleven evenly spaced stops at t = 0, 0.1 … 1, with labels spread linearly
-                // between the smallest and largest vertex values.
+                // between the smallest and largest vertex values, each in the colour the mesh
+                // gives that value.
                 double normalizedT = (double)i / (stops - 1);
                 double tickValue = minGlare + normalizedT * (maxGlare - minGlare);
-                Color c = ColorFromGradient(normalizedT);
+                Color c = ColorFromGradient(tickValue / colorMax);
                 // Each stop is written as "value,R;G;B", and stops are joined with "|".
                 // InvariantCulture keeps the decimal point fixed regardless of locale.
                 legendStops.AppendFormat(CultureInfo.InvariantCulture, "{0:F2},{1};{2};{3}", tickValue, c.R, c.G, c.B);

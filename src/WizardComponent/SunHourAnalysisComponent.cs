@@ -237,10 +237,10 @@ namespace WizardComponent
             DA.SetDataTree(1, dataTree);
             DA.SetDataList(2, finalPointClouds);
             DA.SetDataTree(3, colorTree);
-            DA.SetData(4, GenerateReport(analysisMeshes, obstacleMeshes, allAnalysisValues, sunPathInfo));
+            DA.SetData(4, GenerateReport(analysisMeshes, obstacleMeshes, allAnalysisValues, sunPathInfo, maxValue));
         }
 
-        private string GenerateReport(List<Mesh> analysisMeshes, List<Mesh> obstacleMeshes, List<double> allAnalysisValues, SunPathInfo info)
+        private string GenerateReport(List<Mesh> analysisMeshes, List<Mesh> obstacleMeshes, List<double> allAnalysisValues, SunPathInfo info, double colorMax)
         {
             if (allAnalysisValues == null || allAnalysisValues.Count == 0)
             {
@@ -260,12 +260,12 @@ namespace WizardComponent
 
             int legendSegments = 11;
             // Eleven stops from min to max give steps of one tenth. For example, min 2 and max 7
-            // give values 2.00, 2.50 … 7.00.
+            // give values 2.00, 2.50 … 7.00. Each stop takes the colour the mesh gives its value.
             for (int i = 0; i < legendSegments; i++)
             {
                 double segmentPosition = (double)i / (legendSegments - 1);
                 double value = minValue + (segmentPosition * (maxValue - minValue));
-                Color color = ColorFromGradient(segmentPosition);
+                Color color = ColorFromGradient(value / colorMax);
 
                 // Legend entries use the invariant culture so the decimal separator is always '.',
                 // since ',' and ';' are already the field separators.
