@@ -245,10 +245,12 @@ namespace WizardComponent
                 }
             }
 
-            // Returns before any output is set when every sample was below the horizon.
+            // Returns before any output is set when every sample was below the horizon, clearing
+            // the previous solve's path and preview sun so they are no longer drawn.
             if (allSunVectors.Count == 0)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "No valid sun vectors were generated.");
+                _sunPathCurve = null; _sunPoint = Point3d.Unset; _sunDirectionLine = Line.Unset;
                 return;
             }
 
