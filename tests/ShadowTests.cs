@@ -46,6 +46,8 @@ namespace WizardEmbreeUtils.Tests
             Assert.Empty(Scenes.Run(glare));
             Assert.Equal(Enumerable.Repeat(1.0, 9), glare.Output<double>(1));
             Assert.Contains("Maximum: 1.00 hours/day", glare.Output<string>(3).Single());
+            // Every vertex at 1.00 is red on the mesh, so the legend's 1.00 is red too.
+            Assert.Contains("LEGEND_DATA=1.00,255;0;0|", glare.Output<string>(3).Single());
 
             // A box in front of the lower half: the rays of the lower faces hit it, the upper ones pass over it.
             glare.SetInput(1, Scenes.Box(-1, 11, -3, -2, 0, 4));
@@ -54,6 +56,20 @@ namespace WizardEmbreeUtils.Tests
             Assert.Equal(9, glare.Output<PointCloud>(2).Single().Count);
             Assert.Equal(Color.FromArgb(0, 0, 255), glare.Output<Mesh>(0).Single().VertexColors[0]);
             Assert.Equal(Color.FromArgb(255, 0, 0), glare.Output<Mesh>(0).Single().VertexColors[8]);
+
+            // Removed and restored by undo: the next solve builds a new scene and device.
+            glare.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(glare));
+            Assert.Equal(new[] { 0, 0, 0, 0.5, 0.5, 0.5, 1, 1, 1 }, glare.Output<double>(1));
+
+            // A wall in front of the lower half, then its upper right corner moved left (same box, same counts):
+            // the lower right face now sees the sun.
+            glare.SetInput(1, Scenes.Quad(new Point3d(-1, -2, 0), new Point3d(11, -2, 0), new Point3d(11, -2, 4), new Point3d(-1, -2, 4)));
+            Assert.Empty(Scenes.Run(glare));
+            Assert.Equal(new[] { 0, 0, 0, 0.5, 0.5, 0.5, 1, 1, 1 }, glare.Output<double>(1));
+            glare.SetInput(1, Scenes.Quad(new Point3d(-1, -2, 0), new Point3d(11, -2, 0), new Point3d(5, -2, 4), new Point3d(-1, -2, 4)));
+            Assert.Empty(Scenes.Run(glare));
+            Assert.Equal(new[] { 0, 0.5, 1, 0.5, 0.75, 1, 1, 1, 1 }, glare.Output<double>(1));
         }
 
         [Fact]
@@ -87,6 +103,15 @@ namespace WizardEmbreeUtils.Tests
             var surface = envelope.Output<Mesh>(0).Single();
             Assert.Equal(2 * 5, surface.Faces.Count);
             Assert.Equal(18, surface.Vertices.Count);
+
+            envelope.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(envelope));
+            Assert.Equal(18, envelope.Output<Point3d>(2).Count);
+
+            // The far corner moved to x = 3 (same box): the right edge x = 6 - y / 4 leaves 6 + 6 + 2 columns.
+            envelope.SetInput(1, Scenes.Quad(new Point3d(0, 0, 21), new Point3d(6, 0, 21), new Point3d(3, 12, 21), new Point3d(0, 12, 21)));
+            Assert.Empty(Scenes.Run(envelope));
+            Assert.Equal(14, envelope.Output<Point3d>(2).Count);
         }
 
         [Fact]
@@ -115,6 +140,15 @@ namespace WizardEmbreeUtils.Tests
             Assert.All(cloud.GetPoints(), p => Assert.True(p.X >= 4 && p.X <= 6 && p.Y >= 4 && p.Y <= 6 && p.Z == 0));
             Assert.All(cloud.GetColors(), c => Assert.Equal(150, c.A));
             Assert.StartsWith("Shadow Cloud (Directional Light): 121 rays", shadow.Output<string>(1).Single());
+
+            shadow.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(shadow));
+            Assert.Equal(9, shadow.Output<PointCloud>(0).Single().Count);
+
+            // A caster with the box's bounding box that covers only 7 of those 9 points.
+            shadow.SetInput(0, Scenes.Quad(new Point3d(3.5, 3.5, 1), new Point3d(6.5, 3.5, 3), new Point3d(6.5, 5, 3), new Point3d(3.5, 6.5, 3)));
+            Assert.Empty(Scenes.Run(shadow));
+            Assert.Equal(7, shadow.Output<PointCloud>(0).Single().Count);
         }
 
         [Fact]

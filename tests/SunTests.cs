@@ -61,6 +61,17 @@ namespace WizardEmbreeUtils.Tests
             Assert.Equal(0.0, hours[5 * 11 + 5]);
             Assert.Equal(0.5, hours[4 * 11 + 5]);
             Assert.Contains("Maximum: 1.00 hours/day", sunHours.Output<string>(4).Single());
+
+            sunHours.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(sunHours));
+            Assert.Equal(0.0, sunHours.Output<double>(1)[5 * 11 + 5]);
+
+            // The obstacle's corner (6, 6) moved in to (5.2, 5.2), same box and counts: one face by (5, 5) is lit.
+            sunHours.SetInput(1, Scenes.Quad(new Point3d(4, 4, 2), new Point3d(6, 4, 2), new Point3d(5.2, 5.2, 2), new Point3d(4, 6, 2)));
+            Assert.Empty(Scenes.Run(sunHours));
+            Assert.Equal(0.25, sunHours.Output<double>(1)[5 * 11 + 5]);
+            // The lowest vertex value, 0.25, is cyan on the mesh (0.25 of the face maximum 1), and so in the legend.
+            Assert.Contains("LEGEND_DATA=0.25,0;255;255|", sunHours.Output<string>(4).Single());
         }
 
         [Fact]

@@ -237,10 +237,10 @@ namespace WizardComponent
             DA.SetDataTree(1, dataTree);
             DA.SetDataList(2, finalPointClouds);
             DA.SetDataTree(3, colorTree);
-            DA.SetData(4, GenerateReport(analysisMeshes, obstacleMeshes, allAnalysisValues, sunPathInfo));
+            DA.SetData(4, GenerateReport(analysisMeshes, obstacleMeshes, allAnalysisValues, sunPathInfo, maxValue));
         }
 
-        private string GenerateReport(List<Mesh> analysisMeshes, List<Mesh> obstacleMeshes, List<double> allAnalysisValues, SunPathInfo info)
+        private string GenerateReport(List<Mesh> analysisMeshes, List<Mesh> obstacleMeshes, List<double> allAnalysisValues, SunPathInfo info, double colorMax)
         {
             if (allAnalysisValues == null || allAnalysisValues.Count == 0)
             {
@@ -260,12 +260,12 @@ namespace WizardComponent
 
             int legendSegments = 11;
             // Eleven stops from min to max give steps of one tenth. For example, min 2 and max 7
-            // give values 2.00, 2.50 … 7.00.
+            // give values 2.00, 2.50 … 7.00. Each stop takes the colour the mesh gives its value.
             for (int i = 0; i < legendSegments; i++)
             {
                 double segmentPosition = (double)i / (legendSegments - 1);
                 double value = minValue + (segmentPosition * (maxValue - minValue));
-                Color color = ColorFromGradient(segmentPosition);
+                Color color = ColorFromGradient(value / colorMax);
 
                 // Legend entries use the invariant culture so the decimal separator is always '.',
                 // since ',' and ';' are already the field separators.
@@ -342,8 +342,8 @@ namespace WizardComponent
         }
 
         /// <summary>
-        /// This is a cheap change test comparing counts and bounding boxes only; moving a vertex
-        /// inside the existing box with the same counts is not detected and leaves a stale scene.
+        /// Compares counts, bounding boxes, vertex positions and faces, so moving a vertex inside
+        /// the existing box with the same counts is detected too.
         /// </summary>
         private bool MeshesHaveChanged(List<Mesh> listA, List<Mesh> listB)
         {
@@ -361,6 +361,7 @@ namespace WizardComponent
                 var bboxA = meshA.GetBoundingBox(false);
                 var bboxB = meshB.GetBoundingBox(false);
                 if (bboxA.Min != bboxB.Min || bboxA.Max != bboxB.Max) return true;
+                if (!meshA.Vertices.SequenceEqual(meshB.Vertices) || !meshA.Faces.SequenceEqual(meshB.Faces)) return true;
             }
             return false;
         }
@@ -370,8 +371,8 @@ namespace WizardComponent
         /// </summary>
         public override void RemovedFromDocument(GH_Document document)
         {
-            _scene?.Dispose();
-            _device?.Dispose();
+            _scene?.Dispose(); _scene = null;
+            _device?.Dispose(); _device = null;
             base.RemovedFromDocument(document);
         }
 
