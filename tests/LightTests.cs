@@ -128,6 +128,11 @@ namespace WizardEmbreeUtils.Tests
             df.SetInput(2, 4);
             Scenes.Run(df);
             Assert.Equal(18.75, df.Output<double>(1)[0]);
+
+            // Removed and restored by undo, the component builds a new scene and device.
+            df.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(df));
+            Assert.Equal(new[] { 18.75, 100 }, df.Output<double>(1));
         }
 
         [Fact]
