@@ -129,6 +129,18 @@ namespace WizardEmbreeUtils.Tests
             Scenes.Run(df);
             Assert.Equal(18.75, df.Output<double>(1)[0]);
 
+            // An obstacle moved inside the mesh's unchanged bounding box is traced where it now is.
+            var roofs = Roof(3, -5, 5);
+            roofs.Append(Roof(6, -1, 1));
+            df.SetInput(0, roofs);
+            Scenes.Run(df);
+            Assert.Equal(87.5, df.Output<double>(1)[1]);
+            roofs = Roof(3, -5, 5);
+            roofs.Append(Roof(6, 3, 5));
+            df.SetInput(0, roofs);
+            Scenes.Run(df);
+            Assert.Equal(100, df.Output<double>(1)[1]);
+
             // Removed and restored by undo, the component builds a new scene and device.
             df.RemovedFromDocument(null);
             Assert.Empty(Scenes.Run(df));

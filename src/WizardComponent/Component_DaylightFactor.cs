@@ -91,8 +91,8 @@ namespace WizardComponent
 
             // Build or update Embree scene if geometry has changed
             if (_device == null) _device = new Device(false);
-            // Only bounding boxes are compared. An edit that keeps every mesh's box unchanged
-            // reuses the old scene.
+            // Bounding boxes, vertices and faces are compared, so an edit inside an unchanged box
+            // also rebuilds the scene.
             if (_scene == null || MeshesHaveChanged(_lastGeometryMeshes, sceneMeshes))
             {
                 // The old scene is disposed before it is replaced. The device is shared and stays
@@ -306,7 +306,7 @@ namespace WizardComponent
 
         /// <summary>
         /// Compares two lists of meshes to see if the geometry has changed.
-        /// This is a basic bounding box check for efficiency.
+        /// The bounding box is checked first, then the vertices and faces themselves.
         /// </summary>
         private bool MeshesHaveChanged(List<Mesh> listA, List<Mesh> listB)
         {
@@ -328,9 +328,9 @@ namespace WizardComponent
                     BoundingBox bboxA = meshA.GetBoundingBox(false);
                     BoundingBox bboxB = meshB.GetBoundingBox(false);
 
-                    // Only the corners of the axis-aligned box are compared. Changes to vertices,
-                    // faces or topology inside the same box are not detected.
-                    if (bboxA.Min != bboxB.Min || bboxA.Max != bboxB.Max)
+                    // The box corners are compared first; vertices and faces then catch edits
+                    // inside the same box.
+                    if (bboxA.Min != bboxB.Min || bboxA.Max != bboxB.Max || !meshA.Vertices.SequenceEqual(meshB.Vertices) || !meshA.Faces.SequenceEqual(meshB.Faces))
                     {
                         return true;
                     }
