@@ -182,6 +182,8 @@ namespace WizardEmbreeUtils.Tests
             Assert.Equal(Color.White.ToArgb(), ground[V(0, 0)].ToArgb());
             Assert.Equal(Color.Black.ToArgb(), ground[V(5, 5)].ToArgb());
             Assert.Equal(ground[V(0, 0)], gi.Output<Mesh>(0)[0].VertexColors[V(0, 0)]);
+            // Light bounced off the lit ground reaches the box's unlit sides and bottom.
+            Assert.All(tree.Branch(tree.Paths[1]), g => Assert.True(((Grasshopper.Kernel.Types.GH_Colour)g).Value.R > 0));
 
             // A point light falls off with distance.
             gi.SetInputList(0, new[] { Plane() });
