@@ -215,6 +215,11 @@ namespace WizardEmbreeUtils.Tests
             Assert.All(blocked, l => Assert.True(ThroughQuad(l)));
             Assert.All(visible, l => Assert.False(ThroughQuad(l)));
             Assert.Contains(blocked, l => l.Direction.Z == 10);
+
+            // Removed and restored by undo, the component builds a new scene and device.
+            viz.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(viz));
+            Assert.Equal(blocked, viz.Output<Line>(1));
         }
 
         [Fact]
