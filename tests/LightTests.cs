@@ -244,6 +244,11 @@ namespace WizardEmbreeUtils.Tests
             Assert.Equal(Color.Gray.ToArgb(), blocked.VertexColors[0].ToArgb());
             Assert.Equal(Color.FromArgb(135, 206, 250), visible.VertexColors[0]);
             Assert.Equal(10, dome.Vertices[0].Z, 6);
+
+            // Removed and restored by undo, the component builds a new scene and device.
+            viz.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(viz));
+            Assert.Equal(72, viz.Output<Mesh>(2).Single().Faces.Count);
         }
     }
 }

@@ -238,8 +238,8 @@ namespace WizardComponent
 
         public override void RemovedFromDocument(GH_Document document)
         {
-            _scene?.Dispose();
-            _device?.Dispose();
+            _scene?.Dispose(); _scene = null;
+            _device?.Dispose(); _device = null;
             base.RemovedFromDocument(document);
         }
 
