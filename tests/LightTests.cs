@@ -191,6 +191,11 @@ namespace WizardEmbreeUtils.Tests
             Scenes.Run(gi);
             var lit = gi.Output<Color>(1);
             Assert.True(lit[V(5, 5)].R > lit[V(2, 5)].R && lit[V(2, 5)].R > lit[V(0, 5)].R);
+
+            // Removed and restored by undo, the component builds a new scene and device.
+            gi.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(gi));
+            Assert.Equal(lit, gi.Output<Color>(1));
         }
 
         [Fact]
