@@ -44,6 +44,12 @@ namespace WizardEmbreeUtils.Tests
             values = exterior.Output<double>(1);
             Assert.Equal(0, values[V(5, 5)]);
             Assert.True(values[V(2, 5)] > values[V(1, 5)] && values[V(1, 5)] > values[V(0, 5)] && values[V(0, 5)] > 0);
+
+            // Removed and restored by undo, then given a new intensity: a new scene and device are built.
+            exterior.RemovedFromDocument(null);
+            exterior.SetInput(2, 2000.0);
+            Assert.Empty(Scenes.Run(exterior));
+            Assert.Equal(2 * values[V(2, 5)], exterior.Output<double>(1)[V(2, 5)], 6);
         }
 
         [Fact]

@@ -553,10 +553,10 @@ namespace WizardComponent
         /// </summary>
         public override void RemovedFromDocument(GH_Document document)
         {
-            _scene?.Dispose();
-            _device?.Dispose();
-            _cachedSceneMeshes?.ForEach(m => m?.Dispose());
-            _lastGeometryMeshes?.ForEach(m => m?.Dispose());
+            _scene?.Dispose(); _scene = null;
+            _device?.Dispose(); _device = null;
+            _cachedSceneMeshes?.ForEach(m => m?.Dispose()); _cachedSceneMeshes = null;
+            _lastGeometryMeshes?.ForEach(m => m?.Dispose()); _lastGeometryMeshes = null;
             base.RemovedFromDocument(document);
         }
 
