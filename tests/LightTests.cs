@@ -75,6 +75,12 @@ namespace WizardEmbreeUtils.Tests
             Assert.Equal(0, values[V(5, 5)]);
             Assert.True(values[V(0, 0)] > 0);
 
+            // Removed and restored by undo, then given a new intensity: a new scene and device are built.
+            interior.RemovedFromDocument(null);
+            interior.SetInput(3, 2000.0);
+            Assert.Empty(Scenes.Run(interior));
+            Assert.Equal(2 * values[V(0, 0)], interior.Output<double>(1)[V(0, 0)], 6);
+
             interior.SetInputList(0, new Mesh[0]);
             Assert.Equal(new[] { "No Analysis Meshes provided." }, Scenes.Run(interior));
         }

@@ -777,11 +777,11 @@ namespace WizardComponent
         public override void RemovedFromDocument(GH_Document document)
         {
             // The scene is disposed before the device it was created on.
-            _scene?.Dispose();
-            _device?.Dispose();
-            _cachedAnalysisMeshes?.ForEach(m => m?.Dispose());
-            _cachedObstacleMeshes?.ForEach(m => m?.Dispose());
-            _lastGeometryMeshes?.ForEach(m => m?.Dispose());
+            _scene?.Dispose(); _scene = null;
+            _device?.Dispose(); _device = null;
+            _cachedAnalysisMeshes?.ForEach(m => m?.Dispose()); _cachedAnalysisMeshes = null;
+            _cachedObstacleMeshes?.ForEach(m => m?.Dispose()); _cachedObstacleMeshes = null;
+            _lastGeometryMeshes?.ForEach(m => m?.Dispose()); _lastGeometryMeshes = null;
             base.RemovedFromDocument(document);
         }
 
