@@ -175,6 +175,12 @@ namespace WizardEmbreeUtils.Tests
             var roofed = sky.Output<double>(1);
             Assert.True(open[V(5, 5)] - roofed[V(5, 5)] > open[V(0, 0)] - roofed[V(0, 0)] + 0.5);
             Assert.Equal(2, sky.Output<Mesh>(0).Count);
+
+            // Removed and restored by undo, then given a new intensity: a new scene and device are built.
+            sky.RemovedFromDocument(null);
+            sky.SetInput(3, 2.0);
+            Assert.Empty(Scenes.Run(sky));
+            Assert.Equal(2 * roofed[V(5, 5)], sky.Output<double>(1)[V(5, 5)], 6);
         }
 
         [Fact]

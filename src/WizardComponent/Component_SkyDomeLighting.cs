@@ -469,11 +469,11 @@ namespace WizardComponent
         /// </summary>
         public override void RemovedFromDocument(GH_Document document)
         {
-            _scene?.Dispose();
-            _device?.Dispose();
-            _cachedAnalysisMeshes?.ForEach(m => m?.Dispose());
-            _cachedObstacleMeshes?.ForEach(m => m?.Dispose());
-            _lastGeometryMeshes?.ForEach(m => m?.Dispose());
+            _scene?.Dispose(); _scene = null;
+            _device?.Dispose(); _device = null;
+            _cachedAnalysisMeshes?.ForEach(m => m?.Dispose()); _cachedAnalysisMeshes = null;
+            _cachedObstacleMeshes?.ForEach(m => m?.Dispose()); _cachedObstacleMeshes = null;
+            _lastGeometryMeshes?.ForEach(m => m?.Dispose()); _lastGeometryMeshes = null;
             base.RemovedFromDocument(document);
         }
 
