@@ -68,6 +68,12 @@ namespace WizardEmbreeUtils.Tests
             var brightest = values.IndexOf(values.Max());
             Assert.Contains(brightest, new[] { V(2, 5), V(8, 5), V(5, 2), V(5, 8) });
             Assert.Contains("Minimum: 0.00 Lux", interior.Output<string>(2).Single());
+            // With the legend maximum at 0 the colours scale to the computed peak, with or without intensities.
+            int[] Colors() => Enumerable.Range(0, 121).Select(i => interior.Output<Mesh>(0)[0].VertexColors[i].ToArgb()).ToArray();
+            var colors = Colors();
+            interior.SetInput(3, 1000.0);
+            Scenes.Run(interior);
+            Assert.Equal(colors, Colors());
 
             interior.SetInput(2, Lamp());
             Assert.Empty(Scenes.Run(interior));

@@ -189,10 +189,6 @@ namespace WizardComponent
             {
                 maxValue = maxValueOverride;
             }
-            else if (intensities.Any())
-            {
-                maxValue = intensities.Max();
-            }
             else
             {
                 maxValue = minValue;
