@@ -13,6 +13,15 @@ namespace WizardEmbreeUtils.Tests
         static Mesh Roof(double z, double a, double b) =>
             Scenes.Quad(new Point3d(a, a, z), new Point3d(b, a, z), new Point3d(b, b, z), new Point3d(a, b, z));
 
+        // A 2 x 2 roof from (a, a) at z = 2 and a 1 x 1 roof from (b, b) at z = 3, in one mesh: for (4, 0) and
+        // (0, 5) the mesh has the same counts and bounding box.
+        static Mesh TwoRoofs(double a, double b)
+        {
+            var mesh = Roof(2, a, a + 2);
+            mesh.Append(Roof(3, b, b + 1));
+            return mesh;
+        }
+
         // Vertex (x, y) of the 10 x 10 plane.
         static int V(int x, int y) => y * 11 + x;
 
@@ -50,6 +59,15 @@ namespace WizardEmbreeUtils.Tests
             exterior.SetInput(2, 2000.0);
             Assert.Empty(Scenes.Run(exterior));
             Assert.Equal(2 * values[V(2, 5)], exterior.Output<double>(1)[V(2, 5)], 6);
+
+            // Roofs moved inside the mesh's unchanged bounding box shade where they now are.
+            exterior.SetInputList(0, new[] { Plane(), TwoRoofs(4, 0) });
+            exterior.SetInput(1, new Vector3d(0, 0, -1));
+            Scenes.Run(exterior);
+            Assert.Equal(0, exterior.Output<double>(1)[V(5, 5)]);
+            exterior.SetInputList(0, new[] { Plane(), TwoRoofs(0, 5) });
+            Scenes.Run(exterior);
+            Assert.Equal(1500, exterior.Output<double>(1)[V(5, 5)], 6);
         }
 
         [Fact]

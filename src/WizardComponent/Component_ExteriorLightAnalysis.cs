@@ -365,7 +365,7 @@ namespace WizardComponent
             return report.ToString();
         }
 
-        // Helper: detect changes in mesh lists using counts + bounding box (fast)
+        // Helper: detect changes in mesh lists by counts + bounding box (fast), then vertices + faces
         private bool MeshesHaveChanged(List<Mesh> listA, List<Mesh> listB)
         {
             if (listA == null || listB == null) return true;
@@ -385,6 +385,7 @@ namespace WizardComponent
                 var bboxA = a.GetBoundingBox(false);
                 var bboxB = b.GetBoundingBox(false);
                 if (bboxA.Min != bboxB.Min || bboxA.Max != bboxB.Max) return true;
+                if (!a.Vertices.SequenceEqual(b.Vertices) || !a.Faces.SequenceEqual(b.Faces)) return true;
             }
 
             return false;
