@@ -105,6 +105,15 @@ namespace WizardEmbreeUtils.Tests
             Assert.Empty(Scenes.Run(interior));
             Assert.Equal(2 * values[V(0, 0)], interior.Output<double>(1)[V(0, 0)], 6);
 
+            // Roofs moved inside the obstacle's unchanged bounding box shade where they now are.
+            interior.SetInput(1, TwoRoofs(4, 0));
+            interior.SetInput(2, new Vector3d(0, 0, -1));
+            Scenes.Run(interior);
+            Assert.Equal(0, interior.Output<double>(1)[V(5, 5)]);
+            interior.SetInput(1, TwoRoofs(0, 5));
+            Scenes.Run(interior);
+            Assert.Equal(1500, interior.Output<double>(1)[V(5, 5)], 6);
+
             interior.SetInputList(0, new Mesh[0]);
             Assert.Equal(new[] { "No Analysis Meshes provided." }, Scenes.Run(interior));
         }

@@ -503,8 +503,8 @@ namespace WizardComponent
 
                 if (meshA == null && meshB == null) continue;
                 if (meshA == null || meshB == null) return true;
-                // Meshes are compared by counts and bounding box only; moving vertices inside the
-                // same box goes unnoticed.
+                // Meshes are compared by counts and bounding box, then by their vertices and
+                // faces, so moving vertices inside the same box is noticed too.
                 if (meshA.Vertices.Count != meshB.Vertices.Count) return true;
                 if (meshA.Faces.Count != meshB.Faces.Count) return true;
 
@@ -512,7 +512,7 @@ namespace WizardComponent
                 var bboxA = meshA.GetBoundingBox(false);
                 var bboxB = meshB.GetBoundingBox(false);
 
-                if (bboxA.Min != bboxB.Min || bboxA.Max != bboxB.Max)
+                if (bboxA.Min != bboxB.Min || bboxA.Max != bboxB.Max || !meshA.Vertices.SequenceEqual(meshB.Vertices) || !meshA.Faces.SequenceEqual(meshB.Faces))
                 {
                     return true;
                 }
