@@ -214,6 +214,14 @@ namespace WizardEmbreeUtils.Tests
             sky.SetInput(3, 2.0);
             Assert.Empty(Scenes.Run(sky));
             Assert.Equal(2 * roofed[V(5, 5)], sky.Output<double>(1)[V(5, 5)], 6);
+
+            // Roofs moved inside the obstacle's unchanged bounding box shade where they now are.
+            sky.SetInput(1, TwoRoofs(4, 0));
+            Scenes.Run(sky);
+            var under = sky.Output<double>(1)[V(5, 5)];
+            sky.SetInput(1, TwoRoofs(0, 5));
+            Scenes.Run(sky);
+            Assert.True(sky.Output<double>(1)[V(5, 5)] > under + 0.5);
         }
 
         [Fact]

@@ -364,9 +364,9 @@ namespace WizardComponent
         }
 
         /// <summary>
-        /// Meshes are compared only by vertex count, face count and exact bounding box, in list
-        /// order. An edit that keeps all three the same counts as unchanged, and the cached result
-        /// is reused.
+        /// Meshes are compared by vertex count, face count and exact bounding box, then by their
+        /// vertices and faces, in list order. Only an identical mesh counts as unchanged and lets
+        /// the cached result be reused.
         /// </summary>
         private bool MeshesHaveChanged(List<Mesh> listA, List<Mesh> listB)
         {
@@ -388,6 +388,7 @@ namespace WizardComponent
                 var boundsA = meshA.GetBoundingBox(false);
                 var boundsB = meshB.GetBoundingBox(false);
                 if (boundsA.Min != boundsB.Min || boundsA.Max != boundsB.Max) return true;
+                if (!meshA.Vertices.SequenceEqual(meshB.Vertices) || !meshA.Faces.SequenceEqual(meshB.Faces)) return true;
             }
             return false;
         }
