@@ -255,6 +255,15 @@ namespace WizardEmbreeUtils.Tests
             gi.RemovedFromDocument(null);
             Assert.Empty(Scenes.Run(gi));
             Assert.Equal(lit, gi.Output<Color>(1));
+
+            // Roofs moved inside the mesh's unchanged bounding box shade where they now are.
+            gi.SetInputList(0, new[] { Plane(), TwoRoofs(4, 0) });
+            gi.SetInput(1, new Vector3d(0, 0, -1));
+            Scenes.Run(gi);
+            var shaded = gi.Output<Color>(1)[V(5, 5)].R;
+            gi.SetInputList(0, new[] { Plane(), TwoRoofs(0, 5) });
+            Scenes.Run(gi);
+            Assert.True(gi.Output<Color>(1)[V(5, 5)].R > shaded + 150);
         }
 
         [Fact]

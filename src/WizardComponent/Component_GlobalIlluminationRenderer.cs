@@ -67,8 +67,9 @@ namespace WizardComponent
 
             if (_device == null) _device = new Device(useCustomAllocator: false);
 
-            // The scene is rebuilt only when MeshesHaveChanged reports a difference, so edits that
-            // keep vertex count, face count and bounding box reuse the old acceleration structure.
+            // The scene is rebuilt only when MeshesHaveChanged reports a difference in counts,
+            // bounding box, vertices or faces; identical meshes reuse the old acceleration
+            // structure.
             if (_scene == null || MeshesHaveChanged(_lastGeometryMeshes, sceneMeshes))
             {
                 _scene?.Dispose();
@@ -364,8 +365,8 @@ namespace WizardComponent
         }
 
         /// <summary>
-        /// Meshes are compared by position, counts and bounding box only. A null list counts as
-        /// changed, which forces the first build.
+        /// Meshes are compared by position, counts, bounding box, vertices and faces. A null list
+        /// counts as changed, which forces the first build.
         /// </summary>
         private bool MeshesHaveChanged(List<Mesh> listA, List<Mesh> listB)
         {
@@ -381,6 +382,7 @@ namespace WizardComponent
                 if (m1.Faces.Count != m2.Faces.Count) return true;
                 var bbox1 = m1.GetBoundingBox(false); var bbox2 = m2.GetBoundingBox(false);
                 if (bbox1.Min != bbox2.Min || bbox1.Max != bbox2.Max) return true;
+                if (!m1.Vertices.SequenceEqual(m2.Vertices) || !m1.Faces.SequenceEqual(m2.Faces)) return true;
             }
             return false;
         }
