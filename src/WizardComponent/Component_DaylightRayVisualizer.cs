@@ -89,7 +89,7 @@ namespace WizardComponent
             {
                 // The directions are the same Fibonacci hemisphere as in the daylight factor
                 // component, built here in double precision for drawing lines.
-                double y = 1.0 - ((double)i / (numRays - 1.0));
+                double y = 1.0 - ((double)i / Math.Max(1.0, numRays - 1.0));
                 double radius = Math.Sqrt(1.0 - y * y);
                 double theta = goldenRatio * i;
                 skyVectors.Add(new Vector3d(Math.Cos(theta) * radius, Math.Sin(theta) * radius, y));
