@@ -301,12 +301,12 @@ namespace WizardComponent
                         }
                     }
                 }
-                // Division is by the requested sample count, not the number of vectors generated,
-                // so skipped samples and misses count as darkness.
+                // Division is by the requested sample count (at least 1), not the number of vectors
+                // generated, so skipped samples and misses count as darkness.
                 indirectLight[i] = Color.FromArgb(
-                    Math.Min(255, (int)(totalIndirectR / samples)), 
-                    Math.Min(255, (int)(totalIndirectG / samples)), 
-                    Math.Min(255, (int)(totalIndirectB / samples))
+                    Math.Min(255, (int)(totalIndirectR / Math.Max(1, samples))), 
+                    Math.Min(255, (int)(totalIndirectG / Math.Max(1, samples))), 
+                    Math.Min(255, (int)(totalIndirectB / Math.Max(1, samples)))
                 );
             });
             return indirectLight;
