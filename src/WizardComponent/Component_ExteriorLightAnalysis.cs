@@ -132,6 +132,7 @@ namespace WizardComponent
                 foreach(var sm in sceneMeshes) mergedMesh.Append(sm);
                 
                 _cachedIntensityValues = CalculateIntensity(mergedMesh, lightGoos, intensities, areaLightSamples);
+                mergedMesh.Dispose();
 
                 CacheLightingParameters(sceneMeshes, lightGoos, intensities, areaLightSamples);
             }

@@ -169,6 +169,7 @@ namespace WizardComponent
 
                 // Calculate intensity values
                 _cachedIntensityValues = CalculateIntensity(masterMesh, lightGoos, intensities, areaLightSamples);
+                masterMesh.Dispose();
 
                 // Cache the lighting parameters
                 CacheLightingParameters(analysisMeshes, obstacleMeshes, lightGoos, intensities, areaLightSamples);

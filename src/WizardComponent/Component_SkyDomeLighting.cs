@@ -179,6 +179,7 @@ namespace WizardComponent
                 masterMeshList.ForEach(m => masterMesh.Append(m));
 
                 _cachedVertexValues = CalculateAllVertexValues(masterMesh, skySamples, skyIntensity);
+                masterMesh.Dispose();
                 // This runs after the values are computed, so the cache and _cachedVertexValues
                 // always describe the same inputs.
                 CacheLightingParameters(analysisMeshes, obstacleMeshes, skySamples, skyIntensity);
