@@ -74,6 +74,7 @@ namespace WizardComponent
                     if (face.IsQuad) indices.AddRange(new[] { face.A, face.C, face.D });
                 }
                 var embreeMesh = new TriangleMesh(_device, indices, embreeVerts);
+                combined.Dispose();
                 geometry.Add(embreeMesh, MeshFlags.Static);
                 _scene = new Scene<DummyInstance>(_device, SceneFlags.Static, TraversalFlags.Single);
                 _scene.Add(new DummyInstance { Geometry = geometry });

@@ -94,6 +94,7 @@ namespace WizardComponent
                     if (face.IsQuad) indices.AddRange(new[] { face.A, face.C, face.D });
                 }
                 Embree.TriangleMesh embreeMesh = new Embree.TriangleMesh(_device, indices, points);
+                combinedMesh.Dispose();
                 geometry.Add(embreeMesh);
 
                 _scene = new Embree.Scene<DummyInstance>(_device, Embree.SceneFlags.Static, Embree.TraversalFlags.Single);
