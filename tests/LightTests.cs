@@ -13,6 +13,15 @@ namespace WizardEmbreeUtils.Tests
         static Mesh Roof(double z, double a, double b) =>
             Scenes.Quad(new Point3d(a, a, z), new Point3d(b, a, z), new Point3d(b, b, z), new Point3d(a, b, z));
 
+        // A 2 x 2 roof from (a, a) at z = 2 and a 1 x 1 roof from (b, b) at z = 3, in one mesh: for (4, 0) and
+        // (0, 5) the mesh has the same counts and bounding box.
+        static Mesh TwoRoofs(double a, double b)
+        {
+            var mesh = Roof(2, a, a + 2);
+            mesh.Append(Roof(3, b, b + 1));
+            return mesh;
+        }
+
         // Vertex (x, y) of the 10 x 10 plane.
         static int V(int x, int y) => y * 11 + x;
 
@@ -44,6 +53,21 @@ namespace WizardEmbreeUtils.Tests
             values = exterior.Output<double>(1);
             Assert.Equal(0, values[V(5, 5)]);
             Assert.True(values[V(2, 5)] > values[V(1, 5)] && values[V(1, 5)] > values[V(0, 5)] && values[V(0, 5)] > 0);
+
+            // Removed and restored by undo, then given a new intensity: a new scene and device are built.
+            exterior.RemovedFromDocument(null);
+            exterior.SetInput(2, 2000.0);
+            Assert.Empty(Scenes.Run(exterior));
+            Assert.Equal(2 * values[V(2, 5)], exterior.Output<double>(1)[V(2, 5)], 6);
+
+            // Roofs moved inside the mesh's unchanged bounding box shade where they now are.
+            exterior.SetInputList(0, new[] { Plane(), TwoRoofs(4, 0) });
+            exterior.SetInput(1, new Vector3d(0, 0, -1));
+            Scenes.Run(exterior);
+            Assert.Equal(0, exterior.Output<double>(1)[V(5, 5)]);
+            exterior.SetInputList(0, new[] { Plane(), TwoRoofs(0, 5) });
+            Scenes.Run(exterior);
+            Assert.Equal(1500, exterior.Output<double>(1)[V(5, 5)], 6);
         }
 
         [Fact]
@@ -62,12 +86,33 @@ namespace WizardEmbreeUtils.Tests
             var brightest = values.IndexOf(values.Max());
             Assert.Contains(brightest, new[] { V(2, 5), V(8, 5), V(5, 2), V(5, 8) });
             Assert.Contains("Minimum: 0.00 Lux", interior.Output<string>(2).Single());
+            // With the legend maximum at 0 the colours scale to the computed peak, with or without intensities.
+            int[] Colors() => Enumerable.Range(0, 121).Select(i => interior.Output<Mesh>(0)[0].VertexColors[i].ToArgb()).ToArray();
+            var colors = Colors();
+            interior.SetInput(3, 1000.0);
+            Scenes.Run(interior);
+            Assert.Equal(colors, Colors());
 
             interior.SetInput(2, Lamp());
             Assert.Empty(Scenes.Run(interior));
             values = interior.Output<double>(1);
             Assert.Equal(0, values[V(5, 5)]);
             Assert.True(values[V(0, 0)] > 0);
+
+            // Removed and restored by undo, then given a new intensity: a new scene and device are built.
+            interior.RemovedFromDocument(null);
+            interior.SetInput(3, 2000.0);
+            Assert.Empty(Scenes.Run(interior));
+            Assert.Equal(2 * values[V(0, 0)], interior.Output<double>(1)[V(0, 0)], 6);
+
+            // Roofs moved inside the obstacle's unchanged bounding box shade where they now are.
+            interior.SetInput(1, TwoRoofs(4, 0));
+            interior.SetInput(2, new Vector3d(0, 0, -1));
+            Scenes.Run(interior);
+            Assert.Equal(0, interior.Output<double>(1)[V(5, 5)]);
+            interior.SetInput(1, TwoRoofs(0, 5));
+            Scenes.Run(interior);
+            Assert.Equal(1500, interior.Output<double>(1)[V(5, 5)], 6);
 
             interior.SetInputList(0, new Mesh[0]);
             Assert.Equal(new[] { "No Analysis Meshes provided." }, Scenes.Run(interior));
@@ -128,6 +173,23 @@ namespace WizardEmbreeUtils.Tests
             df.SetInput(2, 4);
             Scenes.Run(df);
             Assert.Equal(18.75, df.Output<double>(1)[0]);
+
+            // An obstacle moved inside the mesh's unchanged bounding box is traced where it now is.
+            var roofs = Roof(3, -5, 5);
+            roofs.Append(Roof(6, -1, 1));
+            df.SetInput(0, roofs);
+            Scenes.Run(df);
+            Assert.Equal(87.5, df.Output<double>(1)[1]);
+            roofs = Roof(3, -5, 5);
+            roofs.Append(Roof(6, 3, 5));
+            df.SetInput(0, roofs);
+            Scenes.Run(df);
+            Assert.Equal(100, df.Output<double>(1)[1]);
+
+            // Removed and restored by undo, the component builds a new scene and device.
+            df.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(df));
+            Assert.Equal(new[] { 18.75, 100 }, df.Output<double>(1));
         }
 
         [Fact]
@@ -146,6 +208,20 @@ namespace WizardEmbreeUtils.Tests
             var roofed = sky.Output<double>(1);
             Assert.True(open[V(5, 5)] - roofed[V(5, 5)] > open[V(0, 0)] - roofed[V(0, 0)] + 0.5);
             Assert.Equal(2, sky.Output<Mesh>(0).Count);
+
+            // Removed and restored by undo, then given a new intensity: a new scene and device are built.
+            sky.RemovedFromDocument(null);
+            sky.SetInput(3, 2.0);
+            Assert.Empty(Scenes.Run(sky));
+            Assert.Equal(2 * roofed[V(5, 5)], sky.Output<double>(1)[V(5, 5)], 6);
+
+            // Roofs moved inside the obstacle's unchanged bounding box shade where they now are.
+            sky.SetInput(1, TwoRoofs(4, 0));
+            Scenes.Run(sky);
+            var under = sky.Output<double>(1)[V(5, 5)];
+            sky.SetInput(1, TwoRoofs(0, 5));
+            Scenes.Run(sky);
+            Assert.True(sky.Output<double>(1)[V(5, 5)] > under + 0.5);
         }
 
         [Fact]
@@ -165,6 +241,8 @@ namespace WizardEmbreeUtils.Tests
             Assert.Equal(Color.White.ToArgb(), ground[V(0, 0)].ToArgb());
             Assert.Equal(Color.Black.ToArgb(), ground[V(5, 5)].ToArgb());
             Assert.Equal(ground[V(0, 0)], gi.Output<Mesh>(0)[0].VertexColors[V(0, 0)]);
+            // Light bounced off the lit ground reaches the box's unlit sides and bottom.
+            Assert.All(tree.Branch(tree.Paths[1]), g => Assert.True(((Grasshopper.Kernel.Types.GH_Colour)g).Value.R > 0));
 
             // A point light falls off with distance.
             gi.SetInputList(0, new[] { Plane() });
@@ -172,6 +250,20 @@ namespace WizardEmbreeUtils.Tests
             Scenes.Run(gi);
             var lit = gi.Output<Color>(1);
             Assert.True(lit[V(5, 5)].R > lit[V(2, 5)].R && lit[V(2, 5)].R > lit[V(0, 5)].R);
+
+            // Removed and restored by undo, the component builds a new scene and device.
+            gi.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(gi));
+            Assert.Equal(lit, gi.Output<Color>(1));
+
+            // Roofs moved inside the mesh's unchanged bounding box shade where they now are.
+            gi.SetInputList(0, new[] { Plane(), TwoRoofs(4, 0) });
+            gi.SetInput(1, new Vector3d(0, 0, -1));
+            Scenes.Run(gi);
+            var shaded = gi.Output<Color>(1)[V(5, 5)].R;
+            gi.SetInputList(0, new[] { Plane(), TwoRoofs(0, 5) });
+            Scenes.Run(gi);
+            Assert.True(gi.Output<Color>(1)[V(5, 5)].R > shaded + 150);
         }
 
         [Fact]
@@ -196,6 +288,11 @@ namespace WizardEmbreeUtils.Tests
             Assert.All(blocked, l => Assert.True(ThroughQuad(l)));
             Assert.All(visible, l => Assert.False(ThroughQuad(l)));
             Assert.Contains(blocked, l => l.Direction.Z == 10);
+
+            // Removed and restored by undo, the component builds a new scene and device.
+            viz.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(viz));
+            Assert.Equal(blocked, viz.Output<Line>(1));
         }
 
         [Fact]
@@ -220,6 +317,11 @@ namespace WizardEmbreeUtils.Tests
             Assert.Equal(Color.Gray.ToArgb(), blocked.VertexColors[0].ToArgb());
             Assert.Equal(Color.FromArgb(135, 206, 250), visible.VertexColors[0]);
             Assert.Equal(10, dome.Vertices[0].Z, 6);
+
+            // Removed and restored by undo, the component builds a new scene and device.
+            viz.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(viz));
+            Assert.Equal(72, viz.Output<Mesh>(2).Single().Faces.Count);
         }
     }
 }

@@ -74,6 +74,7 @@ namespace WizardComponent
                     if (face.IsQuad) indices.AddRange(new[] { face.A, face.C, face.D });
                 }
                 var embreeMesh = new TriangleMesh(_device, indices, embreeVerts);
+                combined.Dispose();
                 geometry.Add(embreeMesh, MeshFlags.Static);
                 _scene = new Scene<DummyInstance>(_device, SceneFlags.Static, TraversalFlags.Single);
                 _scene.Add(new DummyInstance { Geometry = geometry });
@@ -89,7 +90,7 @@ namespace WizardComponent
             {
                 // The directions are the same Fibonacci hemisphere as in the daylight factor
                 // component, built here in double precision for drawing lines.
-                double y = 1.0 - ((double)i / (numRays - 1.0));
+                double y = 1.0 - ((double)i / Math.Max(1.0, numRays - 1.0));
                 double radius = Math.Sqrt(1.0 - y * y);
                 double theta = goldenRatio * i;
                 skyVectors.Add(new Vector3d(Math.Cos(theta) * radius, Math.Sin(theta) * radius, y));
@@ -130,8 +131,8 @@ namespace WizardComponent
 
         public override void RemovedFromDocument(GH_Document document)
         {
-            _scene?.Dispose();
-            _device?.Dispose();
+            _scene?.Dispose(); _scene = null;
+            _device?.Dispose(); _device = null;
             base.RemovedFromDocument(document);
         }
 

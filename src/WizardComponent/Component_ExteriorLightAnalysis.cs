@@ -132,6 +132,7 @@ namespace WizardComponent
                 foreach(var sm in sceneMeshes) mergedMesh.Append(sm);
                 
                 _cachedIntensityValues = CalculateIntensity(mergedMesh, lightGoos, intensities, areaLightSamples);
+                mergedMesh.Dispose();
 
                 CacheLightingParameters(sceneMeshes, lightGoos, intensities, areaLightSamples);
             }
@@ -365,7 +366,7 @@ namespace WizardComponent
             return report.ToString();
         }
 
-        // Helper: detect changes in mesh lists using counts + bounding box (fast)
+        // Helper: detect changes in mesh lists by counts + bounding box (fast), then vertices + faces
         private bool MeshesHaveChanged(List<Mesh> listA, List<Mesh> listB)
         {
             if (listA == null || listB == null) return true;
@@ -385,6 +386,7 @@ namespace WizardComponent
                 var bboxA = a.GetBoundingBox(false);
                 var bboxB = b.GetBoundingBox(false);
                 if (bboxA.Min != bboxB.Min || bboxA.Max != bboxB.Max) return true;
+                if (!a.Vertices.SequenceEqual(b.Vertices) || !a.Faces.SequenceEqual(b.Faces)) return true;
             }
 
             return false;
@@ -553,10 +555,10 @@ namespace WizardComponent
         /// </summary>
         public override void RemovedFromDocument(GH_Document document)
         {
-            _scene?.Dispose();
-            _device?.Dispose();
-            _cachedSceneMeshes?.ForEach(m => m?.Dispose());
-            _lastGeometryMeshes?.ForEach(m => m?.Dispose());
+            _scene?.Dispose(); _scene = null;
+            _device?.Dispose(); _device = null;
+            _cachedSceneMeshes?.ForEach(m => m?.Dispose()); _cachedSceneMeshes = null;
+            _lastGeometryMeshes?.ForEach(m => m?.Dispose()); _lastGeometryMeshes = null;
             base.RemovedFromDocument(document);
         }
 

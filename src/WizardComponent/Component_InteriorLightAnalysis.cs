@@ -169,6 +169,7 @@ namespace WizardComponent
 
                 // Calculate intensity values
                 _cachedIntensityValues = CalculateIntensity(masterMesh, lightGoos, intensities, areaLightSamples);
+                masterMesh.Dispose();
 
                 // Cache the lighting parameters
                 CacheLightingParameters(analysisMeshes, obstacleMeshes, lightGoos, intensities, areaLightSamples);
@@ -188,10 +189,6 @@ namespace WizardComponent
             if (maxValueOverride > 0)
             {
                 maxValue = maxValueOverride;
-            }
-            else if (intensities.Any())
-            {
-                maxValue = intensities.Max();
             }
             else
             {
@@ -507,8 +504,8 @@ namespace WizardComponent
 
                 if (meshA == null && meshB == null) continue;
                 if (meshA == null || meshB == null) return true;
-                // Meshes are compared by counts and bounding box only; moving vertices inside the
-                // same box goes unnoticed.
+                // Meshes are compared by counts and bounding box, then by their vertices and
+                // faces, so moving vertices inside the same box is noticed too.
                 if (meshA.Vertices.Count != meshB.Vertices.Count) return true;
                 if (meshA.Faces.Count != meshB.Faces.Count) return true;
 
@@ -516,7 +513,7 @@ namespace WizardComponent
                 var bboxA = meshA.GetBoundingBox(false);
                 var bboxB = meshB.GetBoundingBox(false);
 
-                if (bboxA.Min != bboxB.Min || bboxA.Max != bboxB.Max)
+                if (bboxA.Min != bboxB.Min || bboxA.Max != bboxB.Max || !meshA.Vertices.SequenceEqual(meshB.Vertices) || !meshA.Faces.SequenceEqual(meshB.Faces))
                 {
                     return true;
                 }
@@ -777,11 +774,11 @@ namespace WizardComponent
         public override void RemovedFromDocument(GH_Document document)
         {
             // The scene is disposed before the device it was created on.
-            _scene?.Dispose();
-            _device?.Dispose();
-            _cachedAnalysisMeshes?.ForEach(m => m?.Dispose());
-            _cachedObstacleMeshes?.ForEach(m => m?.Dispose());
-            _lastGeometryMeshes?.ForEach(m => m?.Dispose());
+            _scene?.Dispose(); _scene = null;
+            _device?.Dispose(); _device = null;
+            _cachedAnalysisMeshes?.ForEach(m => m?.Dispose()); _cachedAnalysisMeshes = null;
+            _cachedObstacleMeshes?.ForEach(m => m?.Dispose()); _cachedObstacleMeshes = null;
+            _lastGeometryMeshes?.ForEach(m => m?.Dispose()); _lastGeometryMeshes = null;
             base.RemovedFromDocument(document);
         }
 

@@ -179,6 +179,7 @@ namespace WizardComponent
                 masterMeshList.ForEach(m => masterMesh.Append(m));
 
                 _cachedVertexValues = CalculateAllVertexValues(masterMesh, skySamples, skyIntensity);
+                masterMesh.Dispose();
                 // This runs after the values are computed, so the cache and _cachedVertexValues
                 // always describe the same inputs.
                 CacheLightingParameters(analysisMeshes, obstacleMeshes, skySamples, skyIntensity);
@@ -364,9 +365,9 @@ namespace WizardComponent
         }
 
         /// <summary>
-        /// Meshes are compared only by vertex count, face count and exact bounding box, in list
-        /// order. An edit that keeps all three the same counts as unchanged, and the cached result
-        /// is reused.
+        /// Meshes are compared by vertex count, face count and exact bounding box, then by their
+        /// vertices and faces, in list order. Only an identical mesh counts as unchanged and lets
+        /// the cached result be reused.
         /// </summary>
         private bool MeshesHaveChanged(List<Mesh> listA, List<Mesh> listB)
         {
@@ -388,6 +389,7 @@ namespace WizardComponent
                 var boundsA = meshA.GetBoundingBox(false);
                 var boundsB = meshB.GetBoundingBox(false);
                 if (boundsA.Min != boundsB.Min || boundsA.Max != boundsB.Max) return true;
+                if (!meshA.Vertices.SequenceEqual(meshB.Vertices) || !meshA.Faces.SequenceEqual(meshB.Faces)) return true;
             }
             return false;
         }
@@ -469,11 +471,11 @@ namespace WizardComponent
         /// </summary>
         public override void RemovedFromDocument(GH_Document document)
         {
-            _scene?.Dispose();
-            _device?.Dispose();
-            _cachedAnalysisMeshes?.ForEach(m => m?.Dispose());
-            _cachedObstacleMeshes?.ForEach(m => m?.Dispose());
-            _lastGeometryMeshes?.ForEach(m => m?.Dispose());
+            _scene?.Dispose(); _scene = null;
+            _device?.Dispose(); _device = null;
+            _cachedAnalysisMeshes?.ForEach(m => m?.Dispose()); _cachedAnalysisMeshes = null;
+            _cachedObstacleMeshes?.ForEach(m => m?.Dispose()); _cachedObstacleMeshes = null;
+            _lastGeometryMeshes?.ForEach(m => m?.Dispose()); _lastGeometryMeshes = null;
             base.RemovedFromDocument(document);
         }
 

@@ -94,6 +94,7 @@ namespace WizardComponent
                     if (face.IsQuad) indices.AddRange(new[] { face.A, face.C, face.D });
                 }
                 Embree.TriangleMesh embreeMesh = new Embree.TriangleMesh(_device, indices, points);
+                combinedMesh.Dispose();
                 geometry.Add(embreeMesh);
 
                 _scene = new Embree.Scene<DummyInstance>(_device, Embree.SceneFlags.Static, Embree.TraversalFlags.Single);
@@ -238,8 +239,8 @@ namespace WizardComponent
 
         public override void RemovedFromDocument(GH_Document document)
         {
-            _scene?.Dispose();
-            _device?.Dispose();
+            _scene?.Dispose(); _scene = null;
+            _device?.Dispose(); _device = null;
             base.RemovedFromDocument(document);
         }
 
