@@ -166,6 +166,11 @@ namespace WizardEmbreeUtils.Tests
             los.SetInputList(2, new[] { new Point3d(10, 0, 1), new Point3d(10, 8, 1), new Point3d(10, 0, 7) });
             Assert.Empty(Scenes.Run(los));
             Assert.Equal(new[] { false, true, true }, los.Output<bool>(0));
+
+            // Removed, then restored (undo): the next solve builds a new device and scene.
+            los.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(los));
+            Assert.Equal(new[] { false, true, true }, los.Output<bool>(0));
         }
 
         [Fact]

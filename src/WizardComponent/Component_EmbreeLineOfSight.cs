@@ -179,10 +179,10 @@ namespace WizardComponent
 
         public override void RemovedFromDocument(GH_Document document)
         {
-            // Scene is released before the device it was created on; clearing the cached list
-            // keeps a later solve from matching against stale meshes.
-            _scene?.Dispose();
-            _device?.Dispose();
+            // Scene is released before the device it was created on; both are cleared with the
+            // cached list, so a later solve builds new ones and matches no stale meshes.
+            _scene?.Dispose(); _scene = null;
+            _device?.Dispose(); _device = null;
             _lastObstacleMeshes = null;
             base.RemovedFromDocument(document);
         }
