@@ -236,6 +236,11 @@ namespace WizardEmbreeUtils.Tests
                 Assert.InRange(colors[i].G, (points[i].Y + 2) * 63.75 - 2, (points[i].Y + 2) * 63.75 + 1);
                 Assert.InRange(colors[i].B, (points[i].Z + 1) * 63.75 - 2, (points[i].Z + 1) * 63.75 + 1);
             }
+
+            // Removed, then restored (undo): the next solve builds a new device and scene.
+            lidar.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(lidar));
+            Assert.Equal(40, lidar.Output<PointCloud>(0).Single().Count);
         }
 
         [Fact]

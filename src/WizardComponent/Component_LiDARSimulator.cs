@@ -287,9 +287,9 @@ namespace WizardComponent
         public override void RemovedFromDocument(GH_Document document)
         {
             // Release the native Embree objects first, then the RhinoCommon meshes kept for
-            // caching.
-            _scene?.Dispose();
-            _device?.Dispose();
+            // caching. The scene and device are cleared, so a later solve builds new ones.
+            _scene?.Dispose(); _scene = null;
+            _device?.Dispose(); _device = null;
             _masterMeshCache?.Dispose();
             _lastGeometryMeshes?.ForEach(m => m?.Dispose());
             base.RemovedFromDocument(document);
