@@ -81,6 +81,11 @@ namespace WizardEmbreeUtils.Tests
             Assert.Equal(new[] { 37.5, 0.0 }, urban.Output<double>(0));
             Assert.Equal(new[] { 62.5, 100.0 }, urban.Output<double>(1));
             Assert.Equal(new[] { 0.0, 0.0 }, urban.Output<double>(2));
+
+            // Removed, then restored (undo): the next solve builds a new device and scene.
+            urban.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(urban));
+            Assert.Equal(new[] { 37.5, 0.0 }, urban.Output<double>(0));
         }
 
         [Fact]

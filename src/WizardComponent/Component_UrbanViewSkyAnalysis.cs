@@ -351,9 +351,10 @@ namespace WizardComponent
 
         public override void RemovedFromDocument(GH_Document document)
         {
-            // The scene is released before the device it was created on.
-            _scene?.Dispose();
-            _device?.Dispose();
+            // The scene is released before the device it was created on; both are cleared, so a
+            // later solve builds new ones.
+            _scene?.Dispose(); _scene = null;
+            _device?.Dispose(); _device = null;
             base.RemovedFromDocument(document);
         }
 
