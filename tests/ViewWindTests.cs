@@ -55,6 +55,12 @@ namespace WizardEmbreeUtils.Tests
             Assert.Empty(Scenes.Run(vf));
             Assert.All(vf.Output<double>(1), v => Assert.Equal(0.0, v));
             Assert.Contains("Maximum: 0.000", vf.Output<string>(2).Single());
+
+            // Removed, then restored (undo): the next solve builds a new device and scene.
+            vf.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(vf));
+            Assert.Equal(25, vf.Output<double>(1).Count);
+            Assert.Contains("Maximum: 0.000", vf.Output<string>(2).Single());
         }
 
         [Fact]
