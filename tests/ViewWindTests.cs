@@ -119,6 +119,11 @@ namespace WizardEmbreeUtils.Tests
             var report = wind.Output<string>(4).Single();
             Assert.Contains("Minimum (Most Sheltered): 20.00 m", report);
             Assert.Contains("Total Surface Area: 100.00", report);
+
+            // Removed, then restored (undo): the next solve builds a new device and scene.
+            wind.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(wind));
+            Assert.Equal(20, wind.Output<double>(1)[0], 2);
         }
 
         [Fact]

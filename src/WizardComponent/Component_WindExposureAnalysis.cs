@@ -327,12 +327,13 @@ namespace WizardComponent
         }
         
         /// <summary>
-        /// The scene is released before the device it was created on.
+        /// The scene is released before the device it was created on; both are cleared, so a
+        /// later solve builds new ones.
         /// </summary>
         public override void RemovedFromDocument(GH_Document document)
         {
-            _scene?.Dispose();
-            _device?.Dispose();
+            _scene?.Dispose(); _scene = null;
+            _device?.Dispose(); _device = null;
             base.RemovedFromDocument(document);
         }
         // --- Dummy classes ---
