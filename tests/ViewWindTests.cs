@@ -159,6 +159,11 @@ namespace WizardEmbreeUtils.Tests
             var hits = tracer.Output<PointCloud>(1).Single();
             Assert.Equal(new[] { new Point3d(10, 0.3, 0.5), new Point3d(10, -0.4, 1.5) }, hits.GetPoints());
             Assert.All(hits.GetColors(), c => Assert.Equal(Color.White.ToArgb(), c.ToArgb()));
+
+            // Removed, then restored (undo): the next solve builds a new device and scene.
+            tracer.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(tracer));
+            Assert.Equal(new[] { new Point3d(10, 0.3, 0.5), new Point3d(10, -0.4, 1.5) }, tracer.Output<PointCloud>(1).Single().GetPoints());
         }
 
         [Fact]

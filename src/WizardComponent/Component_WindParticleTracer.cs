@@ -218,9 +218,10 @@ namespace WizardComponent
 
         public override void RemovedFromDocument(GH_Document document)
         {
-            // The scene is disposed before the device that created it.
-            _scene?.Dispose();
-            _device?.Dispose();
+            // The scene is disposed before the device that created it; both are cleared, so a
+            // later solve builds new ones.
+            _scene?.Dispose(); _scene = null;
+            _device?.Dispose(); _device = null;
             base.RemovedFromDocument(document);
         }
 
