@@ -164,6 +164,14 @@ namespace WizardEmbreeUtils.Tests
             tracer.RemovedFromDocument(null);
             Assert.Empty(Scenes.Run(tracer));
             Assert.Equal(new[] { new Point3d(10, 0.3, 0.5), new Point3d(10, -0.4, 1.5) }, tracer.Output<PointCloud>(1).Single().GetPoints());
+
+            // The box moved from x = 10 to x = 15 within the bounds of a wider obstacle mesh: the particles stop at 15.
+            Func<double, Mesh> boxAt = x => { var m = Scenes.Box(x, x + 1, -1, 1, 0, 2); m.Append(Scenes.Box(5, 50, 20, 21, 0, 5)); return m; };
+            tracer.SetInput(0, boxAt(10));
+            Assert.Empty(Scenes.Run(tracer));
+            tracer.SetInput(0, boxAt(15));
+            Assert.Empty(Scenes.Run(tracer));
+            Assert.Equal(new[] { new Point3d(15, 0.3, 0.5), new Point3d(15, -0.4, 1.5) }, tracer.Output<PointCloud>(1).Single().GetPoints());
         }
 
         [Fact]

@@ -71,8 +71,8 @@ namespace WizardComponent
                 _device = new Device(false);
 
             // The scene is rebuilt only when the inputs differ from the cached copies.
-            // MeshesHaveChanged compares bounding boxes, so an edit that keeps each box the same
-            // reuses the old scene.
+            // MeshesHaveChanged compares bounding boxes, vertex positions and faces, so an edit
+            // that keeps each box the same still rebuilds the scene.
             if (_scene == null || MeshesHaveChanged(_lastObstacleMeshes, obstacleMeshes))
             {
                 _scene?.Dispose();
@@ -212,6 +212,7 @@ namespace WizardComponent
                 var bboxA = meshA.GetBoundingBox(false);
                 var bboxB = meshB.GetBoundingBox(false);
                 if (bboxA.Min != bboxB.Min || bboxA.Max != bboxB.Max) return true;
+                if (!meshA.Vertices.SequenceEqual(meshB.Vertices) || !meshA.Faces.SequenceEqual(meshB.Faces)) return true;
             }
             return false;
         }
