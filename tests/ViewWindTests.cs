@@ -270,6 +270,13 @@ namespace WizardEmbreeUtils.Tests
             lidar.RemovedFromDocument(null);
             Assert.Empty(Scenes.Run(lidar));
             Assert.Equal(40, lidar.Output<PointCloud>(0).Single().Count);
+
+            // The same box recoloured: the points take the new colour.
+            var recoloured = Scenes.Box(-2, 2, -2, 2, -1, 3);
+            recoloured.VertexColors.CreateMonotoneMesh(Color.FromArgb(10, 20, 30));
+            lidar.SetInput(0, recoloured);
+            Assert.Empty(Scenes.Run(lidar));
+            Assert.All(lidar.Output<PointCloud>(0).Single().GetColors(), c => { Assert.InRange(c.R, 9, 10); Assert.InRange(c.G, 19, 20); Assert.InRange(c.B, 29, 30); });
         }
 
         [Fact]

@@ -261,7 +261,8 @@ namespace WizardComponent
             }
         }
 
-        // Quick geometry change detection helper
+        // Geometry change detection helper: bounding boxes, counts, vertex positions, faces and
+        // colours, since the scene and the colour cache are built from all of them.
         private bool MeshesHaveChanged(List<Mesh> listA, List<Mesh> listB)
         {
             if (listA == null || listB == null) return true;
@@ -279,6 +280,9 @@ namespace WizardComponent
                 var bboxA = meshA.GetBoundingBox(false);
                 var bboxB = meshB.GetBoundingBox(false);
                 if (bboxA.Min != bboxB.Min || bboxA.Max != bboxB.Max || meshA.Vertices.Count != meshB.Vertices.Count || meshA.VertexColors.Count != meshB.VertexColors.Count)
+                    return true;
+                if (!meshA.Vertices.SequenceEqual(meshB.Vertices) || !meshA.Faces.SequenceEqual(meshB.Faces)
+                    || Enumerable.Range(0, meshA.VertexColors.Count).Any(k => meshA.VertexColors[k].ToArgb() != meshB.VertexColors[k].ToArgb()))
                     return true;
             }
             return false;
