@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Linq;
+using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
 using WizardComponent;
@@ -277,6 +278,14 @@ namespace WizardEmbreeUtils.Tests
             lidar.SetInput(0, recoloured);
             Assert.Empty(Scenes.Run(lidar));
             Assert.All(lidar.Output<PointCloud>(0).Single().GetColors(), c => { Assert.InRange(c.R, 9, 10); Assert.InRange(c.G, 19, 20); Assert.InRange(c.B, 29, 30); });
+
+            // A null item in the mesh list is passed over.
+            var withNull = new GH_Structure<IGH_Goo>();
+            withNull.Append(new GH_Mesh(ColouredBox()), new GH_Path(0));
+            withNull.Append(null, new GH_Path(0));
+            lidar.SetInputTree(0, withNull);
+            Assert.Empty(Scenes.Run(lidar));
+            Assert.Equal(40, lidar.Output<PointCloud>(0).Single().Count);
         }
 
         [Fact]

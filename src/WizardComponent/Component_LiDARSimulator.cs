@@ -102,7 +102,7 @@ namespace WizardComponent
                 _lastGeometryMeshes?.ForEach(m => m?.Dispose());
                 // Copies are kept for the next comparison so later edits to the input meshes
                 // cannot change the cached ones.
-                _lastGeometryMeshes = sceneMeshes.Select(m => m.DuplicateMesh()).ToList();
+                _lastGeometryMeshes = sceneMeshes.Select(m => m?.DuplicateMesh()).ToList();
             }
 
             var origin = new DummyPoint { X = (float)scannerLocation.X, Y = (float)scannerLocation.Y, Z = (float)scannerLocation.Z };
