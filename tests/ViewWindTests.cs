@@ -62,6 +62,17 @@ namespace WizardEmbreeUtils.Tests
             Assert.Empty(Scenes.Run(vf));
             Assert.Equal(25, vf.Output<double>(1).Count);
             Assert.Contains("Maximum: 0.000", vf.Output<string>(2).Single());
+
+            // Null items in the target and obstacle lists are passed over.
+            var targets = new GH_Structure<IGH_Goo>();
+            targets.Append(new GH_Mesh(Scenes.Quad(new Point3d(-50, 0, 1), new Point3d(50, 0, 1), new Point3d(50, 50, 1), new Point3d(-50, 50, 1))), new GH_Path(0));
+            targets.Append(null, new GH_Path(0));
+            vf.SetInputTree(1, targets);
+            var obstacles = new GH_Structure<IGH_Goo>();
+            obstacles.Append(null, new GH_Path(0));
+            vf.SetInputTree(2, obstacles);
+            Assert.Empty(Scenes.Run(vf));
+            Assert.InRange(vf.Output<double>(1).Average(), 0.4, 0.6);
         }
 
         [Fact]

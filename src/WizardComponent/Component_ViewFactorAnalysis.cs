@@ -109,8 +109,8 @@ namespace WizardComponent
                 // Copies are stored rather than the input references, so the next change test
                 // compares against geometry as it stood when the scene was built. The old copies
                 // are disposed before they are replaced.
-                _lastTargetMeshes = targetMeshes.Select(m => m.DuplicateMesh()).ToList();
-                _lastObstacleMeshes = obstacleMeshes.Select(m => m.DuplicateMesh()).ToList();
+                _lastTargetMeshes = targetMeshes.Select(m => m?.DuplicateMesh()).ToList();
+                _lastObstacleMeshes = obstacleMeshes.Select(m => m?.DuplicateMesh()).ToList();
                 _lastAnalysisMeshes = analysisMeshes.Select(m => m?.DuplicateMesh()).ToList();
             }
 
