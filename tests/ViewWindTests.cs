@@ -104,6 +104,15 @@ namespace WizardEmbreeUtils.Tests
             urban.RemovedFromDocument(null);
             Assert.Empty(Scenes.Run(urban));
             Assert.Equal(new[] { 37.5, 0.0 }, urban.Output<double>(0));
+
+            // The roof moved over the second point, within the bounds of a target mesh that reaches below both points.
+            Func<double, Mesh> roofAt = x => { var m = Scenes.Quad(new Point3d(x - 1, -1, 1), new Point3d(x + 1, -1, 1), new Point3d(x + 1, 1, 1), new Point3d(x - 1, 1, 1)); m.Append(Scenes.Grid(-5, -5, -1, 1, 110)); return m; };
+            urban.SetInput(2, roofAt(0));
+            Assert.Empty(Scenes.Run(urban));
+            Assert.Equal(new[] { 37.5, 0.0 }, urban.Output<double>(0));
+            urban.SetInput(2, roofAt(100));
+            Assert.Empty(Scenes.Run(urban));
+            Assert.Equal(new[] { 0.0, 37.5 }, urban.Output<double>(0));
         }
 
         [Fact]

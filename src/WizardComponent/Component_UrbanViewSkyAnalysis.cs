@@ -81,8 +81,8 @@ namespace WizardComponent
                 _device = new Device(false);
             }
 
-            // The scene is rebuilt only when the input lists differ by count, by null slots or by
-            // bounding box. A mesh edited within the same bounds reuses the old scene.
+            // The scene is rebuilt only when the input lists differ by count, by null slots, by
+            // bounding box, by vertex positions or by faces.
             if (_scene == null || MeshesHaveChanged(_lastTargetMeshes, targetMeshes) || MeshesHaveChanged(_lastObstacleMeshes, obstacleMeshes))
             {
                 _scene?.Dispose();
@@ -342,9 +342,10 @@ namespace WizardComponent
 
                 var boxA = meshA.GetBoundingBox(false);
                 var boxB = meshB.GetBoundingBox(false);
-                // Bounding boxes are a cheap proxy for equality. They are compared exactly, with
-                // no tolerance.
+                // Bounding boxes, vertex positions and faces are compared exactly, with no
+                // tolerance.
                 if (boxA.Min != boxB.Min || boxA.Max != boxB.Max) return true;
+                if (!meshA.Vertices.SequenceEqual(meshB.Vertices) || !meshA.Faces.SequenceEqual(meshB.Faces)) return true;
             }
             return false;
         }
