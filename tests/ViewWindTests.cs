@@ -73,6 +73,15 @@ namespace WizardEmbreeUtils.Tests
             vf.SetInputTree(2, obstacles);
             Assert.Empty(Scenes.Run(vf));
             Assert.InRange(vf.Output<double>(1).Average(), 0.4, 0.6);
+
+            // The blocking plane shrunk to a far corner, within the bounds of an obstacle mesh that reaches below: the view returns.
+            Func<double, Mesh> blocker = size => { var m = Scenes.Grid(-100, -100, 0.5, 1, size); m.Append(Scenes.Grid(-100, -100, -1, 1, 200)); return m; };
+            vf.SetInput(2, blocker(200));
+            Assert.Empty(Scenes.Run(vf));
+            Assert.All(vf.Output<double>(1), v => Assert.Equal(0.0, v));
+            vf.SetInput(2, blocker(10));
+            Assert.Empty(Scenes.Run(vf));
+            Assert.InRange(vf.Output<double>(1).Average(), 0.4, 0.6);
         }
 
         [Fact]

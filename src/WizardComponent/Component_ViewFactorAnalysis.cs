@@ -69,8 +69,8 @@ namespace WizardComponent
             if (_device == null)
                 _device = new Device(false);
 
-            // A rebuild is triggered by a change in count, vertex count, face count or bounding
-            // box. An edit that keeps all of these the same reuses the old scene.
+            // A rebuild is triggered by a change in count, vertex count, face count, bounding
+            // box, vertex positions or faces.
             if (_scene == null || MeshesHaveChanged(_lastTargetMeshes, targetMeshes) || MeshesHaveChanged(_lastObstacleMeshes, obstacleMeshes)
                 || MeshesHaveChanged(_lastAnalysisMeshes, analysisMeshes))
             {
@@ -293,8 +293,8 @@ namespace WizardComponent
         }
 
         /// <summary>
-        /// This is a cheap change test based on counts and bounding boxes only. Vertex moves inside
-        /// an unchanged box are not detected.
+        /// A change test on counts, bounding boxes, vertex positions and faces, so vertex moves
+        /// inside an unchanged box are detected too.
         /// </summary>
         private bool MeshesHaveChanged(List<Mesh> listA, List<Mesh> listB)
         {
@@ -352,6 +352,12 @@ namespace WizardComponent
 
                 // Compare the min and max corners of the bounding boxes
                 if (boundingBoxA.Min != boundingBoxB.Min || boundingBoxA.Max != boundingBoxB.Max)
+                {
+                    return true;
+                }
+
+                // 4. Compare vertex positions and faces, which an edit inside the box can change
+                if (!meshA.Vertices.SequenceEqual(meshB.Vertices) || !meshA.Faces.SequenceEqual(meshB.Faces))
                 {
                     return true;
                 }
