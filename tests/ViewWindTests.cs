@@ -154,6 +154,15 @@ namespace WizardEmbreeUtils.Tests
             wind.RemovedFromDocument(null);
             Assert.Empty(Scenes.Run(wind));
             Assert.Equal(20, wind.Output<double>(1)[0], 2);
+
+            // The wall moved 10 further upwind, within the bounds of an obstacle mesh with a wall off to the side.
+            Func<double, Mesh> wallAt = x => { var m = Scenes.Quad(new Point3d(x, 0, 0), new Point3d(x, 5, 0), new Point3d(x, 5, 10), new Point3d(x, 0, 10)); m.Append(Scenes.Quad(new Point3d(-40, 20, 0), new Point3d(-10, 20, 0), new Point3d(-10, 20, 10), new Point3d(-40, 20, 10))); return m; };
+            wind.SetInput(1, wallAt(-20));
+            Assert.Empty(Scenes.Run(wind));
+            Assert.Equal(20, wind.Output<double>(1)[0], 2);
+            wind.SetInput(1, wallAt(-30));
+            Assert.Empty(Scenes.Run(wind));
+            Assert.Equal(30, wind.Output<double>(1)[0], 2);
         }
 
         [Fact]

@@ -313,8 +313,8 @@ namespace WizardComponent
                 var meshB = listB[i];
                 if (meshA == null && meshB == null) continue;
                 if (meshA == null || meshB == null) return true;
-                // Counts and bounding boxes only; a vertex moved inside the same box with the same
-                // counts is not detected, and the stale scene is reused.
+                // Counts, bounding boxes, vertex positions and faces; a vertex moved inside the
+                // same box with the same counts is detected too.
                 if (meshA.Vertices.Count != meshB.Vertices.Count) return true;
                 if (meshA.Faces.Count != meshB.Faces.Count) return true;
                 
@@ -322,6 +322,7 @@ namespace WizardComponent
                 var bboxA = meshA.GetBoundingBox(false);
                 var bboxB = meshB.GetBoundingBox(false);
                 if (bboxA.Min != bboxB.Min || bboxA.Max != bboxB.Max) return true;
+                if (!meshA.Vertices.SequenceEqual(meshB.Vertices) || !meshA.Faces.SequenceEqual(meshB.Faces)) return true;
             }
             return false; // No changes detected
         }
