@@ -143,8 +143,8 @@ namespace WizardComponent
                         Direction = new DummyVector { X = (float)dir.X, Y = (float)dir.Y, Z = (float)dir.Z }
                     };
 
-                    // Check for any hit along the ray up to the point distance
-                    bool blocked = _scene.Occludes(ray, 0, dist, 0);
+                    // Check for any hit along the ray up to point B, the offset short of the distance
+                    bool blocked = _scene.Occludes(ray, 0, dist - 1e-3f, 0);
                     results.Add(!blocked);
                 }
 
