@@ -77,7 +77,7 @@ namespace WizardComponent
                 bool meshesChanged = _scene == null || !MeshesEqual(_lastObstacleMeshes, obstacles);
                 if (meshesChanged)
                 {
-                    _scene?.Dispose();
+                    _scene?.Dispose(); _scene = null;
 
                     // All obstacles are merged into one mesh so the scene holds a single triangle
                     // geometry; Append offsets each mesh's face indices.
