@@ -158,6 +158,7 @@ namespace WizardComponent
 
         private void BuildCombinedMeshWithColors(List<Mesh> sceneMeshes)
         {
+            _masterMeshCache?.Dispose();
             _masterMeshCache = new Mesh();
             _faceIndexMapCache = new List<int>();
             int currentFaceOffset = 0;
