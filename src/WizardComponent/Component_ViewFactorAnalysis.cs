@@ -151,8 +151,8 @@ namespace WizardComponent
                 }
                 // The directions are already cosine-weighted, so the plain hit fraction estimates
                 // the view factor with no extra cosine term. For example, 32 hits out of 128
-                // samples gives 0.25.
-                viewFactorsPerPoint[i] = (double)hitCount / samples;
+                // samples gives 0.25. With no samples there is nothing to divide, and it is 0.
+                viewFactorsPerPoint[i] = samples > 0 ? (double)hitCount / samples : 0;
             });
 
             var coloredMeshes = new List<Mesh>();
