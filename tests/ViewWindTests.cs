@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Linq;
+using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
 using WizardComponent;
@@ -55,6 +56,32 @@ namespace WizardEmbreeUtils.Tests
             Assert.Empty(Scenes.Run(vf));
             Assert.All(vf.Output<double>(1), v => Assert.Equal(0.0, v));
             Assert.Contains("Maximum: 0.000", vf.Output<string>(2).Single());
+
+            // Removed, then restored (undo): the next solve builds a new device and scene.
+            vf.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(vf));
+            Assert.Equal(25, vf.Output<double>(1).Count);
+            Assert.Contains("Maximum: 0.000", vf.Output<string>(2).Single());
+
+            // Null items in the target and obstacle lists are passed over.
+            var targets = new GH_Structure<IGH_Goo>();
+            targets.Append(new GH_Mesh(Scenes.Quad(new Point3d(-50, 0, 1), new Point3d(50, 0, 1), new Point3d(50, 50, 1), new Point3d(-50, 50, 1))), new GH_Path(0));
+            targets.Append(null, new GH_Path(0));
+            vf.SetInputTree(1, targets);
+            var obstacles = new GH_Structure<IGH_Goo>();
+            obstacles.Append(null, new GH_Path(0));
+            vf.SetInputTree(2, obstacles);
+            Assert.Empty(Scenes.Run(vf));
+            Assert.InRange(vf.Output<double>(1).Average(), 0.4, 0.6);
+
+            // The blocking plane shrunk to a far corner, within the bounds of an obstacle mesh that reaches below: the view returns.
+            Func<double, Mesh> blocker = size => { var m = Scenes.Grid(-100, -100, 0.5, 1, size); m.Append(Scenes.Grid(-100, -100, -1, 1, 200)); return m; };
+            vf.SetInput(2, blocker(200));
+            Assert.Empty(Scenes.Run(vf));
+            Assert.All(vf.Output<double>(1), v => Assert.Equal(0.0, v));
+            vf.SetInput(2, blocker(10));
+            Assert.Empty(Scenes.Run(vf));
+            Assert.InRange(vf.Output<double>(1).Average(), 0.4, 0.6);
         }
 
         [Fact]
@@ -81,6 +108,20 @@ namespace WizardEmbreeUtils.Tests
             Assert.Equal(new[] { 37.5, 0.0 }, urban.Output<double>(0));
             Assert.Equal(new[] { 62.5, 100.0 }, urban.Output<double>(1));
             Assert.Equal(new[] { 0.0, 0.0 }, urban.Output<double>(2));
+
+            // Removed, then restored (undo): the next solve builds a new device and scene.
+            urban.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(urban));
+            Assert.Equal(new[] { 37.5, 0.0 }, urban.Output<double>(0));
+
+            // The roof moved over the second point, within the bounds of a target mesh that reaches below both points.
+            Func<double, Mesh> roofAt = x => { var m = Scenes.Quad(new Point3d(x - 1, -1, 1), new Point3d(x + 1, -1, 1), new Point3d(x + 1, 1, 1), new Point3d(x - 1, 1, 1)); m.Append(Scenes.Grid(-5, -5, -1, 1, 110)); return m; };
+            urban.SetInput(2, roofAt(0));
+            Assert.Empty(Scenes.Run(urban));
+            Assert.Equal(new[] { 37.5, 0.0 }, urban.Output<double>(0));
+            urban.SetInput(2, roofAt(100));
+            Assert.Empty(Scenes.Run(urban));
+            Assert.Equal(new[] { 0.0, 37.5 }, urban.Output<double>(0));
         }
 
         [Fact]
@@ -108,6 +149,20 @@ namespace WizardEmbreeUtils.Tests
             var report = wind.Output<string>(4).Single();
             Assert.Contains("Minimum (Most Sheltered): 20.00 m", report);
             Assert.Contains("Total Surface Area: 100.00", report);
+
+            // Removed, then restored (undo): the next solve builds a new device and scene.
+            wind.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(wind));
+            Assert.Equal(20, wind.Output<double>(1)[0], 2);
+
+            // The wall moved 10 further upwind, within the bounds of an obstacle mesh with a wall off to the side.
+            Func<double, Mesh> wallAt = x => { var m = Scenes.Quad(new Point3d(x, 0, 0), new Point3d(x, 5, 0), new Point3d(x, 5, 10), new Point3d(x, 0, 10)); m.Append(Scenes.Quad(new Point3d(-40, 20, 0), new Point3d(-10, 20, 0), new Point3d(-10, 20, 10), new Point3d(-40, 20, 10))); return m; };
+            wind.SetInput(1, wallAt(-20));
+            Assert.Empty(Scenes.Run(wind));
+            Assert.Equal(20, wind.Output<double>(1)[0], 2);
+            wind.SetInput(1, wallAt(-30));
+            Assert.Empty(Scenes.Run(wind));
+            Assert.Equal(30, wind.Output<double>(1)[0], 2);
         }
 
         [Fact]
@@ -143,6 +198,19 @@ namespace WizardEmbreeUtils.Tests
             var hits = tracer.Output<PointCloud>(1).Single();
             Assert.Equal(new[] { new Point3d(10, 0.3, 0.5), new Point3d(10, -0.4, 1.5) }, hits.GetPoints());
             Assert.All(hits.GetColors(), c => Assert.Equal(Color.White.ToArgb(), c.ToArgb()));
+
+            // Removed, then restored (undo): the next solve builds a new device and scene.
+            tracer.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(tracer));
+            Assert.Equal(new[] { new Point3d(10, 0.3, 0.5), new Point3d(10, -0.4, 1.5) }, tracer.Output<PointCloud>(1).Single().GetPoints());
+
+            // The box moved from x = 10 to x = 15 within the bounds of a wider obstacle mesh: the particles stop at 15.
+            Func<double, Mesh> boxAt = x => { var m = Scenes.Box(x, x + 1, -1, 1, 0, 2); m.Append(Scenes.Box(5, 50, 20, 21, 0, 5)); return m; };
+            tracer.SetInput(0, boxAt(10));
+            Assert.Empty(Scenes.Run(tracer));
+            tracer.SetInput(0, boxAt(15));
+            Assert.Empty(Scenes.Run(tracer));
+            Assert.Equal(new[] { new Point3d(15, 0.3, 0.5), new Point3d(15, -0.4, 1.5) }, tracer.Output<PointCloud>(1).Single().GetPoints());
         }
 
         [Fact]
@@ -164,6 +232,11 @@ namespace WizardEmbreeUtils.Tests
             los.SetInput(0, Scenes.Box(4, 6, -5, 5, 0, 5));
             los.SetInputList(1, new[] { new Point3d(0, 0, 1), new Point3d(0, 8, 1), new Point3d(0, 0, 7) });
             los.SetInputList(2, new[] { new Point3d(10, 0, 1), new Point3d(10, 8, 1), new Point3d(10, 0, 7) });
+            Assert.Empty(Scenes.Run(los));
+            Assert.Equal(new[] { false, true, true }, los.Output<bool>(0));
+
+            // Removed, then restored (undo): the next solve builds a new device and scene.
+            los.RemovedFromDocument(null);
             Assert.Empty(Scenes.Run(los));
             Assert.Equal(new[] { false, true, true }, los.Output<bool>(0));
         }
@@ -231,6 +304,26 @@ namespace WizardEmbreeUtils.Tests
                 Assert.InRange(colors[i].G, (points[i].Y + 2) * 63.75 - 2, (points[i].Y + 2) * 63.75 + 1);
                 Assert.InRange(colors[i].B, (points[i].Z + 1) * 63.75 - 2, (points[i].Z + 1) * 63.75 + 1);
             }
+
+            // Removed, then restored (undo): the next solve builds a new device and scene.
+            lidar.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(lidar));
+            Assert.Equal(40, lidar.Output<PointCloud>(0).Single().Count);
+
+            // The same box recoloured: the points take the new colour.
+            var recoloured = Scenes.Box(-2, 2, -2, 2, -1, 3);
+            recoloured.VertexColors.CreateMonotoneMesh(Color.FromArgb(10, 20, 30));
+            lidar.SetInput(0, recoloured);
+            Assert.Empty(Scenes.Run(lidar));
+            Assert.All(lidar.Output<PointCloud>(0).Single().GetColors(), c => { Assert.InRange(c.R, 9, 10); Assert.InRange(c.G, 19, 20); Assert.InRange(c.B, 29, 30); });
+
+            // A null item in the mesh list is passed over.
+            var withNull = new GH_Structure<IGH_Goo>();
+            withNull.Append(new GH_Mesh(ColouredBox()), new GH_Path(0));
+            withNull.Append(null, new GH_Path(0));
+            lidar.SetInputTree(0, withNull);
+            Assert.Empty(Scenes.Run(lidar));
+            Assert.Equal(40, lidar.Output<PointCloud>(0).Single().Count);
         }
 
         [Fact]

@@ -77,7 +77,7 @@ namespace WizardComponent
                 bool meshesChanged = _scene == null || !MeshesEqual(_lastObstacleMeshes, obstacles);
                 if (meshesChanged)
                 {
-                    _scene?.Dispose();
+                    _scene?.Dispose(); _scene = null;
 
                     // All obstacles are merged into one mesh so the scene holds a single triangle
                     // geometry; Append offsets each mesh's face indices.
@@ -143,8 +143,8 @@ namespace WizardComponent
                         Direction = new DummyVector { X = (float)dir.X, Y = (float)dir.Y, Z = (float)dir.Z }
                     };
 
-                    // Check for any hit along the ray up to the point distance
-                    bool blocked = _scene.Occludes(ray, 0, dist, 0);
+                    // Check for any hit along the ray up to point B, the offset short of the distance
+                    bool blocked = _scene.Occludes(ray, 0, dist - 1e-3f, 0);
                     results.Add(!blocked);
                 }
 
@@ -179,10 +179,10 @@ namespace WizardComponent
 
         public override void RemovedFromDocument(GH_Document document)
         {
-            // Scene is released before the device it was created on; clearing the cached list
-            // keeps a later solve from matching against stale meshes.
-            _scene?.Dispose();
-            _device?.Dispose();
+            // Scene is released before the device it was created on; both are cleared with the
+            // cached list, so a later solve builds new ones and matches no stale meshes.
+            _scene?.Dispose(); _scene = null;
+            _device?.Dispose(); _device = null;
             _lastObstacleMeshes = null;
             base.RemovedFromDocument(document);
         }

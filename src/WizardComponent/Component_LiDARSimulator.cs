@@ -102,7 +102,7 @@ namespace WizardComponent
                 _lastGeometryMeshes?.ForEach(m => m?.Dispose());
                 // Copies are kept for the next comparison so later edits to the input meshes
                 // cannot change the cached ones.
-                _lastGeometryMeshes = sceneMeshes.Select(m => m.DuplicateMesh()).ToList();
+                _lastGeometryMeshes = sceneMeshes.Select(m => m?.DuplicateMesh()).ToList();
             }
 
             var origin = new DummyPoint { X = (float)scannerLocation.X, Y = (float)scannerLocation.Y, Z = (float)scannerLocation.Z };
@@ -158,6 +158,7 @@ namespace WizardComponent
 
         private void BuildCombinedMeshWithColors(List<Mesh> sceneMeshes)
         {
+            _masterMeshCache?.Dispose();
             _masterMeshCache = new Mesh();
             _faceIndexMapCache = new List<int>();
             int currentFaceOffset = 0;
@@ -261,7 +262,8 @@ namespace WizardComponent
             }
         }
 
-        // Quick geometry change detection helper
+        // Geometry change detection helper: bounding boxes, counts, vertex positions, faces and
+        // colours, since the scene and the colour cache are built from all of them.
         private bool MeshesHaveChanged(List<Mesh> listA, List<Mesh> listB)
         {
             if (listA == null || listB == null) return true;
@@ -280,6 +282,9 @@ namespace WizardComponent
                 var bboxB = meshB.GetBoundingBox(false);
                 if (bboxA.Min != bboxB.Min || bboxA.Max != bboxB.Max || meshA.Vertices.Count != meshB.Vertices.Count || meshA.VertexColors.Count != meshB.VertexColors.Count)
                     return true;
+                if (!meshA.Vertices.SequenceEqual(meshB.Vertices) || !meshA.Faces.SequenceEqual(meshB.Faces)
+                    || Enumerable.Range(0, meshA.VertexColors.Count).Any(k => meshA.VertexColors[k].ToArgb() != meshB.VertexColors[k].ToArgb()))
+                    return true;
             }
             return false;
         }
@@ -287,9 +292,9 @@ namespace WizardComponent
         public override void RemovedFromDocument(GH_Document document)
         {
             // Release the native Embree objects first, then the RhinoCommon meshes kept for
-            // caching.
-            _scene?.Dispose();
-            _device?.Dispose();
+            // caching. The scene and device are cleared, so a later solve builds new ones.
+            _scene?.Dispose(); _scene = null;
+            _device?.Dispose(); _device = null;
             _masterMeshCache?.Dispose();
             _lastGeometryMeshes?.ForEach(m => m?.Dispose());
             base.RemovedFromDocument(document);

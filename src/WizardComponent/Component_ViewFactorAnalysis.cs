@@ -69,8 +69,8 @@ namespace WizardComponent
             if (_device == null)
                 _device = new Device(false);
 
-            // A rebuild is triggered by a change in count, vertex count, face count or bounding
-            // box. An edit that keeps all of these the same reuses the old scene.
+            // A rebuild is triggered by a change in count, vertex count, face count, bounding
+            // box, vertex positions or faces.
             if (_scene == null || MeshesHaveChanged(_lastTargetMeshes, targetMeshes) || MeshesHaveChanged(_lastObstacleMeshes, obstacleMeshes)
                 || MeshesHaveChanged(_lastAnalysisMeshes, analysisMeshes))
             {
@@ -109,8 +109,8 @@ namespace WizardComponent
                 // Copies are stored rather than the input references, so the next change test
                 // compares against geometry as it stood when the scene was built. The old copies
                 // are disposed before they are replaced.
-                _lastTargetMeshes = targetMeshes.Select(m => m.DuplicateMesh()).ToList();
-                _lastObstacleMeshes = obstacleMeshes.Select(m => m.DuplicateMesh()).ToList();
+                _lastTargetMeshes = targetMeshes.Select(m => m?.DuplicateMesh()).ToList();
+                _lastObstacleMeshes = obstacleMeshes.Select(m => m?.DuplicateMesh()).ToList();
                 _lastAnalysisMeshes = analysisMeshes.Select(m => m?.DuplicateMesh()).ToList();
             }
 
@@ -151,8 +151,8 @@ namespace WizardComponent
                 }
                 // The directions are already cosine-weighted, so the plain hit fraction estimates
                 // the view factor with no extra cosine term. For example, 32 hits out of 128
-                // samples gives 0.25.
-                viewFactorsPerPoint[i] = (double)hitCount / samples;
+                // samples gives 0.25. With no samples there is nothing to divide, and it is 0.
+                viewFactorsPerPoint[i] = samples > 0 ? (double)hitCount / samples : 0;
             });
 
             var coloredMeshes = new List<Mesh>();
@@ -293,8 +293,8 @@ namespace WizardComponent
         }
 
         /// <summary>
-        /// This is a cheap change test based on counts and bounding boxes only. Vertex moves inside
-        /// an unchanged box are not detected.
+        /// A change test on counts, bounding boxes, vertex positions and faces, so vertex moves
+        /// inside an unchanged box are detected too.
         /// </summary>
         private bool MeshesHaveChanged(List<Mesh> listA, List<Mesh> listB)
         {
@@ -355,6 +355,12 @@ namespace WizardComponent
                 {
                     return true;
                 }
+
+                // 4. Compare vertex positions and faces, which an edit inside the box can change
+                if (!meshA.Vertices.SequenceEqual(meshB.Vertices) || !meshA.Faces.SequenceEqual(meshB.Faces))
+                {
+                    return true;
+                }
             }
 
             // If the loop completes, all meshes are considered the same
@@ -376,9 +382,10 @@ namespace WizardComponent
 
         public override void RemovedFromDocument(GH_Document document)
         {
-            // The scene is disposed before the device that created it.
-            _scene?.Dispose();
-            _device?.Dispose();
+            // The scene is disposed before the device that created it; both are cleared, so a
+            // later solve builds new ones.
+            _scene?.Dispose(); _scene = null;
+            _device?.Dispose(); _device = null;
             base.RemovedFromDocument(document);
         }
 
