@@ -55,6 +55,11 @@ namespace WizardEmbreeUtils.Tests
             Assert.Equal(Color.FromArgb(0, 0, 0), meshes[0].VertexColors[0]);
             Assert.Equal(255, meshes[0].VertexColors[40].R);
             Assert.Contains("TITLE=Light Beam Illumination", beam.Output<string>(2).Single());
+
+            // Removed, then restored by undo: the component builds a new device and scene.
+            beam.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(beam));
+            Assert.True(beam.Output<double>(1)[40] > 100);
         }
 
         [Fact]

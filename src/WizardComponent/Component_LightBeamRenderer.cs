@@ -538,8 +538,8 @@ namespace WizardComponent
         /// </summary>
         public override void RemovedFromDocument(GH_Document document)
         {
-            _masterScene?.Dispose();
-            _device?.Dispose();
+            _masterScene?.Dispose(); _masterScene = null;
+            _device?.Dispose(); _device = null;
             base.RemovedFromDocument(document);
         }
 
