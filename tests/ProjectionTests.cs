@@ -104,6 +104,11 @@ namespace WizardEmbreeUtils.Tests
             hits = caustics.Output<PointCloud>(0).Single().GetPoints();
             Assert.InRange(hits.Length, 160, 200);
             Assert.All(hits, p => Assert.True(p.DistanceTo(O) < 1e-4));
+
+            // Removed, then restored by undo: the component builds a new device and scenes.
+            caustics.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(caustics));
+            Assert.InRange(caustics.Output<PointCloud>(0).Single().Count, 160, 200);
         }
 
         [Fact]

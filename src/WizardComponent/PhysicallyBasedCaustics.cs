@@ -333,11 +333,11 @@ namespace WizardComponent
 
         public override void RemovedFromDocument(GH_Document document)
         {
-            _glassScene?.Dispose();
+            _glassScene?.Dispose(); _glassScene = null;
             // Both scenes are disposed before the device that created them, so no scene outlives
             // its device.
-            _obstacleScene?.Dispose();
-            _device?.Dispose();
+            _obstacleScene?.Dispose(); _obstacleScene = null;
+            _device?.Dispose(); _device = null;
             base.RemovedFromDocument(document);
         }
 
