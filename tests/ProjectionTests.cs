@@ -152,6 +152,11 @@ namespace WizardEmbreeUtils.Tests
                 Point3d source = grid.Vertices[mesh.VertexColors[i].R / 20];    // found by its colour
                 Assert.Equal(new Point3d(2 * source.X, 2 * source.Y, 0), (Point3d)mesh.Vertices[i]);
             }
+
+            // Removed, then restored by undo: the component builds a new device and scene.
+            projector.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(projector));
+            Assert.Equal(mesh.Vertices.ToPoint3dArray(), projector.Output<Mesh>(0).Single().Vertices.ToPoint3dArray());
         }
 
         [Fact]

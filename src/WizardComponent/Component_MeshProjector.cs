@@ -284,8 +284,8 @@ namespace WizardComponent
         /// </summary>
         public override void RemovedFromDocument(GH_Document document)
         {
-            _scene?.Dispose();
-            _device?.Dispose();
+            _scene?.Dispose(); _scene = null;
+            _device?.Dispose(); _device = null;
             base.RemovedFromDocument(document);
         }
     }
