@@ -216,6 +216,11 @@ namespace WizardEmbreeUtils.Tests
                 Assert.True(cloud.GetPoints()[i].DistanceTo(new Point3d(2 * points[i].X, 2 * points[i].Y, 0)) < 1e-5);
             Assert.Equal(9, collider.Output<Line>(1).Count);
             Assert.Contains("10 rays cast", collider.Output<string>(2).Single());
+
+            // Removed, then restored by undo: the component builds a new device and scene.
+            collider.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(collider));
+            Assert.Equal(cloud.GetPoints(), collider.Output<PointCloud>(0).Single().GetPoints());
         }
 
         [Fact]

@@ -162,9 +162,9 @@ namespace WizardComponent
 
         public override void RemovedFromDocument(GH_Document document)
         {
-            _scene?.Dispose();
+            _scene?.Dispose(); _scene = null;
             // The scene is disposed before the device that owns it.
-            _device?.Dispose();
+            _device?.Dispose(); _device = null;
             base.RemovedFromDocument(document);
         }
 
