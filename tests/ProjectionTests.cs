@@ -157,6 +157,11 @@ namespace WizardEmbreeUtils.Tests
             projector.RemovedFromDocument(null);
             Assert.Empty(Scenes.Run(projector));
             Assert.Equal(mesh.Vertices.ToPoint3dArray(), projector.Output<Mesh>(0).Single().Vertices.ToPoint3dArray());
+
+            // An empty target is skipped, as the scene's build loop means.
+            projector.SetInputList(1, new object[] { new GH_Mesh(null), Floor() });
+            Assert.Empty(Scenes.Run(projector));
+            Assert.Equal(mesh.Vertices.ToPoint3dArray(), projector.Output<Mesh>(0).Single().Vertices.ToPoint3dArray());
         }
 
         [Fact]

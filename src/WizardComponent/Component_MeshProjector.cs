@@ -93,7 +93,7 @@ namespace WizardComponent
                 // The previous copies are disposed before being replaced, because the component
                 // owns them.
                 _lastTargetMeshes?.ForEach(m => m?.Dispose());
-                _lastTargetMeshes = targetMeshes.Select(m => m.DuplicateMesh()).ToList();
+                _lastTargetMeshes = targetMeshes.Select(m => m?.DuplicateMesh()).ToList();
             }
 
             // --- Projection Step ---
