@@ -93,7 +93,7 @@ namespace WizardComponent
                 _lastObstacleMeshes?.ForEach(m => m?.Dispose()); // Dispose old copies
                 // Duplicates are stored so later edits to the input meshes do not change the
                 // baseline; the previous copies are disposed first.
-                _lastObstacleMeshes = targetMeshes.Select(m => m.DuplicateMesh()).ToList();
+                _lastObstacleMeshes = targetMeshes.Select(m => m?.DuplicateMesh()).ToList();
             }
             // --- End of scene building block ---
 
