@@ -60,6 +60,12 @@ namespace WizardEmbreeUtils.Tests
             beam.RemovedFromDocument(null);
             Assert.Empty(Scenes.Run(beam));
             Assert.True(beam.Output<double>(1)[40] > 100);
+
+            // An empty receiver is skipped; the others are coloured and valued under their own paths.
+            beam.SetInputList(1, new object[] { Scenes.Grid(-4, -4, 0, 8), new GH_Mesh(null), far });
+            Assert.Empty(Scenes.Run(beam));
+            Assert.Equal(2, beam.Output<Mesh>(0).Count);
+            Assert.True(beam.Output<double>(1)[40] > 100);
         }
 
         [Fact]

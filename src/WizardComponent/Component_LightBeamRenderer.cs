@@ -149,8 +149,8 @@ namespace WizardComponent
                 foreach (var mesh in receivingMeshes)
                 {
                     // The merged vertex order matches the per-mesh loop in step 5, which reads
-                    // finalVertexValues by running offset. A null receiver adds nothing here but
-                    // would throw on DuplicateMesh in that loop.
+                    // finalVertexValues by running offset. A null receiver adds nothing here, and
+                    // that loop skips it too.
                     if (mesh != null) mergedReceivingMesh.Append(mesh);
                 }
 
@@ -232,6 +232,7 @@ namespace WizardComponent
                 for (int i = 0; i < receivingMeshes.Count; i++)
                 {
                     Mesh mesh = receivingMeshes[i];
+                    if (mesh == null) continue;
                     Mesh coloredMesh = mesh.DuplicateMesh();
                     coloredMesh.VertexColors.Clear();
                     GH_Path path = new GH_Path(i);
