@@ -66,6 +66,14 @@ namespace WizardEmbreeUtils.Tests
             Assert.Empty(Scenes.Run(beam));
             Assert.Equal(2, beam.Output<Mesh>(0).Count);
             Assert.True(beam.Output<double>(1)[40] > 100);
+
+            // A small receiver moved within the others' extent (same counts and box) is seen: it now shades the centre.
+            beam.SetInputList(1, new[] { Scenes.Grid(-4, -4, 0, 8), Scenes.Quad(new Point3d(3, 3, 1), new Point3d(4, 3, 1), new Point3d(4, 4, 1), new Point3d(3, 4, 1)) });
+            Assert.Empty(Scenes.Run(beam));
+            Assert.True(beam.Output<double>(1)[40] > 100);
+            beam.SetInputList(1, new[] { Scenes.Grid(-4, -4, 0, 8), Scenes.Quad(new Point3d(-0.5, -0.5, 1), new Point3d(0.5, -0.5, 1), new Point3d(0.5, 0.5, 1), new Point3d(-0.5, 0.5, 1)) });
+            Assert.Empty(Scenes.Run(beam));
+            Assert.Equal(0, beam.Output<double>(1)[40]);
         }
 
         [Fact]

@@ -130,9 +130,9 @@ namespace WizardComponent
                 allMeshes.AddRange(receivingMeshes);
                 allMeshes.AddRange(glassMeshes);
 
-                // The scene is rebuilt only when the combined mesh list differs by count, vertex
-                // or face totals, or bounding box; edits that keep all of these equal reuse the
-                // cached scene.
+                // The scene is rebuilt when the combined mesh list differs by count, vertex or
+                // face totals, any mesh's vertices or faces, or bounding box; only an unchanged
+                // list reuses the cached scene.
                 if (_masterScene == null || !this.MeshesEqual(_lastAllMeshes, allMeshes))
                 {
                     _masterScene?.Dispose();
@@ -404,11 +404,13 @@ namespace WizardComponent
         {
             if (listA == null || listB == null) return false;
             if (listA.Count != listB.Count) return false;
-            // This is a cheap check for changes, based on counts and bounding boxes only, with no
-            // per-vertex comparison.
+            // Counts are checked first, as a cheap check for changes, then each mesh's vertices
+            // and faces, then the bounding boxes.
             if (listA.Sum(m => m?.Vertices.Count ?? 0) != listB.Sum(m => m?.Vertices.Count ?? 0)) return false;
             if (listA.Sum(m => m?.Faces.Count ?? 0) != listB.Sum(m => m?.Faces.Count ?? 0)) return false;
             if (listA.Count == 0) return true;
+            for (int i = 0; i < listA.Count; i++)
+                if ((listA[i] == null) != (listB[i] == null) || listA[i] != null && !(listA[i].Vertices.SequenceEqual(listB[i].Vertices) && listA[i].Faces.SequenceEqual(listB[i].Faces))) return false;
             BoundingBox bboxA = BoundingBox.Empty;
             foreach (var m in listA) if (m != null) bboxA.Union(m.GetBoundingBox(false));
             BoundingBox bboxB = BoundingBox.Empty;
