@@ -25,6 +25,14 @@ namespace WizardEmbreeUtils.Tests
         }
 
         static Mesh Floor(double x1 = 5) => Scenes.Quad(new Point3d(-5, -5, 0), new Point3d(x1, -5, 0), new Point3d(x1, 5, 0), new Point3d(-5, 5, 0));
+        /// <summary>The floor and, in the same mesh, a square from (x0, x0) to (x1, x1) at height 1.</summary>
+        static Mesh FloorAnd(double x0, double x1)
+        {
+            var mesh = Floor();
+            mesh.Append(Scenes.Quad(new Point3d(x0, x0, 1), new Point3d(x1, x0, 1), new Point3d(x1, x1, 1), new Point3d(x0, x1, 1)));
+            return mesh;
+        }
+
         static Mesh Square(double z) => Scenes.Quad(new Point3d(-1, -1, z), new Point3d(1, -1, z), new Point3d(1, 1, z), new Point3d(-1, 1, z));
         static readonly Point3d Above = new Point3d(0, 0, 10), O = Point3d.Origin;
         static Color Pixel(int x, int y) => Color.FromArgb(255, 60 * x, 100 * y, 7);
@@ -174,6 +182,14 @@ namespace WizardEmbreeUtils.Tests
 
             // An empty target is skipped, as the scene's build loop means.
             projector.SetInputList(1, new object[] { new GH_Mesh(null), Floor() });
+            Assert.Empty(Scenes.Run(projector));
+            Assert.Equal(mesh.Vertices.ToPoint3dArray(), projector.Output<Mesh>(0).Single().Vertices.ToPoint3dArray());
+
+            // A square moved within its target's extent (same counts and box) is seen: the grid lands on the floor again.
+            projector.SetInputList(1, new[] { FloorAnd(-3, 3) });
+            Assert.Empty(Scenes.Run(projector));
+            Assert.All(projector.Output<Mesh>(0).Single().Vertices, v => Assert.Equal(1, v.Z, 5));
+            projector.SetInputList(1, new[] { FloorAnd(-5, -4) });
             Assert.Empty(Scenes.Run(projector));
             Assert.Equal(mesh.Vertices.ToPoint3dArray(), projector.Output<Mesh>(0).Single().Vertices.ToPoint3dArray());
         }

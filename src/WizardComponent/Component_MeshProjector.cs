@@ -71,8 +71,8 @@ namespace WizardComponent
             {
                 _device = new Embree.Device(false);
             }
-            // Changes are detected by count and bounding box only, so a target edited without
-            // moving its box keeps the stale scene.
+            // Changes are detected by count, bounding box, vertices and faces, so any edit to a
+            // target's shape rebuilds the scene.
             if (_scene == null || MeshesHaveChanged(_lastTargetMeshes, targetMeshes))
             {
                 // The old scene is disposed before a new one replaces it, so only one scene per
@@ -275,7 +275,7 @@ namespace WizardComponent
                 if (meshA == null || meshB == null) return true;
                 var bboxA = meshA.GetBoundingBox(false);
                 var bboxB = meshB.GetBoundingBox(false);
-                if (bboxA.Min != bboxB.Min || bboxA.Max != bboxB.Max) return true;
+                if (bboxA.Min != bboxB.Min || bboxA.Max != bboxB.Max || !meshA.Vertices.SequenceEqual(meshB.Vertices) || !meshA.Faces.SequenceEqual(meshB.Faces)) return true;
             }
             return false;
         }
