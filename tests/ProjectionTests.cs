@@ -256,6 +256,14 @@ namespace WizardEmbreeUtils.Tests
             collider.RemovedFromDocument(null);
             Assert.Empty(Scenes.Run(collider));
             Assert.Equal(cloud.GetPoints(), collider.Output<PointCloud>(0).Single().GetPoints());
+
+            // A square moved within its target's extent (same counts and box) is seen: the rays reach the floor again.
+            collider.SetInputList(0, new[] { FloorAnd(-3, 3) });
+            Assert.Empty(Scenes.Run(collider));
+            Assert.All(collider.Output<PointCloud>(0).Single().GetPoints(), p => Assert.Equal(1, p.Z, 5));
+            collider.SetInputList(0, new[] { FloorAnd(-5, -4) });
+            Assert.Empty(Scenes.Run(collider));
+            Assert.Equal(cloud.GetPoints(), collider.Output<PointCloud>(0).Single().GetPoints());
         }
 
         [Fact]

@@ -150,9 +150,9 @@ namespace WizardComponent
 
                 var boxA = meshA.GetBoundingBox(false);
                 var boxB = meshB.GetBoundingBox(false);
-                // Meshes are compared pairwise by bounding box, so a change that keeps every box
-                // the same goes unnoticed.
-                if (boxA.Min != boxB.Min || boxA.Max != boxB.Max)
+                // Meshes are compared pairwise by bounding box, vertices and faces, so a change
+                // that keeps every box the same is seen too.
+                if (boxA.Min != boxB.Min || boxA.Max != boxB.Max || !meshA.Vertices.SequenceEqual(meshB.Vertices) || !meshA.Faces.SequenceEqual(meshB.Faces))
                 {
                     return true;
                 }
