@@ -156,6 +156,14 @@ namespace WizardEmbreeUtils.Tests
             Assert.Equal(10, hits.Count);
             Assert.All(hits.GetPoints(), p => Assert.True(p.DistanceTo(new Point3d(1.5, 0, 0)) < 1e-5));
             Assert.Empty(caustics.Output<Curve>(1));
+
+            // A square moved within its obstacle's extent (same counts and box) is seen: the photons reach the floor again.
+            caustics.SetInputList(1, new[] { FloorAnd(-3, 3) });
+            Assert.Empty(Scenes.Run(caustics));
+            Assert.All(caustics.Output<PointCloud>(0).Single().GetPoints(), p => Assert.True(p.DistanceTo(new Point3d(1.2, 0, 1)) < 1e-5));
+            caustics.SetInputList(1, new[] { FloorAnd(-5, -4) });
+            Assert.Empty(Scenes.Run(caustics));
+            Assert.All(caustics.Output<PointCloud>(0).Single().GetPoints(), p => Assert.True(p.DistanceTo(new Point3d(1.5, 0, 0)) < 1e-5));
         }
 
         [Fact]

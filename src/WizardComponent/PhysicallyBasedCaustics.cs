@@ -90,15 +90,16 @@ namespace WizardComponent
             try
             {
                 if (_device == null) _device = new Device(false);
-                // The scene is rebuilt only when the mesh list changes by count or combined
-                // bounding box; a change that keeps both is not seen and the old scene stays in
-                // use.
+                // The scene is rebuilt when the mesh list changes by count, by any mesh's vertices
+                // or faces, or by combined bounding box; only an unchanged list keeps the old
+                // scene.
                 if (_glassScene == null || !MeshesEqual(_lastGlassMeshes, glassMeshes))
                 {
                     _glassScene?.Dispose();
                     _glassScene = glassMeshes.Count > 0 ? BuildSceneFromMeshes(glassMeshes) : null;
                     // Only the list is copied, not the meshes, so the next comparison reads the
-                    // bounding boxes of the same mesh objects the caller passed in.
+                    // vertices, faces and bounding boxes of the same mesh objects the caller
+                    // passed in.
                     _lastGlassMeshes = new List<Mesh>(glassMeshes);
                 }
 
@@ -324,8 +325,11 @@ namespace WizardComponent
             // Two empty lists are equal, which keeps a null scene from being rebuilt on every
             // solve.
             if (listA.Count == 0) return true;
-            // Only the union box of each list is compared, so reordering meshes, or moving one
-            // inside the overall extent, counts as equal.
+            // Each mesh's vertices and faces are compared in order, then the union box of each
+            // list, so reordering meshes, or moving one inside the overall extent, counts as a
+            // change.
+            for (int i = 0; i < listA.Count; i++)
+                if (!listA[i].Vertices.SequenceEqual(listB[i].Vertices) || !listA[i].Faces.SequenceEqual(listB[i].Faces)) return false;
             var bboxA = BoundingBox.Empty; foreach (var m in listA) bboxA.Union(m.GetBoundingBox(false));
             var bboxB = BoundingBox.Empty; foreach (var m in listB) bboxB.Union(m.GetBoundingBox(false));
             return bboxA.Min == bboxB.Min && bboxA.Max == bboxB.Max;
