@@ -82,6 +82,14 @@ namespace WizardEmbreeUtils.Tests
             beam.SetInputList(1, new[] { Scenes.Grid(-4, -4, 0, 8), Scenes.Quad(new Point3d(-0.5, -0.5, 1), new Point3d(0.5, -0.5, 1), new Point3d(0.5, 0.5, 1), new Point3d(-0.5, 0.5, 1)) });
             Assert.Empty(Scenes.Run(beam));
             Assert.Equal(0, beam.Output<double>(1)[40]);
+
+            // The glass given as a receiver instead (the same meshes in the same order) is seen: it now shades the floor.
+            beam.SetInputList(1, new[] { Scenes.Grid(-4, -4, 0, 8), far });
+            Assert.Empty(Scenes.Run(beam));
+            beam.SetInputList(0, new Mesh[0]);
+            beam.SetInputList(1, new[] { Scenes.Grid(-4, -4, 0, 8), far, Scenes.Box(-2, 2, -2, 2, 2, 2.5) });
+            Assert.Empty(Scenes.Run(beam));
+            Assert.Equal(0, beam.Output<double>(1)[40]);
         }
 
         [Fact]

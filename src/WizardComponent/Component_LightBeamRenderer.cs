@@ -131,9 +131,9 @@ namespace WizardComponent
                 allMeshes.AddRange(glassMeshes);
 
                 // The scene is rebuilt when the combined mesh list differs by count, vertex or
-                // face totals, any mesh's vertices or faces, or bounding box; only an unchanged
-                // list reuses the cached scene.
-                if (_masterScene == null || !this.MeshesEqual(_lastAllMeshes, allMeshes))
+                // face totals, any mesh's vertices or faces, or bounding box, or when the number
+                // of receivers in it changes; only an unchanged list reuses the cached scene.
+                if (_masterScene == null || !this.MeshesEqual(_lastAllMeshes, allMeshes) || _isGlassMap.Count(g => !g.Value) != receivingMeshes.Count(m => m != null && m.IsValid))
                 {
                     _masterScene?.Dispose();
                     // Receivers must be added before glass: instance ids are assigned in insertion
