@@ -134,6 +134,8 @@ namespace WizardEmbreeUtils.Tests
             hits = caustics.Output<PointCloud>(0).Single().GetPoints();
             Assert.InRange(hits.Length, 160, 200);
             Assert.All(hits, p => Assert.True(p.DistanceTo(O) < 1e-4));
+            // Absorption 0.1 over the glass's 1 unit leaves e^-0.1 of the light: 255 * 0.905 = 230.
+            Assert.True(caustics.Output<PointCloud>(0).Single().GetColors().Count(c => Math.Max(c.R, Math.Max(c.G, c.B)) == 230) > 150);
 
             // Removed, then restored by undo: the component builds a new device and scenes.
             caustics.RemovedFromDocument(null);

@@ -172,8 +172,9 @@ namespace WizardComponent
                 {
                     var hitPoint = currentRay.Origin + currentRay.Direction * obstacleHit.tfar;
                     currentRay.Path.Add(hitPoint);
-                    // The color of the light at the hit point is the light's color attenuated by any refractions.
-                    causticHits.Add(hitPoint, currentRay.Color);
+                    // The color of the light at the hit point is the light's color scaled by its
+                    // intensity, which absorption in the glass has lowered.
+                    causticHits.Add(hitPoint, Color.FromArgb((int)(currentRay.Color.R * currentRay.Intensity), (int)(currentRay.Color.G * currentRay.Intensity), (int)(currentRay.Color.B * currentRay.Intensity)));
                     break; // End this path, it has found a caustic hit.
                 }
                 else if (glassHasHit)
