@@ -122,8 +122,11 @@ namespace WizardEmbreeUtils.Tests
             Assert.Empty(Scenes.Run(caustics));
             var hits = caustics.Output<PointCloud>(0).Single().GetPoints();
             Assert.InRange(hits.Length, 400, 500);
-            // Most photons go straight through both faces (1.50 in, 1.0 out) and leave parallel to how they came: x = 1.395.
+            // Most photons go straight through both faces (1.50 to 1.54 in by their hue, 1.0 out) and leave parallel to how
+            // they came: x = 1.395 at 1.50, and 1.3899 at 1.54.
             Assert.True(hits.Count(p => p.DistanceTo(new Point3d(1.395, 0, 0)) < 0.005) > 400);
+            var straight = hits.Where(p => p.DistanceTo(new Point3d(1.3925, 0, 0)) < 0.004).ToList();
+            Assert.InRange(straight.Max(p => p.X) - straight.Min(p => p.X), 0.004, 0.006);
             var paths = caustics.Output<PolylineCurve>(1);
             Assert.Equal(500, paths.Count);
             Assert.Contains(paths, p => p.PointCount == 4 && Math.Abs(p.Point(2).Z - 2) < 1e-5);
@@ -147,9 +150,12 @@ namespace WizardEmbreeUtils.Tests
         public void CausticsReflectTotallyInsideTheGlassAndLeaveThroughTheBottom()
         {
             // Entering the top at x = 0.6 at 60 degrees, photons meet the side x = 1 beyond the critical angle,
-            // reflect inside the glass, leave through the bottom parallel to how they came and land at x = -2.771.
+            // reflect inside the glass, leave through the bottom parallel to how they came and land at x = -2.771
+            // (at 1.50, without dispersion).
             var caustics = Caustics(new Vector3d(Math.Sqrt(3), 0, -1), 200);
             caustics.SetInput(2, new Point3d(0.6 - 2 * Math.Sqrt(3), 0, 5));
+            caustics.SetInput(5, 1.5);
+            caustics.SetInput(7, 0.0);
             Assert.Empty(Scenes.Run(caustics));
             var hits = caustics.Output<PointCloud>(0).Single().GetPoints();
             Assert.True(hits.Count(p => p.DistanceTo(new Point3d(-2.7712, 0, 0)) < 0.005) > 150);

@@ -117,7 +117,9 @@ namespace WizardComponent
                 {
                     for (int i = 0; i < raysPerSource; i++)
                     {
-                        var color = System.Drawing.Color.White;
+                        // With dispersion each photon takes a random hue, its colour in the
+                        // spectrum, which sets its index in the glass; without, it is white.
+                        var color = dispersion != 0 ? new Rhino.Display.ColorHSL(_rand.NextDouble(), 1.0, 0.5).ToArgbColor() : System.Drawing.Color.White;
                         var photon = new LightRay { Origin = source, Direction = lightDirection, Intensity = 1.0, Color = color, Path = new List<Point3d> { source } };
                         TracePhoton(photon, causticHits, lightPaths, showPathsAsCurves, maxBounces, baseIor_n, dispersion, absorptionCoefficient);
                     }
@@ -203,9 +205,9 @@ namespace WizardComponent
 
                     // 2. Calculate dispersed refractive index for this bounce
                     double baseIorForDispersion = isEntering ? baseN : outsideIor;
-                    // White has a hue of 0, and no code here ever changes the colour, so every
-                    // photon gets hue 0. With dispersion 0.04 that gives (0 - 0.5) * 0.04 = -0.02,
-                    // and n2 = 1.52 - 0.02 = 1.50 on entry. Only the glass disperses: air stays 1.0.
+                    // Hues run from 0 to 1, so the base index holds at hue 0.5. With dispersion
+                    // 0.04, red (hue 0) gives (0 - 0.5) * 0.04 = -0.02, and n2 = 1.52 - 0.02 = 1.50
+                    // on entry, and hue 1 gives 1.54. Only the glass disperses: air stays 1.0.
                     double hue = currentRay.Color.GetHue() / 360.0;
                     if (isEntering) baseIorForDispersion += (hue - 0.5) * dispersion;
 
