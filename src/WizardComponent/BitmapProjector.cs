@@ -96,13 +96,13 @@ namespace WizardComponent
                 // If samples is 0 or less, use the actual bitmap size
                 int sampleWidth, sampleHeight;
 
-                // Samples of 1 give a zero denominator in the normalised grid coordinates below,
-                // so at least 2 per side are needed for a usable mesh.
+                // Samples of 1 would give a zero denominator in the normalised grid coordinates
+                // below, so at least 2 per side are taken for a usable mesh.
                 if (samples > 0)
                 {
                     // Use the specified samples for both width and height
-                    sampleWidth = samples;
-                    sampleHeight = samples;
+                    sampleWidth = Math.Max(2, samples);
+                    sampleHeight = Math.Max(2, samples);
                 }
                 else
                 {
