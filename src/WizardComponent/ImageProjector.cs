@@ -94,8 +94,8 @@ namespace WizardComponent
                 if (samples > 0)
                 {
                     // Use the same samples value for both width and height
-                    sampleCountW = samples;
-                    sampleCountH = samples;
+                    sampleCountW = Math.Max(2, samples);
+                    sampleCountH = Math.Max(2, samples);
                 }
                 else
                 {
@@ -208,8 +208,8 @@ namespace WizardComponent
                 // to avoid the upside-down effect
                 for (int j = 0; j < sampleCountH; j++)
                 {
-                    // Row 0 of the bitmap is its top row, so it maps to v=1. A sample count of 1
-                    // divides by zero and yields non-finite coordinates.
+                    // Row 0 of the bitmap is its top row, so it maps to v=1. A given sample count
+                    // is taken as at least 2, so the division below never meets zero.
                     double v = 1.0 - (double)j / (sampleCountH - 1); // Flip V coordinate
 
                     for (int i = 0; i < sampleCountW; i++)
