@@ -25,6 +25,14 @@ namespace WizardEmbreeUtils.Tests
         }
 
         static Mesh Floor(double x1 = 5) => Scenes.Quad(new Point3d(-5, -5, 0), new Point3d(x1, -5, 0), new Point3d(x1, 5, 0), new Point3d(-5, 5, 0));
+        /// <summary>The floor and, in the same mesh, a square from (x0, x0) to (x1, x1) at height 1.</summary>
+        static Mesh FloorAnd(double x0, double x1)
+        {
+            var mesh = Floor();
+            mesh.Append(Scenes.Quad(new Point3d(x0, x0, 1), new Point3d(x1, x0, 1), new Point3d(x1, x1, 1), new Point3d(x0, x1, 1)));
+            return mesh;
+        }
+
         static Mesh Square(double z) => Scenes.Quad(new Point3d(-1, -1, z), new Point3d(1, -1, z), new Point3d(1, 1, z), new Point3d(-1, 1, z));
         static readonly Point3d Above = new Point3d(0, 0, 10), O = Point3d.Origin;
         static Color Pixel(int x, int y) => Color.FromArgb(255, 60 * x, 100 * y, 7);
@@ -55,6 +63,33 @@ namespace WizardEmbreeUtils.Tests
             Assert.Equal(Color.FromArgb(0, 0, 0), meshes[0].VertexColors[0]);
             Assert.Equal(255, meshes[0].VertexColors[40].R);
             Assert.Contains("TITLE=Light Beam Illumination", beam.Output<string>(2).Single());
+
+            // Removed, then restored by undo: the component builds a new device and scene.
+            beam.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(beam));
+            Assert.True(beam.Output<double>(1)[40] > 100);
+
+            // An empty receiver is skipped; the others are coloured and valued under their own paths.
+            beam.SetInputList(1, new object[] { Scenes.Grid(-4, -4, 0, 8), new GH_Mesh(null), far });
+            Assert.Empty(Scenes.Run(beam));
+            Assert.Equal(2, beam.Output<Mesh>(0).Count);
+            Assert.True(beam.Output<double>(1)[40] > 100);
+
+            // A small receiver moved within the others' extent (same counts and box) is seen: it now shades the centre.
+            beam.SetInputList(1, new[] { Scenes.Grid(-4, -4, 0, 8), Scenes.Quad(new Point3d(3, 3, 1), new Point3d(4, 3, 1), new Point3d(4, 4, 1), new Point3d(3, 4, 1)) });
+            Assert.Empty(Scenes.Run(beam));
+            Assert.True(beam.Output<double>(1)[40] > 100);
+            beam.SetInputList(1, new[] { Scenes.Grid(-4, -4, 0, 8), Scenes.Quad(new Point3d(-0.5, -0.5, 1), new Point3d(0.5, -0.5, 1), new Point3d(0.5, 0.5, 1), new Point3d(-0.5, 0.5, 1)) });
+            Assert.Empty(Scenes.Run(beam));
+            Assert.Equal(0, beam.Output<double>(1)[40]);
+
+            // The glass given as a receiver instead (the same meshes in the same order) is seen: it now shades the floor.
+            beam.SetInputList(1, new[] { Scenes.Grid(-4, -4, 0, 8), far });
+            Assert.Empty(Scenes.Run(beam));
+            beam.SetInputList(0, new Mesh[0]);
+            beam.SetInputList(1, new[] { Scenes.Grid(-4, -4, 0, 8), far, Scenes.Box(-2, 2, -2, 2, 2, 2.5) });
+            Assert.Empty(Scenes.Run(beam));
+            Assert.Equal(0, beam.Output<double>(1)[40]);
         }
 
         [Fact]
@@ -87,8 +122,11 @@ namespace WizardEmbreeUtils.Tests
             Assert.Empty(Scenes.Run(caustics));
             var hits = caustics.Output<PointCloud>(0).Single().GetPoints();
             Assert.InRange(hits.Length, 400, 500);
-            // Most photons go straight through both faces (1.50 in, 1.0 out) and leave parallel to how they came: x = 1.395.
+            // Most photons go straight through both faces (1.50 to 1.54 in by their hue, 1.0 out) and leave parallel to how
+            // they came: x = 1.395 at 1.50, and 1.3899 at 1.54.
             Assert.True(hits.Count(p => p.DistanceTo(new Point3d(1.395, 0, 0)) < 0.005) > 400);
+            var straight = hits.Where(p => p.DistanceTo(new Point3d(1.3925, 0, 0)) < 0.004).ToList();
+            Assert.InRange(straight.Max(p => p.X) - straight.Min(p => p.X), 0.004, 0.006);
             var paths = caustics.Output<PolylineCurve>(1);
             Assert.Equal(500, paths.Count);
             Assert.Contains(paths, p => p.PointCount == 4 && Math.Abs(p.Point(2).Z - 2) < 1e-5);
@@ -99,15 +137,25 @@ namespace WizardEmbreeUtils.Tests
             hits = caustics.Output<PointCloud>(0).Single().GetPoints();
             Assert.InRange(hits.Length, 160, 200);
             Assert.All(hits, p => Assert.True(p.DistanceTo(O) < 1e-4));
+            // Absorption 0.1 over the glass's 1 unit leaves e^-0.1 of the light: 255 * 0.905 = 230.
+            Assert.True(caustics.Output<PointCloud>(0).Single().GetColors().Count(c => Math.Max(c.R, Math.Max(c.G, c.B)) == 230) > 150);
+
+            // Removed, then restored by undo: the component builds a new device and scenes.
+            caustics.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(caustics));
+            Assert.InRange(caustics.Output<PointCloud>(0).Single().Count, 160, 200);
         }
 
         [Fact]
         public void CausticsReflectTotallyInsideTheGlassAndLeaveThroughTheBottom()
         {
             // Entering the top at x = 0.6 at 60 degrees, photons meet the side x = 1 beyond the critical angle,
-            // reflect inside the glass, leave through the bottom parallel to how they came and land at x = -2.771.
+            // reflect inside the glass, leave through the bottom parallel to how they came and land at x = -2.771
+            // (at 1.50, without dispersion).
             var caustics = Caustics(new Vector3d(Math.Sqrt(3), 0, -1), 200);
             caustics.SetInput(2, new Point3d(0.6 - 2 * Math.Sqrt(3), 0, 5));
+            caustics.SetInput(5, 1.5);
+            caustics.SetInput(7, 0.0);
             Assert.Empty(Scenes.Run(caustics));
             var hits = caustics.Output<PointCloud>(0).Single().GetPoints();
             Assert.True(hits.Count(p => p.DistanceTo(new Point3d(-2.7712, 0, 0)) < 0.005) > 150);
@@ -124,6 +172,14 @@ namespace WizardEmbreeUtils.Tests
             Assert.Equal(10, hits.Count);
             Assert.All(hits.GetPoints(), p => Assert.True(p.DistanceTo(new Point3d(1.5, 0, 0)) < 1e-5));
             Assert.Empty(caustics.Output<Curve>(1));
+
+            // A square moved within its obstacle's extent (same counts and box) is seen: the photons reach the floor again.
+            caustics.SetInputList(1, new[] { FloorAnd(-3, 3) });
+            Assert.Empty(Scenes.Run(caustics));
+            Assert.All(caustics.Output<PointCloud>(0).Single().GetPoints(), p => Assert.True(p.DistanceTo(new Point3d(1.2, 0, 1)) < 1e-5));
+            caustics.SetInputList(1, new[] { FloorAnd(-5, -4) });
+            Assert.Empty(Scenes.Run(caustics));
+            Assert.All(caustics.Output<PointCloud>(0).Single().GetPoints(), p => Assert.True(p.DistanceTo(new Point3d(1.5, 0, 0)) < 1e-5));
         }
 
         [Fact]
@@ -142,6 +198,24 @@ namespace WizardEmbreeUtils.Tests
                 Point3d source = grid.Vertices[mesh.VertexColors[i].R / 20];    // found by its colour
                 Assert.Equal(new Point3d(2 * source.X, 2 * source.Y, 0), (Point3d)mesh.Vertices[i]);
             }
+
+            // Removed, then restored by undo: the component builds a new device and scene.
+            projector.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(projector));
+            Assert.Equal(mesh.Vertices.ToPoint3dArray(), projector.Output<Mesh>(0).Single().Vertices.ToPoint3dArray());
+
+            // An empty target is skipped, as the scene's build loop means.
+            projector.SetInputList(1, new object[] { new GH_Mesh(null), Floor() });
+            Assert.Empty(Scenes.Run(projector));
+            Assert.Equal(mesh.Vertices.ToPoint3dArray(), projector.Output<Mesh>(0).Single().Vertices.ToPoint3dArray());
+
+            // A square moved within its target's extent (same counts and box) is seen: the grid lands on the floor again.
+            projector.SetInputList(1, new[] { FloorAnd(-3, 3) });
+            Assert.Empty(Scenes.Run(projector));
+            Assert.All(projector.Output<Mesh>(0).Single().Vertices, v => Assert.Equal(1, v.Z, 5));
+            projector.SetInputList(1, new[] { FloorAnd(-5, -4) });
+            Assert.Empty(Scenes.Run(projector));
+            Assert.Equal(mesh.Vertices.ToPoint3dArray(), projector.Output<Mesh>(0).Single().Vertices.ToPoint3dArray());
         }
 
         [Fact]
@@ -201,6 +275,19 @@ namespace WizardEmbreeUtils.Tests
                 Assert.True(cloud.GetPoints()[i].DistanceTo(new Point3d(2 * points[i].X, 2 * points[i].Y, 0)) < 1e-5);
             Assert.Equal(9, collider.Output<Line>(1).Count);
             Assert.Contains("10 rays cast", collider.Output<string>(2).Single());
+
+            // Removed, then restored by undo: the component builds a new device and scene.
+            collider.RemovedFromDocument(null);
+            Assert.Empty(Scenes.Run(collider));
+            Assert.Equal(cloud.GetPoints(), collider.Output<PointCloud>(0).Single().GetPoints());
+
+            // A square moved within its target's extent (same counts and box) is seen: the rays reach the floor again.
+            collider.SetInputList(0, new[] { FloorAnd(-3, 3) });
+            Assert.Empty(Scenes.Run(collider));
+            Assert.All(collider.Output<PointCloud>(0).Single().GetPoints(), p => Assert.Equal(1, p.Z, 5));
+            collider.SetInputList(0, new[] { FloorAnd(-5, -4) });
+            Assert.Empty(Scenes.Run(collider));
+            Assert.Equal(cloud.GetPoints(), collider.Output<PointCloud>(0).Single().GetPoints());
         }
 
         [Fact]

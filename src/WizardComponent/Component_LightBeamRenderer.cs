@@ -130,10 +130,10 @@ namespace WizardComponent
                 allMeshes.AddRange(receivingMeshes);
                 allMeshes.AddRange(glassMeshes);
 
-                // The scene is rebuilt only when the combined mesh list differs by count, vertex
-                // or face totals, or bounding box; edits that keep all of these equal reuse the
-                // cached scene.
-                if (_masterScene == null || !this.MeshesEqual(_lastAllMeshes, allMeshes))
+                // The scene is rebuilt when the combined mesh list differs by count, vertex or
+                // face totals, any mesh's vertices or faces, or bounding box, or when the number
+                // of receivers in it changes; only an unchanged list reuses the cached scene.
+                if (_masterScene == null || !this.MeshesEqual(_lastAllMeshes, allMeshes) || _isGlassMap.Count(g => !g.Value) != receivingMeshes.Count(m => m != null && m.IsValid))
                 {
                     _masterScene?.Dispose();
                     // Receivers must be added before glass: instance ids are assigned in insertion
@@ -149,8 +149,8 @@ namespace WizardComponent
                 foreach (var mesh in receivingMeshes)
                 {
                     // The merged vertex order matches the per-mesh loop in step 5, which reads
-                    // finalVertexValues by running offset. A null receiver adds nothing here but
-                    // would throw on DuplicateMesh in that loop.
+                    // finalVertexValues by running offset. A null receiver adds nothing here, and
+                    // that loop skips it too.
                     if (mesh != null) mergedReceivingMesh.Append(mesh);
                 }
 
@@ -232,6 +232,7 @@ namespace WizardComponent
                 for (int i = 0; i < receivingMeshes.Count; i++)
                 {
                     Mesh mesh = receivingMeshes[i];
+                    if (mesh == null) continue;
                     Mesh coloredMesh = mesh.DuplicateMesh();
                     coloredMesh.VertexColors.Clear();
                     GH_Path path = new GH_Path(i);
@@ -403,11 +404,13 @@ namespace WizardComponent
         {
             if (listA == null || listB == null) return false;
             if (listA.Count != listB.Count) return false;
-            // This is a cheap check for changes, based on counts and bounding boxes only, with no
-            // per-vertex comparison.
+            // Counts are checked first, as a cheap check for changes, then each mesh's vertices
+            // and faces, then the bounding boxes.
             if (listA.Sum(m => m?.Vertices.Count ?? 0) != listB.Sum(m => m?.Vertices.Count ?? 0)) return false;
             if (listA.Sum(m => m?.Faces.Count ?? 0) != listB.Sum(m => m?.Faces.Count ?? 0)) return false;
             if (listA.Count == 0) return true;
+            for (int i = 0; i < listA.Count; i++)
+                if ((listA[i] == null) != (listB[i] == null) || listA[i] != null && !(listA[i].Vertices.SequenceEqual(listB[i].Vertices) && listA[i].Faces.SequenceEqual(listB[i].Faces))) return false;
             BoundingBox bboxA = BoundingBox.Empty;
             foreach (var m in listA) if (m != null) bboxA.Union(m.GetBoundingBox(false));
             BoundingBox bboxB = BoundingBox.Empty;
@@ -538,8 +541,8 @@ namespace WizardComponent
         /// </summary>
         public override void RemovedFromDocument(GH_Document document)
         {
-            _masterScene?.Dispose();
-            _device?.Dispose();
+            _masterScene?.Dispose(); _masterScene = null;
+            _device?.Dispose(); _device = null;
             base.RemovedFromDocument(document);
         }
 

@@ -93,7 +93,7 @@ namespace WizardComponent
                 _lastObstacleMeshes?.ForEach(m => m?.Dispose()); // Dispose old copies
                 // Duplicates are stored so later edits to the input meshes do not change the
                 // baseline; the previous copies are disposed first.
-                _lastObstacleMeshes = targetMeshes.Select(m => m.DuplicateMesh()).ToList();
+                _lastObstacleMeshes = targetMeshes.Select(m => m?.DuplicateMesh()).ToList();
             }
             // --- End of scene building block ---
 
@@ -150,9 +150,9 @@ namespace WizardComponent
 
                 var boxA = meshA.GetBoundingBox(false);
                 var boxB = meshB.GetBoundingBox(false);
-                // Meshes are compared pairwise by bounding box, so a change that keeps every box
-                // the same goes unnoticed.
-                if (boxA.Min != boxB.Min || boxA.Max != boxB.Max)
+                // Meshes are compared pairwise by bounding box, vertices and faces, so a change
+                // that keeps every box the same is seen too.
+                if (boxA.Min != boxB.Min || boxA.Max != boxB.Max || !meshA.Vertices.SequenceEqual(meshB.Vertices) || !meshA.Faces.SequenceEqual(meshB.Faces))
                 {
                     return true;
                 }
@@ -162,9 +162,9 @@ namespace WizardComponent
 
         public override void RemovedFromDocument(GH_Document document)
         {
-            _scene?.Dispose();
+            _scene?.Dispose(); _scene = null;
             // The scene is disposed before the device that owns it.
-            _device?.Dispose();
+            _device?.Dispose(); _device = null;
             base.RemovedFromDocument(document);
         }
 

@@ -90,15 +90,16 @@ namespace WizardComponent
             try
             {
                 if (_device == null) _device = new Device(false);
-                // The scene is rebuilt only when the mesh list changes by count or combined
-                // bounding box; a change that keeps both is not seen and the old scene stays in
-                // use.
+                // The scene is rebuilt when the mesh list changes by count, by any mesh's vertices
+                // or faces, or by combined bounding box; only an unchanged list keeps the old
+                // scene.
                 if (_glassScene == null || !MeshesEqual(_lastGlassMeshes, glassMeshes))
                 {
                     _glassScene?.Dispose();
                     _glassScene = glassMeshes.Count > 0 ? BuildSceneFromMeshes(glassMeshes) : null;
                     // Only the list is copied, not the meshes, so the next comparison reads the
-                    // bounding boxes of the same mesh objects the caller passed in.
+                    // vertices, faces and bounding boxes of the same mesh objects the caller
+                    // passed in.
                     _lastGlassMeshes = new List<Mesh>(glassMeshes);
                 }
 
@@ -116,7 +117,9 @@ namespace WizardComponent
                 {
                     for (int i = 0; i < raysPerSource; i++)
                     {
-                        var color = System.Drawing.Color.White;
+                        // With dispersion each photon takes a random hue, its colour in the
+                        // spectrum, which sets its index in the glass; without, it is white.
+                        var color = dispersion != 0 ? new Rhino.Display.ColorHSL(_rand.NextDouble(), 1.0, 0.5).ToArgbColor() : System.Drawing.Color.White;
                         var photon = new LightRay { Origin = source, Direction = lightDirection, Intensity = 1.0, Color = color, Path = new List<Point3d> { source } };
                         TracePhoton(photon, causticHits, lightPaths, showPathsAsCurves, maxBounces, baseIor_n, dispersion, absorptionCoefficient);
                     }
@@ -171,8 +174,9 @@ namespace WizardComponent
                 {
                     var hitPoint = currentRay.Origin + currentRay.Direction * obstacleHit.tfar;
                     currentRay.Path.Add(hitPoint);
-                    // The color of the light at the hit point is the light's color attenuated by any refractions.
-                    causticHits.Add(hitPoint, currentRay.Color);
+                    // The color of the light at the hit point is the light's color scaled by its
+                    // intensity, which absorption in the glass has lowered.
+                    causticHits.Add(hitPoint, Color.FromArgb((int)(currentRay.Color.R * currentRay.Intensity), (int)(currentRay.Color.G * currentRay.Intensity), (int)(currentRay.Color.B * currentRay.Intensity)));
                     break; // End this path, it has found a caustic hit.
                 }
                 else if (glassHasHit)
@@ -201,9 +205,9 @@ namespace WizardComponent
 
                     // 2. Calculate dispersed refractive index for this bounce
                     double baseIorForDispersion = isEntering ? baseN : outsideIor;
-                    // White has a hue of 0, and no code here ever changes the colour, so every
-                    // photon gets hue 0. With dispersion 0.04 that gives (0 - 0.5) * 0.04 = -0.02,
-                    // and n2 = 1.52 - 0.02 = 1.50 on entry. Only the glass disperses: air stays 1.0.
+                    // Hues run from 0 to 1, so the base index holds at hue 0.5. With dispersion
+                    // 0.04, red (hue 0) gives (0 - 0.5) * 0.04 = -0.02, and n2 = 1.52 - 0.02 = 1.50
+                    // on entry, and hue 1 gives 1.54. Only the glass disperses: air stays 1.0.
                     double hue = currentRay.Color.GetHue() / 360.0;
                     if (isEntering) baseIorForDispersion += (hue - 0.5) * dispersion;
 
@@ -324,8 +328,11 @@ namespace WizardComponent
             // Two empty lists are equal, which keeps a null scene from being rebuilt on every
             // solve.
             if (listA.Count == 0) return true;
-            // Only the union box of each list is compared, so reordering meshes, or moving one
-            // inside the overall extent, counts as equal.
+            // Each mesh's vertices and faces are compared in order, then the union box of each
+            // list, so reordering meshes, or moving one inside the overall extent, counts as a
+            // change.
+            for (int i = 0; i < listA.Count; i++)
+                if (!listA[i].Vertices.SequenceEqual(listB[i].Vertices) || !listA[i].Faces.SequenceEqual(listB[i].Faces)) return false;
             var bboxA = BoundingBox.Empty; foreach (var m in listA) bboxA.Union(m.GetBoundingBox(false));
             var bboxB = BoundingBox.Empty; foreach (var m in listB) bboxB.Union(m.GetBoundingBox(false));
             return bboxA.Min == bboxB.Min && bboxA.Max == bboxB.Max;
@@ -333,11 +340,11 @@ namespace WizardComponent
 
         public override void RemovedFromDocument(GH_Document document)
         {
-            _glassScene?.Dispose();
+            _glassScene?.Dispose(); _glassScene = null;
             // Both scenes are disposed before the device that created them, so no scene outlives
             // its device.
-            _obstacleScene?.Dispose();
-            _device?.Dispose();
+            _obstacleScene?.Dispose(); _obstacleScene = null;
+            _device?.Dispose(); _device = null;
             base.RemovedFromDocument(document);
         }
 
