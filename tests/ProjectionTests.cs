@@ -70,7 +70,7 @@ namespace WizardEmbreeUtils.Tests
             Assert.True(beam.Output<double>(1)[40] > 100);
 
             // An empty receiver is skipped; the others are coloured and valued under their own paths.
-            beam.SetInputList(1, new object[] { Scenes.Grid(-4, -4, 0, 8), new GH_Mesh(null), far });
+            beam.SetInputList(1, new object[] { Scenes.Grid(-4, -4, 0, 8), null, far });
             Assert.Empty(Scenes.Run(beam));
             Assert.Equal(2, beam.Output<Mesh>(0).Count);
             Assert.True(beam.Output<double>(1)[40] > 100);
@@ -205,7 +205,7 @@ namespace WizardEmbreeUtils.Tests
             Assert.Equal(mesh.Vertices.ToPoint3dArray(), projector.Output<Mesh>(0).Single().Vertices.ToPoint3dArray());
 
             // An empty target is skipped, as the scene's build loop means.
-            projector.SetInputList(1, new object[] { new GH_Mesh(null), Floor() });
+            projector.SetInputList(1, new object[] { null, Floor() });
             Assert.Empty(Scenes.Run(projector));
             Assert.Equal(mesh.Vertices.ToPoint3dArray(), projector.Output<Mesh>(0).Single().Vertices.ToPoint3dArray());
 
