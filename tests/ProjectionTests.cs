@@ -244,6 +244,13 @@ namespace WizardEmbreeUtils.Tests
             }
             Assert.Contains("3 meshes projected", project.Output<string>(1).Single());
 
+            // A square moved within the target's extent (same counts and box) is seen: the meshes land on it.
+            project.SetInput(1, FloorAnd(-5, -4));
+            Assert.Empty(Scenes.Run(project));
+            project.SetInput(1, FloorAnd(-3, 3));
+            Assert.Empty(Scenes.Run(project));
+            Assert.All(project.Output<Mesh>(0), m => Assert.All(m.Vertices, v => Assert.Equal(1, v.Z, 5)));
+
             project.SetInput(3, 5.0);
             Assert.Empty(Scenes.Run(project));
             Assert.Empty(project.Output<Mesh>(0));

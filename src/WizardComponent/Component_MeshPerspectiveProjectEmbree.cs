@@ -118,8 +118,8 @@ namespace WizardComponent
                 if (_device == null)
                     _device = new Device();
 
-                // The Embree scene is rebuilt only when the target mesh seems to have changed; the
-                // check compares counts and bounding boxes, not the vertices themselves.
+                // The Embree scene is rebuilt only when the target mesh has changed; the check
+                // compares counts and bounding boxes, then the vertices and faces themselves.
                 if (_scene == null || _lastTargetMesh == null || !MeshEquals(_lastTargetMesh, targetMesh))
                 {
                     // The old scene is disposed before it is replaced; the device is kept.
@@ -385,7 +385,7 @@ namespace WizardComponent
 
             var bbox1 = mesh1.GetBoundingBox(false);
             var bbox2 = mesh2.GetBoundingBox(false);
-            return bbox1.Min == bbox2.Min && bbox1.Max == bbox2.Max;
+            return bbox1.Min == bbox2.Min && bbox1.Max == bbox2.Max && mesh1.Vertices.SequenceEqual(mesh2.Vertices) && mesh1.Faces.SequenceEqual(mesh2.Faces);
         }
 
         private Dictionary<int, MeshCache> RebuildMeshCaches(List<IGH_Goo> geometryList)
