@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Linq;
-using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
 using WizardComponent;
@@ -64,13 +63,8 @@ namespace WizardEmbreeUtils.Tests
             Assert.Contains("Maximum: 0.000", vf.Output<string>(2).Single());
 
             // Null items in the target and obstacle lists are passed over.
-            var targets = new GH_Structure<IGH_Goo>();
-            targets.Append(new GH_Mesh(Scenes.Quad(new Point3d(-50, 0, 1), new Point3d(50, 0, 1), new Point3d(50, 50, 1), new Point3d(-50, 50, 1))), new GH_Path(0));
-            targets.Append(null, new GH_Path(0));
-            vf.SetInputTree(1, targets);
-            var obstacles = new GH_Structure<IGH_Goo>();
-            obstacles.Append(null, new GH_Path(0));
-            vf.SetInputTree(2, obstacles);
+            vf.SetInputList(1, new[] { Scenes.Quad(new Point3d(-50, 0, 1), new Point3d(50, 0, 1), new Point3d(50, 50, 1), new Point3d(-50, 50, 1)), null });
+            vf.SetInputList(2, new Mesh[] { null });
             Assert.Empty(Scenes.Run(vf));
             Assert.InRange(vf.Output<double>(1).Average(), 0.4, 0.6);
 
@@ -318,10 +312,7 @@ namespace WizardEmbreeUtils.Tests
             Assert.All(lidar.Output<PointCloud>(0).Single().GetColors(), c => { Assert.InRange(c.R, 9, 10); Assert.InRange(c.G, 19, 20); Assert.InRange(c.B, 29, 30); });
 
             // A null item in the mesh list is passed over.
-            var withNull = new GH_Structure<IGH_Goo>();
-            withNull.Append(new GH_Mesh(ColouredBox()), new GH_Path(0));
-            withNull.Append(null, new GH_Path(0));
-            lidar.SetInputTree(0, withNull);
+            lidar.SetInputList(0, new[] { ColouredBox(), null });
             Assert.Empty(Scenes.Run(lidar));
             Assert.Equal(40, lidar.Output<PointCloud>(0).Single().Count);
         }
