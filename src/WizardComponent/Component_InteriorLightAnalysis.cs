@@ -183,7 +183,7 @@ namespace WizardComponent
             if (_cachedIntensityValues == null) return;
 
             // Calculate min/max values
-            double minValue = _cachedIntensityValues.Any() ? _cachedIntensityValues.Max() : 0.0;
+            double peakValue = _cachedIntensityValues.Any() ? _cachedIntensityValues.Max() : 0.0;
             double maxValue;
 
             if (maxValueOverride > 0)
@@ -192,7 +192,7 @@ namespace WizardComponent
             }
             else
             {
-                maxValue = minValue;
+                maxValue = peakValue;
             }
 
             // A scale of zero would make the division below produce NaN or infinity, so any
@@ -205,13 +205,13 @@ namespace WizardComponent
             // Create value-color pairs for report
             var analysisData = new List<ValueColorPair>();
             int totalAnalysisVertices = analysisMeshes.Sum(m => m.Vertices.Count);
-            var legendValues = new List<double>();
-            // Only analysis vertices feed the legend values and report, because they occupy the
+            var intensityValues = new List<double>();
+            // Only analysis vertices feed the intensity values and report, because they occupy the
             // front of the result array.
             for (int i = 0; i < totalAnalysisVertices; i++)
             {
                 double vertexValue = _cachedIntensityValues[i];
-                legendValues.Add(vertexValue);
+                intensityValues.Add(vertexValue);
                 // Values are divided by the scale and gamma-encoded with exponent 1/2.2, then
                 // lifted so the ambient level becomes the floor. For example, with value 250,
                 // scale 1000 and ambient 0.05: 0.25^(1/2.2) ≈ 0.533, then 0.05 + 0.533 × 0.95 ≈
@@ -270,7 +270,7 @@ namespace WizardComponent
 
             // Output all meshes
             DA.SetDataList(0, coloredAnalysisMeshes);
-            DA.SetDataList(1, legendValues);
+            DA.SetDataList(1, intensityValues);
             DA.SetData(2, GenerateCompleteReport(analysisMeshes, obstacleMeshes, analysisData));
         }
 
@@ -563,9 +563,9 @@ namespace WizardComponent
                         var srf = brep.Faces[0];
                         accumulatedIntensity += SampleAreaLight(center, normal, srf, areaLightSamples, intensity, rand);
                     }
-                    else if (lightGoo.CastTo(out Surface srf2))
+                    else if (lightGoo.CastTo(out Surface surface))
                     {
-                        accumulatedIntensity += SampleAreaLight(center, normal, srf2, areaLightSamples, intensity, rand);
+                        accumulatedIntensity += SampleAreaLight(center, normal, surface, areaLightSamples, intensity, rand);
                     }
                     else if (lightGoo.CastTo(out Point3d pt))
                     {
