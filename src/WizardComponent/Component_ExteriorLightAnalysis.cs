@@ -230,9 +230,9 @@ namespace WizardComponent
                 // Both TypeNames are read, so a null entry in either list would throw here.
                 if (currentGoo.TypeName != cachedGoo.TypeName) return true;
 
-                if (currentGoo is GH_Point pursuer && cachedGoo is GH_Point cachedPoint)
+                if (currentGoo is GH_Point currentPoint && cachedGoo is GH_Point cachedPoint)
                 {
-                    if (pursuer.Value != cachedPoint.Value) return true;
+                    if (currentPoint.Value != cachedPoint.Value) return true;
                     continue;
                 }
 
@@ -244,17 +244,17 @@ namespace WizardComponent
 
                 if (currentGoo is GH_Brep brep && cachedGoo is GH_Brep cachedBrep)
                 {
-                    BoundingBox bboxP = brep.Value.GetBoundingBox(false);
-                    BoundingBox bboxC = cachedBrep.Value.GetBoundingBox(false);
-                    if (bboxP.Min != bboxC.Min || bboxP.Max != bboxC.Max) return true;
+                    BoundingBox currentBBox = brep.Value.GetBoundingBox(false);
+                    BoundingBox cachedBBox = cachedBrep.Value.GetBoundingBox(false);
+                    if (currentBBox.Min != cachedBBox.Min || currentBBox.Max != cachedBBox.Max) return true;
                     continue;
                 }
 
                 if (currentGoo is GH_Surface surface && cachedGoo is GH_Surface cachedSurface)
                 {
-                    BoundingBox bboxP = surface.Value.GetBoundingBox(false);
-                    BoundingBox bboxC = cachedSurface.Value.GetBoundingBox(false);
-                    if (bboxP.Min != bboxC.Min || bboxP.Max != bboxC.Max) return true;
+                    BoundingBox currentBBox = surface.Value.GetBoundingBox(false);
+                    BoundingBox cachedBBox = cachedSurface.Value.GetBoundingBox(false);
+                    if (currentBBox.Min != cachedBBox.Min || currentBBox.Max != cachedBBox.Max) return true;
                     continue;
                 }
 
@@ -465,7 +465,7 @@ namespace WizardComponent
                 // Each face index writes only its own slot, so the parallel loop needs no lock.
                 intensityPerFace[i] = totalFaceIntensity;
             });
-            double[] vertexIntensities = new double[mesh.Vertices.Count];
+            double[] vertexSums = new double[mesh.Vertices.Count];
             int[] vertexCounts = new int[mesh.Vertices.Count];
             // Face values are averaged onto shared vertices without area weighting. A vertex used
             // by no face gets 0.
@@ -473,13 +473,13 @@ namespace WizardComponent
             {
                 double faceValue = intensityPerFace[i];
                 MeshFace face = mesh.Faces[i];
-                vertexIntensities[face.A] += faceValue; vertexCounts[face.A]++;
-                vertexIntensities[face.B] += faceValue; vertexCounts[face.B]++;
-                vertexIntensities[face.C] += faceValue; vertexCounts[face.C]++;
-                if (face.IsQuad) { vertexIntensities[face.D] += faceValue; vertexCounts[face.D]++; }
+                vertexSums[face.A] += faceValue; vertexCounts[face.A]++;
+                vertexSums[face.B] += faceValue; vertexCounts[face.B]++;
+                vertexSums[face.C] += faceValue; vertexCounts[face.C]++;
+                if (face.IsQuad) { vertexSums[face.D] += faceValue; vertexCounts[face.D]++; }
             }
             double[] averagedIntensities = new double[mesh.Vertices.Count];
-            for (int i = 0; i < vertexIntensities.Length; i++) { averagedIntensities[i] = vertexCounts[i] > 0 ? vertexIntensities[i] / vertexCounts[i] : 0; }
+            for (int i = 0; i < vertexSums.Length; i++) { averagedIntensities[i] = vertexCounts[i] > 0 ? vertexSums[i] / vertexCounts[i] : 0; }
             return averagedIntensities;
         }
 
