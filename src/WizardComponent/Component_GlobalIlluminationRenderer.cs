@@ -129,7 +129,7 @@ namespace WizardComponent
             
             // Re-apply final colors to vertices
             var coloredMeshes = new List<Mesh>();
-            var coloredMeshesTree = new GH_Structure<GH_Colour>();
+            var vertexColorsTree = new GH_Structure<GH_Colour>();
             int colorIdx = 0;
             for(int i = 0; i < sceneMeshes.Count; i++)
             {
@@ -162,7 +162,7 @@ namespace WizardComponent
                         ? Color.FromArgb((int)Math.Min(255,vertexColorAccumulator[k].X / count), (int)Math.Min(255,vertexColorAccumulator[k].Y / count), (int)Math.Min(255,vertexColorAccumulator[k].Z / count))
                         : Color.Black;
                     outMesh.VertexColors.Add(finalVertexColor);
-                    coloredMeshesTree.Append(new GH_Colour(finalVertexColor), path);
+                    vertexColorsTree.Append(new GH_Colour(finalVertexColor), path);
                 }
                 
                 coloredMeshes.Add(outMesh);
@@ -172,7 +172,7 @@ namespace WizardComponent
             }
 
             DA.SetDataList(0, coloredMeshes);
-            DA.SetDataTree(1, coloredMeshesTree);
+            DA.SetDataTree(1, vertexColorsTree);
         }
 
         /// <summary>
@@ -283,21 +283,21 @@ namespace WizardComponent
                     {
                         // The hit names its mesh (geomID) and triangle (primID), and so the face
                         // whose analysis point it takes.
-                        int closestIdx = triangleToPoint[(int)hit.geomID][hit.primID];
+                        int hitPointIdx = triangleToPoint[(int)hit.geomID][hit.primID];
 
-                        if (closestIdx != -1)
+                        if (hitPointIdx != -1)
                         {
-                            var bouncedSurfaceColor = surfaceColors[closestIdx];
-                            var bouncedDirectLight = directLight[closestIdx];
+                            var bouncedSurfaceColor = surfaceColors[hitPointIdx];
+                            var bouncedDirectLight = directLight[hitPointIdx];
                             
-                            // Energy from this bounce = (Surface Color * Incoming Light Color) * (angle of incidence)
-                            var angle = Vector3d.Multiply(norm, vec);
+                            // Energy from this bounce = (Surface Color * Incoming Light Color) * cos(angle of incidence)
+                            var cosAngle = Vector3d.Multiply(norm, vec);
                             // The surface colour acts as a 0–1 reflectance per channel. A red
                             // surface (255,0,0) lit at 200 passes 200 red and 0 of the others,
                             // scaled by the cosine to the receiving normal.
-                            totalIndirectR += (bouncedSurfaceColor.R / 255.0) * bouncedDirectLight.R * angle;
-                            totalIndirectG += (bouncedSurfaceColor.G / 255.0) * bouncedDirectLight.G * angle;
-                            totalIndirectB += (bouncedSurfaceColor.B / 255.0) * bouncedDirectLight.B * angle;
+                            totalIndirectR += (bouncedSurfaceColor.R / 255.0) * bouncedDirectLight.R * cosAngle;
+                            totalIndirectG += (bouncedSurfaceColor.G / 255.0) * bouncedDirectLight.G * cosAngle;
+                            totalIndirectB += (bouncedSurfaceColor.B / 255.0) * bouncedDirectLight.B * cosAngle;
                         }
                     }
                 }
