@@ -133,11 +133,11 @@ namespace WizardComponent
                     rayDirection.Unitize(); // Ensure vector is a unit vector for dot product
 
                     // Check if the sun is within the occupant's field of view (viewing cone)
-                    double angleToWindow = Vector3d.Multiply(normal, rayDirection);
+                    double cosAngle = Vector3d.Multiply(normal, rayDirection);
                     // The dot product of two unit vectors is the cosine of the angle between them,
                     // so this holds when the sun lies within half the cone angle of the face
                     // normal. For example, A = 60 gives cos 30° ≈ 0.866.
-                    if (angleToWindow > cosHalfAngle)
+                    if (cosAngle > cosHalfAngle)
                     {
                         // The ray starts 0.001 units along its own direction so it does not hit
                         // the facade face its analysis point sits on.
@@ -172,7 +172,7 @@ namespace WizardComponent
                 {
                     averageGlarePerPointPerFace[faceIndex] = new List<double>();
                 }
-                averageGlarePerPointPerFace[faceIndex].Add((double)glareHitsPerPoint[i] / numDays);
+                averageGlarePerPointPerFace[faceIndex].Add(glareHitsPerPoint[i] / numDays);
             }
 
             // Indexed by global face number, which follows the order of the facade meshes and then
@@ -186,8 +186,8 @@ namespace WizardComponent
             // The normalizer is the largest per-face value, so the highest-glare face maps to 1 on
             // the gradient. If every face is near zero, 1 is used instead, which avoids dividing
             // by zero and leaves all colours at the low end.
-            double min = glarePerFace.Length > 0 ? glarePerFace.Max() : 0;
-            if (min < 1e-9) min = 1;
+            double colorMax = glarePerFace.Length > 0 ? glarePerFace.Max() : 0;
+            if (colorMax < 1e-9) colorMax = 1;
 
             int faceOffset = 0;
             for (int i = 0; i < analysisMeshes.Count; i++)
@@ -217,7 +217,7 @@ namespace WizardComponent
                     // A vertex that no face uses gets 0.
                     double avgValue = (vertexGlareCounts[j] > 0) ? vertexGlareSums[j] / vertexGlareCounts[j] : 0;
                     allGlareValues.Add(avgValue);
-                    double normalizedValue = avgValue / min;
+                    double normalizedValue = avgValue / colorMax;
                     var color = ColorFromGradient(normalizedValue);
                     coloredMesh.VertexColors.Add(color);
                     colorPoints.Add(originalMesh.Vertices[j], color);
@@ -231,7 +231,7 @@ namespace WizardComponent
             DA.SetDataList(0, coloredMeshes);
             DA.SetDataTree(1, glareTree);
             DA.SetDataList(2, coloredPointClouds);
-            DA.SetData(3, GenerateReport(analysisMeshes, obstacleMeshes, allGlareValues, info, min));
+            DA.SetData(3, GenerateReport(analysisMeshes, obstacleMeshes, allGlareValues, info, colorMax));
         }
 
         private string GenerateReport(List<Mesh> analysisMeshes, List<Mesh> obstacleMeshes, List<double> allAnalysisValues, SunPathInfo info, double colorMax)
