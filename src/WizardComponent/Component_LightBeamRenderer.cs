@@ -358,8 +358,8 @@ namespace WizardComponent
             {
                 if (mesh != null && mesh.IsValid)
                 {
-                    var embreeMesh = CreateEmbreeGeometryForMesh(mesh);
-                    masterScene.Add(new DummyInstance { Geometry = embreeMesh });
+                    var embreeGeometry = CreateEmbreeGeometryForMesh(mesh);
+                    masterScene.Add(new DummyInstance { Geometry = embreeGeometry });
                     isGlassMap[geomIndex] = false;
                     geomIndex++;
                 }
@@ -369,8 +369,8 @@ namespace WizardComponent
             {
                 if (mesh != null && mesh.IsValid)
                 {
-                    var embreeMesh = CreateEmbreeGeometryForMesh(mesh);
-                    masterScene.Add(new DummyInstance { Geometry = embreeMesh });
+                    var embreeGeometry = CreateEmbreeGeometryForMesh(mesh);
+                    masterScene.Add(new DummyInstance { Geometry = embreeGeometry });
                     isGlassMap[geomIndex] = true;
                     geomIndex++;
                 }
@@ -382,7 +382,7 @@ namespace WizardComponent
 
         private Geometry CreateEmbreeGeometryForMesh(Mesh mesh)
         {
-            var embreeMesh = new Geometry(_device, SceneFlags.NONE, TraversalFlags.MODE_INTERSECT1);
+            var embreeGeometry = new Geometry(_device, SceneFlags.NONE, TraversalFlags.MODE_INTERSECT1);
             // Embree takes single-precision points, so coordinates far from the origin lose
             // precision here.
             var points = mesh.Vertices.Select(v => new DummyPoint { X = v.X, Y = v.Y, Z = v.Z } as IEmbreePoint).ToList();
@@ -395,8 +395,8 @@ namespace WizardComponent
                 if (face.IsQuad) { triangles.Add(face.A); triangles.Add(face.C); triangles.Add(face.D); }
             }
             var triangleMesh = new TriangleMesh(_device, triangles, points);
-            embreeMesh.Add(triangleMesh);
-            return embreeMesh;
+            embreeGeometry.Add(triangleMesh);
+            return embreeGeometry;
         }
 
 
