@@ -11,7 +11,7 @@ namespace WizardComponent
 {
     /// <summary>
     /// Measures distances from a point to the nearest surface in the 6 axial directions (+X, -X, +Y, -Y, +Z, -Z).
-    /// This version draws 3 lines indicating the 3 axial measurements.
+    /// It draws 3 lines indicating the 3 axial measurements.
     /// </summary>
     public class QuickMeasureComponent : GH_Component
     {
@@ -326,11 +326,8 @@ namespace WizardComponent
             midPoint2d.Y += 0.1; // Small offset for dimension line visibility
 
             // Create the dimension
-            LinearDimension dimension = new LinearDimension(plane, startPoint2d, endPoint2d, midPoint2d);
-
             // Let the dimension calculate its own measurement - this ensures consistency with the actual distance
-
-            return dimension;
+            return new LinearDimension(plane, startPoint2d, endPoint2d, midPoint2d);
         }
 
         /// <summary>
