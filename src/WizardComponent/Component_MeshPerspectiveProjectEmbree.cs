@@ -226,7 +226,7 @@ namespace WizardComponent
 
             // Embree marks a miss by setting geomID to all bits set, so any other value means the
             // ray hit the target mesh.
-            if (rayHit.geomID != unchecked((uint)-1))
+            if (rayHit.geomID != uint.MaxValue)
             {
                 // Calculate the intersection point using the ray's parameters and its direction
                 var projectedPoint = viewPoint + (rayVector * rayHit.tfar);
@@ -310,13 +310,13 @@ namespace WizardComponent
             }
 
             // With no hit vertices the result is null, and the caller skips it.
-            return outputMesh.Vertices.Count > 0 ? FixMeshEfficient(outputMesh) : null;
+            return outputMesh.Vertices.Count > 0 ? KeepUpwardFaces(outputMesh) : null;
         }
 
         /// <summary>
         /// Builds a new mesh that keeps only the faces whose normal points up.
         /// </summary>
-        private Mesh FixMeshEfficient(Mesh sourceMesh)
+        private Mesh KeepUpwardFaces(Mesh sourceMesh)
         {
             var cleanMesh = new Mesh();
             var vertexIndexMap = new Dictionary<int, int>();
@@ -374,8 +374,8 @@ namespace WizardComponent
         }
 
         /// <summary>
-        /// Two meshes count as equal when they have the same vertex and face counts and the same
-        /// bounding box.
+        /// Two meshes count as equal when they have the same vertex and face counts, the same
+        /// bounding box and the same vertices and faces.
         /// </summary>
         private bool MeshEquals(Mesh mesh1, Mesh mesh2)
         {
