@@ -326,7 +326,7 @@ namespace WizardComponent
             {
                 BoundingBox clippingBox = BoundingBox.Empty;
 
-                // existing visualization elements
+                // the middle day's path, sun, centre and horizon circle
                 if (_sunPathCurve != null && _sunPathCurve.IsValid) clippingBox.Union(_sunPathCurve.GetBoundingBox(true));
                 if (_sunPoint.IsValid) clippingBox.Union(_sunPoint);
                 if (_centerPoint.IsValid) clippingBox.Union(_centerPoint);
@@ -384,7 +384,7 @@ namespace WizardComponent
                 }
             }
 
-            // existing visualization
+            // the horizon circle, middle day's path and sun
             if (_circle.IsValid) args.Display.DrawCircle(_circle, System.Drawing.Color.Gray, 1);
 
             if (_sunPathCurve != null && _sunPathCurve.IsValid)
