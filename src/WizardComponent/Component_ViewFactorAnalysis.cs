@@ -129,7 +129,7 @@ namespace WizardComponent
 
                 var sampleVectors = GetCosineWeightedHemisphereVectors(normal, samples, threadRand);
 
-                foreach (var sampleUp in sampleVectors)
+                foreach (var sampleDirection in sampleVectors)
                 {
                     // The origin is lifted 0.001 along the normal because the analysis mesh is
                     // itself in the scene. Without the lift, a ray could hit its own face at
@@ -139,7 +139,7 @@ namespace WizardComponent
                     var ray = new DummyRay
                     {
                         Origin = new DummyPoint { X = (float)sampleOrigin.X, Y = (float)sampleOrigin.Y, Z = (float)sampleOrigin.Z },
-                        Direction = new DummyVector { X = (float)sampleUp.X, Y = (float)sampleUp.Y, Z = (float)sampleUp.Z }
+                        Direction = new DummyVector { X = (float)sampleDirection.X, Y = (float)sampleDirection.Y, Z = (float)sampleDirection.Z }
                     };
 
                     var hit = _scene.Intersects(ray, 0f, float.PositiveInfinity, 0f);
@@ -286,7 +286,7 @@ namespace WizardComponent
                 // is already unit length.
                 Vector3d bitangent = Vector3d.CrossProduct(normal, tangent);
 
-                var dir = tangent * (x) + bitangent * (y) + normal * Math.Sqrt(1 - u1);
+                var dir = tangent * x + bitangent * y + normal * Math.Sqrt(1 - u1);
                 vectors.Add(dir);
             }
             return vectors;
@@ -316,7 +316,7 @@ namespace WizardComponent
                 return false;
             }
 
-            // Iterate and compare each mesh by its vertex and face counts
+            // Iterate and compare each mesh by its counts, bounding box, vertices and faces
             for (int i = 0; i < listA.Count; i++)
             {
                 var meshA = listA[i];
