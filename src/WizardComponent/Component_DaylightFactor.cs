@@ -130,15 +130,15 @@ namespace WizardComponent
             List<DummyVector> skyVectors = new List<DummyVector>();
             // This is the golden angle, about 2.39996 rad. Stepping theta by it spreads points
             // evenly around the dome.
-            double goldenRatio = Math.PI * (3 - Math.Sqrt(5)); // For Fibonacci sphere
+            double goldenAngle = Math.PI * (3 - Math.Sqrt(5)); // For Fibonacci sphere
             for (int i = 0; i < numRays; ++i)
             {
-                // y runs from 1 at i = 0 down to 0 at i = numRays - 1. Directions therefore cover
+                // z runs from 1 at i = 0 down to 0 at i = numRays - 1. Directions therefore cover
                 // only the upper hemisphere, from the zenith to the horizon.
-                double y = 1 - (double)i / (numRays - 1);
-                double radius = Math.Sqrt(1 - y * y);
-                double theta = goldenRatio * i;
-                var dir = new DummyVector { X = (float)(Math.Cos(theta) * radius), Y = (float)(Math.Sin(theta) * radius), Z = (float)y };
+                double z = 1 - (double)i / (numRays - 1);
+                double radius = Math.Sqrt(1 - z * z);
+                double theta = goldenAngle * i;
+                var dir = new DummyVector { X = (float)(Math.Cos(theta) * radius), Y = (float)(Math.Sin(theta) * radius), Z = (float)z };
                 skyVectors.Add(dir);
             }
 
