@@ -163,23 +163,23 @@ namespace WizardComponent
             double daysInPeriod = (sunPathInfo.EndDate.Date - sunPathInfo.StartDate.Date).TotalDays + 1;
             if (daysInPeriod <= 0) daysInPeriod = 1;
 
-            var hitsPerFace = new Dictionary<int, List<double>>();
+            var hoursPerFace = new Dictionary<int, List<double>>();
             for (int i = 0; i < analysisPoints.Count; i++)
             {
                 int faceIndex = pointToFaceMap[i];
-                if (!hitsPerFace.ContainsKey(faceIndex))
+                if (!hoursPerFace.ContainsKey(faceIndex))
                 {
-                    hitsPerFace[faceIndex] = new List<double>();
+                    hoursPerFace[faceIndex] = new List<double>();
                 }
                 // Each ray that reaches the sun counts as one hour, so dividing by the day count
                 // gives hours per day. For example, 90 unblocked samples over 30 days gives 3.0.
-                hitsPerFace[faceIndex].Add((double)hitsPerPoint[i] / daysInPeriod);
+                hoursPerFace[faceIndex].Add(hitsPerPoint[i] / daysInPeriod);
             }
 
             // Face indices run across all analysis meshes in input order, matching the running
             // counter in GenerateAnalysisPoints and faceOffset below.
             var finalValuesPerFace = new double[analysisMeshes.Sum(m => m.Faces.Count)];
-            foreach (var kvp in hitsPerFace)
+            foreach (var kvp in hoursPerFace)
             {
                 finalValuesPerFace[kvp.Key] = kvp.Value.Average();
             }
