@@ -54,7 +54,7 @@ namespace WizardComponent
 
         protected override void SolveInstance(IGH_DataAccess DA)
         {
-            var timer = DateTime.Now;
+            var startTime = DateTime.Now;
 
             List<Mesh> glassMeshes = new List<Mesh>();
             DA.GetDataList(0, glassMeshes);
@@ -72,8 +72,8 @@ namespace WizardComponent
             int raysPerSource = 1000;
             DA.GetData(4, ref raysPerSource);
 
-            double baseIor_n = 1.52;
-            DA.GetData(5, ref baseIor_n);
+            double baseIor = 1.52;
+            DA.GetData(5, ref baseIor);
 
             int maxBounces = 10;
             DA.GetData(6, ref maxBounces);
@@ -121,14 +121,14 @@ namespace WizardComponent
                         // spectrum, which sets its index in the glass; without, it is white.
                         var color = dispersion != 0 ? new Rhino.Display.ColorHSL(_rand.NextDouble(), 1.0, 0.5).ToArgbColor() : System.Drawing.Color.White;
                         var photon = new LightRay { Origin = source, Direction = lightDirection, Intensity = 1.0, Color = color, Path = new List<Point3d> { source } };
-                        TracePhoton(photon, causticHits, lightPaths, showPathsAsCurves, maxBounces, baseIor_n, dispersion, absorptionCoefficient);
+                        TracePhoton(photon, causticHits, lightPaths, showPathsAsCurves, maxBounces, baseIor, dispersion, absorptionCoefficient);
                     }
                 }
 
                 DA.SetData(0, causticHits);
                 DA.SetDataList(1, lightPaths);
 
-                var elapsed = DateTime.Now - timer;
+                var elapsed = DateTime.Now - startTime;
                 string info = $"Photon Sim: {lightSources.Count * raysPerSource} rays traced in {elapsed.TotalMilliseconds:F1}ms. {causticHits.Count} caustic hits.";
                 DA.SetData(2, info);
             }
@@ -195,13 +195,12 @@ namespace WizardComponent
                         currentRay.Intensity *= Math.Exp(-absorption * glassHit.tfar);
                     }
 
-                    double incomingIor = currentIor;
                     const double outsideIor = 1.0; // Assume ray travels in air
                     var incomingDir = currentRay.Direction;
 
                     // Determine if ray is entering or leaving the glass
                     bool isEntering = (incomingDir * normal) < 0;
-                    double n1 = incomingIor;
+                    double n1 = currentIor;
 
                     // 2. Calculate dispersed refractive index for this bounce
                     double baseIorForDispersion = isEntering ? baseN : outsideIor;
@@ -255,7 +254,7 @@ namespace WizardComponent
             // The normal is flipped to face the incoming ray, so the formula below works both
             // entering and leaving.
             if (cosI > 0) normal.Reverse();
-            cosI = (incident * normal); // Goes negative if incident
+            cosI = incident * normal; // Negative now that the normal faces the ray
 
             double eta = n1 / n2;
             // When k is below zero, sin²θt is above 1, so no transmitted ray exists. For example,
@@ -292,8 +291,7 @@ namespace WizardComponent
             double x = 1.0 - cosX;
             // r0 for 1.0 and 1.5 is (0.5/2.5)² = 0.04, which is the reflectance at normal
             // incidence.
-            double ret = r0 + (1.0 - r0) * x * x * x * x * x;
-            return ret;
+            return r0 + (1.0 - r0) * x * x * x * x * x;
         }
 
         private Scene<DummyInstance> BuildSceneFromMeshes(List<Mesh> meshes)
