@@ -318,7 +318,7 @@ namespace WizardComponent
                 if (meshA.Vertices.Count != meshB.Vertices.Count) return true;
                 if (meshA.Faces.Count != meshB.Faces.Count) return true;
                 
-                // For speed, we'll compare bounding boxes as a proxy for geometry changes.
+                // Bounding boxes are compared first, as the cheaper check.
                 var bboxA = meshA.GetBoundingBox(false);
                 var bboxB = meshB.GetBoundingBox(false);
                 if (bboxA.Min != bboxB.Min || bboxA.Max != bboxB.Max) return true;
