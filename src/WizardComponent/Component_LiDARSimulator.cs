@@ -216,18 +216,17 @@ namespace WizardComponent
 
                 // primID is the index of the triangle in the single Embree mesh; faceMap turns it
                 // back into a face of _masterMeshCache.
-                uint meshLocalFaceIdx = hit.primID;
-                int meshIndex = (int)meshLocalFaceIdx;
+                int triangleIndex = (int)hit.primID;
 
-                if (meshIndex < 0 || meshIndex >= faceMap.Count) return Color.Green;
+                if (triangleIndex < 0 || triangleIndex >= faceMap.Count) return Color.Green;
 
-                int globalFaceIdx = faceMap[meshIndex];
+                int globalFaceIdx = faceMap[triangleIndex];
                 if (globalFaceIdx < 0 || globalFaceIdx >= mesh.Faces.Count) return Color.Blue;
 
                 var face = mesh.Faces[globalFaceIdx];
                 // A hit on the second triangle of a quad (its second map entry) is blended from
                 // A, C and D, the corners that triangle was built from.
-                bool secondTriangle = face.IsQuad && meshIndex > 0 && faceMap[meshIndex - 1] == globalFaceIdx;
+                bool secondTriangle = face.IsQuad && triangleIndex > 0 && faceMap[triangleIndex - 1] == globalFaceIdx;
                 if (face.A >= mesh.VertexColors.Count || face.B >= mesh.VertexColors.Count || face.C >= mesh.VertexColors.Count)
                     return Color.Yellow;
 
