@@ -117,16 +117,16 @@ namespace WizardComponent
                 // source or the target.
                 Point3d projectionPoint = projectionLine.PointAt(paramT);
                 Vector3d direction = projectionLine.Direction;
-                Vector3d worldZ = Vector3d.ZAxis;
+                Vector3d referenceAxis = Vector3d.ZAxis;
 
                 // If the direction is near-parallel to Z, use Y for cross product
                 if (Math.Abs(direction * Vector3d.ZAxis) > 0.99 * direction.Length)
                 {
-                    worldZ = Vector3d.YAxis;
+                    referenceAxis = Vector3d.YAxis;
                 }
 
                 // Create a plane at the projection point
-                Vector3d xAxis = Vector3d.CrossProduct(worldZ, direction);
+                Vector3d xAxis = Vector3d.CrossProduct(referenceAxis, direction);
                 xAxis.Unitize();
                 Vector3d yAxis = Vector3d.CrossProduct(direction, xAxis);
                 yAxis.Unitize();
@@ -147,25 +147,25 @@ namespace WizardComponent
                 double scaleFactor = scalePercent / 1000.0; // Convert percentage to actual scale factor
                 // World size follows the original pixel dimensions, not the sample count, so
                 // resampling changes resolution but not extent.
-                double width = -0.5 * bitmapClone.Width * scaleFactor;
-                double width2 = 0.5 * bitmapClone.Width * scaleFactor;
-                double height = -0.5 * bitmapClone.Height * scaleFactor;
-                double height2 = 0.5 * bitmapClone.Height * scaleFactor;
+                double imageLeft = -0.5 * bitmapClone.Width * scaleFactor;
+                double imageRight = 0.5 * bitmapClone.Width * scaleFactor;
+                double imageBottom = -0.5 * bitmapClone.Height * scaleFactor;
+                double imageTop = 0.5 * bitmapClone.Height * scaleFactor;
 
                 // Handle mirroring
                 if (mirror)
                 {
                     // Negating both ends reverses the X interval, so X parameters map right to
                     // left and the image flips horizontally.
-                    width = -width;
-                    width2 = -width2;
+                    imageLeft = -imageLeft;
+                    imageRight = -imageRight;
                 }
 
                 // Create a rectangle representing the image on the plane
                 Rectangle3d imageRect = new Rectangle3d(
                     imagePlane,
-                    new Interval(width, width2),
-                    new Interval(height, height2)
+                    new Interval(imageLeft, imageRight),
+                    new Interval(imageBottom, imageTop)
                 );
 
                 // Check if bitmap pixel format is supported
