@@ -112,14 +112,14 @@ namespace WizardComponent
 
                 // Calculate appropriate orthogonal vectors
                 Vector3d lineDirection = line.Direction;
-                Vector3d xAxis = Vector3d.ZAxis;
+                Vector3d referenceAxis = Vector3d.ZAxis;
                 // When the line runs nearly along world Z, the cross product with Z would be near
                 // zero, so Y is used instead as the reference axis.
                 if (Math.Abs(lineDirection * Vector3d.ZAxis) > 0.99 * lineDirection.Length)
                 {
-                    xAxis = Vector3d.YAxis;
+                    referenceAxis = Vector3d.YAxis;
                 }
-                Vector3d rightVector = Vector3d.CrossProduct(xAxis, lineDirection);
+                Vector3d rightVector = Vector3d.CrossProduct(referenceAxis, lineDirection);
                 rightVector.Unitize();
                 Vector3d upVector = Vector3d.CrossProduct(lineDirection, rightVector);
                 upVector.Unitize();
@@ -153,7 +153,7 @@ namespace WizardComponent
                     imageRight = -imageRight;
                 }
 
-                // Create a rectangle in this plane - now with potentially swapped coordinates
+                // Create a rectangle in this plane; mirroring has reversed its X interval
                 Rectangle3d rect = new Rectangle3d(
                     basePlane,
                     new Interval(imageLeft, imageRight),
@@ -162,8 +162,7 @@ namespace WizardComponent
 
                 // Convert to memory bitmap for faster access
                 bool needsRebuild = false;
-                var pixelFormat = loadedBitmap.PixelFormat;
-                switch (pixelFormat)
+                switch (loadedBitmap.PixelFormat)
                 {
                     case System.Drawing.Imaging.PixelFormat.Format24bppRgb:
                     case System.Drawing.Imaging.PixelFormat.Format32bppRgb:
