@@ -140,7 +140,7 @@ namespace WizardComponent
                     for (int x = 0; x < resX; x++)
                     {
                         Point3d minCorner = new Point3d(gridBbox.Min.X + x * voxelSize, gridBbox.Min.Y + y * voxelSize, gridBbox.Min.Z + z * voxelSize);
-                        Point3d center = minCorner + new Vector3d(voxelSize * 0.5, voxelSize * 0.5, voxelSize * 0.5);
+                        Point3d center = minCorner + new Vector3d(halfSize, halfSize, halfSize);
 
                         // The ray starts on the cell's low X face at the cell's centre Y and Z,
                         // and points along +X. A hit no farther than one cell size means the
