@@ -122,7 +122,7 @@ namespace WizardComponent
                     // far from the center as the vertex.
                     projectedPoints[i] = projectionCenter + direction * rp.tfar;
                     // The instance id stands for the target hit and groups faces by target.
-                    hitTargetIds[i] = (int)rp.instID; ;
+                    hitTargetIds[i] = (int)rp.instID;
                 }
                 else
                 {
