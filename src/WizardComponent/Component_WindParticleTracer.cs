@@ -49,7 +49,7 @@ namespace WizardComponent
 
         protected override void SolveInstance(IGH_DataAccess DA)
         {
-            var watch = DateTime.Now;
+            var startTime = DateTime.Now;
 
             // --- 1. Get Inputs ---
             var obstacleMeshes = new List<Mesh>();
@@ -190,7 +190,7 @@ namespace WizardComponent
             DA.SetData(1, collisionPointsOutput);
 
             // DateTime.Now has coarse resolution, so short runs give rough timings.
-            var elapsed = DateTime.Now - watch;
+            var elapsed = DateTime.Now - startTime;
             string debugString = $"Acoustic Sim: {emitterPoints.Count} particles traced in {elapsed.TotalMilliseconds:F1}ms.";
             DA.SetData(2, debugString);
         }
