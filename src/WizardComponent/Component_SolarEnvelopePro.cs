@@ -98,7 +98,7 @@ namespace WizardComponent
             Parallel.ForEach(allVoxels, pt =>
             {
                 var origin = new DummyPoint { X = (float)pt.X, Y = (float)pt.Y, Z = (float)pt.Z };
-                bool isLit = false;
+                bool isShaded = false;
                 foreach (var sunDir in embreeSunVectors)
                 {
                     var ray = new DummyRay { Origin = origin, Direction = sunDir };
@@ -106,11 +106,11 @@ namespace WizardComponent
                     // remaining directions are then skipped.
                     if (_scene.Occludes(ray, 0f, float.PositiveInfinity, 0f))
                     {
-                        isLit = true;
+                        isShaded = true;
                         break;
                     }
                 }
-                if (isLit) resultVoxels.Add(pt);
+                if (isShaded) resultVoxels.Add(pt);
             });
 
             if (!resultVoxels.Any())
