@@ -111,9 +111,8 @@ namespace WizardComponent
             domeMesh.VertexColors.CreateMonotoneMesh(Color.White);
 
             var origin = new DummyPoint { X = (float)analysisPoint.X, Y = (float)analysisPoint.Y, Z = (float)analysisPoint.Z };
-            // Despite the name, an entry is true when the ray reaches the sky unobstructed. The
-            // second loop treats true as visible.
-            var faceOccluded = new bool[domeMesh.Faces.Count];
+            // An entry is true when the ray reaches the sky unobstructed.
+            var faceVisible = new bool[domeMesh.Faces.Count];
 
             for (int i = 0; i < domeMesh.Faces.Count; i++)
             {
@@ -128,7 +127,7 @@ namespace WizardComponent
 
                 if (!occluded)
                 {
-                    faceOccluded[i] = true;
+                    faceVisible[i] = true;
                 }
             }
 
@@ -143,7 +142,7 @@ namespace WizardComponent
             for (int i = 0; i < domeMesh.Faces.Count; i++)
             {
                 MeshFace face = domeMesh.Faces[i];
-                if (faceOccluded[i])
+                if (faceVisible[i])
                 {
                     domeMesh.VertexColors.SetColor(face, visibleColor);
 
@@ -169,31 +168,31 @@ namespace WizardComponent
 
         /// <summary>
         /// This builds a hemisphere of radius `radius` above `center`. Vertex 0 is the zenith, then
-        /// come azSegments−1 rings of altSegments vertices each, from near the top down to near the
+        /// come altSegments−1 rings of azSegments vertices each, from near the top down to near the
         /// horizon. For resolution 128 that gives 64 bands, 63 rings of 128 vertices, 128 cap
         /// triangles and 62×128 quads.
         /// </summary>
         private Mesh CreateDomeMesh(Point3d center, double radius, int resolution)
         {
             var mesh = new Mesh();
-            int azSegments = resolution / 2;
-            int altSegments = resolution;
+            int altSegments = resolution / 2;
+            int azSegments = resolution;
 
             mesh.Vertices.Add(center + new Vector3d(0, 0, radius));
 
-            for (int j = 1; j < azSegments; j++)
+            for (int j = 1; j < altSegments; j++)
             {
                 // phi is the elevation of ring j. For j=1 of 64 it is 90°×63/64 ≈ 88.6°, and the
                 // last ring sits at about 1.4°, so no ring lies exactly on the horizon.
-                double phi = (Math.PI / 2) * (1.0 - (double)j / azSegments);
+                double phi = (Math.PI / 2) * (1.0 - (double)j / altSegments);
                 double cosPhi = Math.Cos(phi);
                 double sinPhi = Math.Sin(phi);
                 double z = sinPhi * radius;
                 double R = cosPhi * radius;
 
-                for (int i = 0; i < altSegments; i++)
+                for (int i = 0; i < azSegments; i++)
                 {
-                    double theta = 2 * Math.PI * i / altSegments;
+                    double theta = 2 * Math.PI * i / azSegments;
                     double x = Math.Cos(theta) * R;
                     double y = Math.Sin(theta) * R;
                     mesh.Vertices.Add(center + new Vector3d(x, y, z));
@@ -201,24 +200,24 @@ namespace WizardComponent
             }
             mesh.Vertices.Add(center);
 
-            for (int i = 0; i < altSegments; i++)
+            for (int i = 0; i < azSegments; i++)
             {
                 // The cap fan joins the zenith to consecutive vertices of the first ring. The
                 // modulo closes the fan back to the ring's vertex 1.
-                mesh.Faces.AddFace(0, i + 1, ((i + 1) % altSegments) + 1);
+                mesh.Faces.AddFace(0, i + 1, ((i + 1) % azSegments) + 1);
             }
 
-            for (int j = 0; j < azSegments - 2; j++)
+            for (int j = 0; j < altSegments - 2; j++)
             {
-                for (int i = 0; i < altSegments; i++)
+                for (int i = 0; i < azSegments; i++)
                 {
-                    int i_next = (i + 1) % altSegments;
-                    // Ring j (0-based) starts at index 1 + j×altSegments because vertex 0 is the
+                    int i_next = (i + 1) % azSegments;
+                    // Ring j (0-based) starts at index 1 + j×azSegments because vertex 0 is the
                     // zenith.
-                    int p1 = 1 + (j * altSegments) + i;
-                    int p2 = 1 + (j * altSegments) + i_next;
-                    int p3 = 1 + ((j + 1) * altSegments) + i_next;
-                    int p4 = 1 + ((j + 1) * altSegments) + i;
+                    int p1 = 1 + (j * azSegments) + i;
+                    int p2 = 1 + (j * azSegments) + i_next;
+                    int p3 = 1 + ((j + 1) * azSegments) + i_next;
+                    int p4 = 1 + ((j + 1) * azSegments) + i;
                     mesh.Faces.AddFace(p1, p2, p3, p4);
                 }
             }
