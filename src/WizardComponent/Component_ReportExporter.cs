@@ -166,7 +166,7 @@ namespace WizardComponent
 
                 // The colour input counts only when its branch has exactly one item per vertex;
                 // otherwise vertex colours, then black, are used.
-                bool reverseArrayMeasureUsed = colorBranch != null && colorBranch.Count == mesh.Vertices.Count;
+                bool useColorInput = colorBranch != null && colorBranch.Count == mesh.Vertices.Count;
                 bool colorsInMesh = mesh.VertexColors.Count == mesh.Vertices.Count;
 
                 for (int j = 0; j < mesh.Vertices.Count; j++)
@@ -186,7 +186,7 @@ namespace WizardComponent
                     // Default to black for missed points.
                     Color col = Color.Black;
 
-                    if (reverseArrayMeasureUsed)
+                    if (useColorInput)
                     {
                         // If the separate color input was used, use its data.
                         if (colorBranch[j] is GH_Colour colGoo)
