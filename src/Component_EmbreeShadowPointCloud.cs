@@ -76,16 +76,16 @@ public class Component_EmbreeShadowPointCloud : GH_Component
                 _scene?.Dispose();
                 var combined = new Mesh();
                 foreach (var m in castingGeometry) combined.Append(m);
-                var dummyGeom = new Geometry(_device, SceneFlags.Static, TraversalFlags.Single | TraversalFlags.Packet4);
-                var dummyVertices = combined.Vertices.Select<Point3f, IEmbreePoint>(v => new DummyPoint { X = v.X, Y = v.Y, Z = v.Z }).ToList();
-                var dummyIndices = new List<int>();
+                var geometry = new Geometry(_device, SceneFlags.Static, TraversalFlags.Single | TraversalFlags.Packet4);
+                var vertices = combined.Vertices.Select<Point3f, IEmbreePoint>(v => new DummyPoint { X = v.X, Y = v.Y, Z = v.Z }).ToList();
+                var indices = new List<int>();
                 // Embree takes triangles only, so each quad is split along its A-C diagonal into
                 // two triangles.
-                foreach (var face in combined.Faces) { dummyIndices.Add(face.A); dummyIndices.Add(face.B); dummyIndices.Add(face.C); if (face.IsQuad) { dummyIndices.Add(face.A); dummyIndices.Add(face.C); dummyIndices.Add(face.D); } }
-                var tri = new TriangleMesh(_device, dummyIndices, dummyVertices);
-                dummyGeom.Add(tri, MeshFlags.Static);
+                foreach (var face in combined.Faces) { indices.Add(face.A); indices.Add(face.B); indices.Add(face.C); if (face.IsQuad) { indices.Add(face.A); indices.Add(face.C); indices.Add(face.D); } }
+                var triangleMesh = new TriangleMesh(_device, indices, vertices);
+                geometry.Add(triangleMesh, MeshFlags.Static);
                 _scene = new Scene<DummyInstance>(_device, SceneFlags.Static, TraversalFlags.Single | TraversalFlags.Packet4);
-                _scene.Add(new DummyInstance { Geometry = dummyGeom });
+                _scene.Add(new DummyInstance { Geometry = geometry });
                 _scene.Commit();
                 // Holds the list reference itself for the next comparison, not a copy of the
                 // meshes.
@@ -110,7 +110,6 @@ public class Component_EmbreeShadowPointCloud : GH_Component
             if (projectedPoints == null || projectedPoints.Length == 0) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Analysis grid did not hit the receiving mesh."); return; }
 
             var occludedPoints = new List<Point3d>();
-            var pointsToProcess = projectedPoints;
 
             if (isDirectional)
             {
@@ -120,14 +119,14 @@ public class Component_EmbreeShadowPointCloud : GH_Component
                 // light run against it.
                 var simdDirVec = -lightDirection;
                 var simdDir = new DummyVector { X = (float)simdDirVec.X, Y = (float)simdDirVec.Y, Z = (float)simdDirVec.Z };
-                for (int i = 0; i < pointsToProcess.Length; i += 4)
+                for (int i = 0; i < projectedPoints.Length; i += 4)
                 {
-                    int batchSize = Math.Min(4, pointsToProcess.Length - i);
+                    int batchSize = Math.Min(4, projectedPoints.Length - i);
                     for (int j = 0; j < batchSize; j++)
                     {
                         // Offsets each origin 0.001 along the ray so it does not hit the surface
                         // it starts on.
-                        var pt = pointsToProcess[i + j] + simdDirVec * 0.001;
+                        var pt = projectedPoints[i + j] + simdDirVec * 0.001;
                         simdRays[j] = new DummyRay { Origin = new DummyPoint { X = (float)pt.X, Y = (float)pt.Y, Z = (float)pt.Z }, Direction = simdDir };
                     }
                     // The last batch may hold fewer than four points; unused slots are cleared so
@@ -138,14 +137,14 @@ public class Component_EmbreeShadowPointCloud : GH_Component
                     var occludedBatch = _scene.Occludes4<DummyRay>(simdRays, 0f, float.PositiveInfinity, 0f);
                     for (int j = 0; j < batchSize; j++)
                     {
-                        if (occludedBatch[j]) { occludedPoints.Add(pointsToProcess[i + j]); }
+                        if (occludedBatch[j]) { occludedPoints.Add(projectedPoints[i + j]); }
                     }
                 }
             }
             else
             {
                 // Point Light Solver
-                foreach (var pt in pointsToProcess)
+                foreach (var pt in projectedPoints)
                 {
                     var dirToLight = lightPoint - pt;
                     float dist = (float)dirToLight.Length;
@@ -197,8 +196,8 @@ public class Component_EmbreeShadowPointCloud : GH_Component
             var duration = DateTime.Now - startTime;
             // Counts every projected point as one ray, although point-light points at the light
             // cast none. The timing also includes input reading, scene building and projection.
-            double raysPerSec = pointsToProcess.Length > 0 && duration.TotalSeconds > 0 ? pointsToProcess.Length / duration.TotalSeconds : 0;
-            string infoMessage = $"Shadow Cloud ({(isDirectional ? "Directional" : "Point")} Light): {pointsToProcess.Length} rays cast in {duration.TotalMilliseconds:F1}ms ({raysPerSec:N0} rays/sec).";
+            double raysPerSec = projectedPoints.Length > 0 && duration.TotalSeconds > 0 ? projectedPoints.Length / duration.TotalSeconds : 0;
+            string infoMessage = $"Shadow Cloud ({(isDirectional ? "Directional" : "Point")} Light): {projectedPoints.Length} rays cast in {duration.TotalMilliseconds:F1}ms ({raysPerSec:N0} rays/sec).";
             DA.SetData(1, infoMessage);
         }
         catch (Exception ex) { AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Embree Wrapper error: " + ex.Message + "\n" + ex.StackTrace); }
