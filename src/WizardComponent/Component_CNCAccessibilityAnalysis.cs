@@ -101,7 +101,7 @@ namespace WizardComponent
                 return;
             }
 
-            Vector3d toolAxis = new Vector3d(0, 0, 1);
+            Vector3d toolAxis = Vector3d.ZAxis;
             DA.GetData(1, ref toolAxis);
             // The clearance is treated as an absolute world-space distance.
             double clearance = 1000.0;
@@ -211,7 +211,6 @@ namespace WizardComponent
             var reportBuilder = new System.Text.StringBuilder();
 
             var legendBuilder = new System.Text.StringBuilder();
-            legendBuilder.Clear();
             // Legend entries are separated by '|', each written as value, then R;G;B.
             legendBuilder.Append("0,255;0;0"); // 0 = Red
             legendBuilder.Append("|");
