@@ -45,17 +45,17 @@ namespace WizardComponent
 
         protected override void SolveInstance(IGH_DataAccess DA)
         {
-            var timer = DateTime.Now;
+            var startTime = DateTime.Now;
 
             var targetMeshes = new List<Mesh>();
             var sourcePoint = Point3d.Unset;
-            var rayDirections = new List<Point3d>();
+            var directionPoints = new List<Point3d>();
             var sourceColors = new List<System.Drawing.Color>();
             bool showLines = false;
 
             if (!DA.GetDataList(0, targetMeshes) || targetMeshes.Count == 0) return;
             if (!DA.GetData(1, ref sourcePoint)) return;
-            if (!DA.GetDataList(2, rayDirections) || rayDirections.Count == 0) return;
+            if (!DA.GetDataList(2, directionPoints) || directionPoints.Count == 0) return;
             DA.GetDataList(3, sourceColors);
             DA.GetData(4, ref showLines);
 
@@ -99,11 +99,11 @@ namespace WizardComponent
 
             var collisionPointCloud = new PointCloud();
             var rayLines = new List<Line>();
-            for (int i = 0; i < rayDirections.Count; ++i)
+            for (int i = 0; i < directionPoints.Count; ++i)
             {
                 // Each point sets only a direction, taken from the source. A point that sits on
                 // the source gives a zero vector, which cannot be unitized.
-                var direction = rayDirections[i] - sourcePoint;
+                var direction = directionPoints[i] - sourcePoint;
                 direction.Unitize();
                 var dummyRay = new DummyRay
                 {
@@ -130,8 +130,8 @@ namespace WizardComponent
             DA.SetData(0, collisionPointCloud);
             DA.SetDataList(1, rayLines);
 
-            var elapsed = DateTime.Now - timer;
-            string info = $"Projected Collider: {rayDirections.Count} rays cast in {elapsed.TotalMilliseconds:F1}ms.";
+            var elapsed = DateTime.Now - startTime;
+            string info = $"Projected Collider: {directionPoints.Count} rays cast in {elapsed.TotalMilliseconds:F1}ms.";
             DA.SetData(2, info);
         }
 
