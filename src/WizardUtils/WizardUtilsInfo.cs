@@ -67,8 +67,7 @@ namespace WizardUtils
             {
                 // Taken from the compiled assembly, so it follows the build settings rather than
                 // the fixed Version string below.
-                string assemblyVersion = this.GetType().Assembly.GetName().Version.ToString();
-                return assemblyVersion;
+                return GetType().Assembly.GetName().Version.ToString();
             }
         }
 
