@@ -285,20 +285,17 @@ namespace WizardComponent
                         // whose analysis point it takes.
                         int hitPointIdx = triangleToPoint[(int)hit.geomID][hit.primID];
 
-                        if (hitPointIdx != -1)
-                        {
-                            var bouncedSurfaceColor = surfaceColors[hitPointIdx];
-                            var bouncedDirectLight = directLight[hitPointIdx];
-                            
-                            // Energy from this bounce = (Surface Color * Incoming Light Color) * cos(angle of incidence)
-                            var cosAngle = Vector3d.Multiply(norm, vec);
-                            // The surface colour acts as a 0–1 reflectance per channel. A red
-                            // surface (255,0,0) lit at 200 passes 200 red and 0 of the others,
-                            // scaled by the cosine to the receiving normal.
-                            totalIndirectR += (bouncedSurfaceColor.R / 255.0) * bouncedDirectLight.R * cosAngle;
-                            totalIndirectG += (bouncedSurfaceColor.G / 255.0) * bouncedDirectLight.G * cosAngle;
-                            totalIndirectB += (bouncedSurfaceColor.B / 255.0) * bouncedDirectLight.B * cosAngle;
-                        }
+                        var bouncedSurfaceColor = surfaceColors[hitPointIdx];
+                        var bouncedDirectLight = directLight[hitPointIdx];
+                        
+                        // Energy from this bounce = (Surface Color * Incoming Light Color) * cos(angle of incidence)
+                        var cosAngle = Vector3d.Multiply(norm, vec);
+                        // The surface colour acts as a 0–1 reflectance per channel. A red
+                        // surface (255,0,0) lit at 200 passes 200 red and 0 of the others,
+                        // scaled by the cosine to the receiving normal.
+                        totalIndirectR += (bouncedSurfaceColor.R / 255.0) * bouncedDirectLight.R * cosAngle;
+                        totalIndirectG += (bouncedSurfaceColor.G / 255.0) * bouncedDirectLight.G * cosAngle;
+                        totalIndirectB += (bouncedSurfaceColor.B / 255.0) * bouncedDirectLight.B * cosAngle;
                     }
                 }
                 // Division is by the requested sample count (at least 1), not the number of vectors
